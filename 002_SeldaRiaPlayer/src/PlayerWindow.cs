@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using SeldaRia.Core.Media;
+using SeldaRia.UI;
+using Microsoft.UI.Xaml;
+
+namespace SeldaRia.Player;
+
+public sealed class PlayerWindow : AppWindowBase
+{
+    public MediaPlayerView View { get; }
+
+    private PlayerWindow(IReadOnlyList<MediaItem> queue, int startIndex, PlayerOptions options)
+    {
+        Title = "SeldaRia Player";
+        SystemBackdrop = new SeldaRia.UI.Effects.MicaBackdrop();
+
+        View = new MediaPlayerView();
+        Content = View;
+        // Closed is hooked before Load, so the view gets its Shutdown call whenever this window
+        // closes.
+        Closed += OnClosed;
+        View.Load(queue, startIndex, options);
+    }
+
+    /// <summary>
+    /// A null options argument becomes a fresh PlayerOptions; startIndex goes to View.Load as
+    /// given.
+    /// </summary>
+    public static PlayerWindow Open(IReadOnlyList<MediaItem> queue, int startIndex = 0, PlayerOptions? options = null)
+    {
+        var window = new PlayerWindow(queue, startIndex, options ?? new PlayerOptions());
+        window.Activate();
+        return window;
+    }
+
+    private void OnClosed(object sender, WindowEventArgs args) => View.Shutdown();
+}

@@ -1,0 +1,40 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using SeldaRia.Core.Api;
+using UIGrid = Microsoft.UI.Xaml.Controls.Grid;
+
+namespace SeldaRia.UI;
+
+/// <summary>Rounded gradient tile with a Fluent glyph for the file's category.</summary>
+public sealed class FileIcon : UIGrid
+{
+    public FileIcon(FileCategory category, double size = 36)
+    {
+        Width = Height = size;
+        // Tile and glyph take the same category tint pair used by CoverImage's fallback, so both
+        // look alike.
+        var (a, b) = Theme.Tint(category);
+        Children.Add(new Microsoft.UI.Xaml.Controls.Border
+        {
+            CornerRadius = new CornerRadius(size * 0.26),
+            Background = Theme.Gradient(a, b)
+        });
+        Children.Add(Ui.With(Ui.Icon(Glyph(category), size * 0.46, Theme.White), i =>
+        {
+            i.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center;
+            i.VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center;
+        }));
+    }
+
+    /// <summary>The Segoe MDL2 glyph for a category.</summary>
+    public static string Glyph(FileCategory category) => category switch
+    {
+        FileCategory.Design => "\uE8B7",
+        FileCategory.Code => "\uE714",
+        FileCategory.Documents => "\uE8B9",
+        FileCategory.Media => "\uE8D6",
+        FileCategory.Archives => "\uE8A5",
+        FileCategory.Media3D => "\uF012",
+        _ => "\uE7C3"
+    };
+}
