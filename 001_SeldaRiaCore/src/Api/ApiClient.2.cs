@@ -323,7 +323,7 @@ public sealed class ApiClient : IDisposable
 
     public Task<Node?> NodeAsync(string id, CancellationToken ct = default) => GetAsync<Node>("files/" + id, ct: ct);
 
-    public Task<Node?> CreateFolderAsync(string name, string? parent) =>
+    public Task<Node?> CreateFolderAsync(string name, string? parent = null) =>
         CallAsync<Node>("POST", "folders", ObjNull(("name", name), ("parent_id", parent)));
 
     public Task<Node?> UpdateAsync(string id, string? name = null, bool? starred = null) =>
@@ -352,7 +352,7 @@ public sealed class ApiClient : IDisposable
 
     public Task<Node?> UnshareAsync(string id) => CallAsync<Node>("DELETE", "files/" + id + "/share");
 
-    public Task<SignedUrl?> FileUrlAsync(string id, bool download, CancellationToken ct = default) =>
+    public Task<SignedUrl?> FileUrlAsync(string id, bool download = false, CancellationToken ct = default) =>
         GetAsync<SignedUrl>("files/" + id + "/url", download ? Q(("download", "1")) : null, ct);
 
     /// <summary>Uploads custom cover image bytes as the raw request body.</summary>
@@ -412,7 +412,7 @@ public sealed class ApiClient : IDisposable
 
     public Task<SharedView?> SharedItemAsync(string token, string item) => GetAsync<SharedView>("s/" + token + "/items/" + item);
 
-    public Task<PlayResponse?> PlayAsync(string token, string file) =>
+    public Task<PlayResponse?> PlayAsync(string token, string? file = null) =>
         CallAsync<PlayResponse>("POST", "s/" + token + "/play", Obj(("file_id", file)));
 
     public Task<QualifyResponse?> QualifyAsync(string token, string session, double? duration) =>

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 
-using SeldaRia.Core.Models;
 using SeldaRia.Core.Util;
 
 namespace SeldaRia.Core.Api;

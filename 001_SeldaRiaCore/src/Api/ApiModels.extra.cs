@@ -102,7 +102,7 @@ public static class FileCategories
     public static FileCategory Of(IFileItem item) => Of(item.Name, item.Mime, item.IsFolder);
 
     /// <summary>A row's icon category from the raw fields.</summary>
-    public static FileCategory Of(string name, string mime, bool isFolder)
+    public static FileCategory Of(string name, string? mime = null, bool isFolder = false)
     {
         // Folders short-circuit before name or MIME are read, so a folder never takes a file
         // category.

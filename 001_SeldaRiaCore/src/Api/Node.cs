@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using SeldaRia.Core.Client;
 
 namespace SeldaRia.Core.Api;
 

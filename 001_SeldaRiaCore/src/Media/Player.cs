@@ -67,3 +67,44 @@ public sealed record PlayerOptions
     /// </summary>
     public Action<int>? OnCurrentChanged { get; init; }
 }
+
+/// <summary>
+/// One entry of the player's queue. <c>resolve</c> runs when the item comes on air and names what
+/// to play; a plain class, as <see cref="ViewerItem"/> is, since it holds a delegate.
+/// </summary>
+public sealed class MediaItem
+{
+    public MediaItem(string id, string title, string? mime, string? coverUrl,
+        Func<CancellationToken, Task<PlaybackStart>> resolve)
+    {
+        Id = id;
+        Title = title;
+        Mime = mime;
+        CoverUrl = coverUrl;
+        Resolve = resolve;
+    }
+
+    public string Id { get; }
+    public string Title { get; }
+    public string? Mime { get; }
+    public string? CoverUrl { get; }
+    public Func<CancellationToken, Task<PlaybackStart>> Resolve { get; }
+    public IReadOnlyList<SubtitleSource> Subtitles { get; init; } = [];
+    public double? Duration { get; init; }
+}
+
+/// <summary>What a resolved <see cref="MediaItem"/> plays: the URL, its quality ladder and the hooks
+/// the host wants called.</summary>
+public sealed class PlaybackStart
+{
+    public PlaybackStart(string url) => Url = url;
+
+    public string Url { get; }
+    public IReadOnlyList<QualityOption> Qualities { get; init; } = [];
+    /// <summary>Called when a locked quality is picked.</summary>
+    public Action<QualityOption>? OnLockedQuality { get; init; }
+    /// <summary>Position, playing, rate and duration, once a second.</summary>
+    public Action<double, bool, double, double?>? OnProgress { get; init; }
+    /// <summary>HTTP headers the media request needs; with any, the player reads the URL itself.</summary>
+    public IReadOnlyDictionary<string, string> Headers { get; init; } = new Dictionary<string, string>();
+}

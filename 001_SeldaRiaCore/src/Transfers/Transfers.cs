@@ -369,9 +369,9 @@ public sealed class Transfers
     /// <param name="onSaved">Called on the UI thread once the file is in the library, right after the transfer is marked Done.</param>
     public Transfer DownloadShared(string name, long size, string? mime, string shareToken, string? sharedBy, Func<CancellationToken, Task<(string Url, string? Quality)>> resolve, Action<OfflineLibrary.Entry>? onSaved = null)
     {
-        // Indeterminate until the response reports a length. This path never takes _fileGate, so
-        // it is not counted against ParallelFiles.
-        var transfer = new Transfer(name, TransferDirection.Download, size, indeterminate: true);
+        // Private: it lands in the library, not a Downloads folder. This path never takes _fileGate,
+        // so it is not counted against ParallelFiles.
+        var transfer = new Transfer(name, TransferDirection.Download, size, isPrivate: true);
         Add(transfer);
         transfer.RetryAction = Start;
         Start();
