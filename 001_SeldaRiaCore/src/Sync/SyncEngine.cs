@@ -1055,6 +1055,99 @@ public sealed partial class SyncEngine : IDisposable
             await PerformAsync(step, ctx).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Runs one planned step. Losing the connection or the sign-in stops the whole pass through
+    /// <see cref="PassContext.Abort"/>; any other failure is counted and logged, and the pass goes on.
+    /// </summary>
+    private async Task PerformAsync(SyncAction step, PassContext ctx)
+    {
+        Begin(step.Path, ctx);
+        try
+        {
+            switch (step.Kind)
+            {
+                case SyncActionKind.TypeClash:
+                    await ResolveTypeClashAsync(step.Local!, step.Remote!, ctx).ConfigureAwait(false);
+                    break;
+                case SyncActionKind.CreateLocalFolder:
+                    Directory.CreateDirectory(ctx.Full(step.Path));
+                    RecordFolder(step.Path, step.Remote!.Node, ctx);
+                    Log(SyncEventKind.Created, step.Path, "on this PC");
+                    break;
+                case SyncActionKind.CreateRemoteFolder:
+                    if (ctx.ParentId(step.Path) is not { } parent)
+                    {
+                        ctx.NeedsAnotherPass = true;
+                        break;
+                    }
+                    var folder = await _api.CreateFolderAsync(SyncPath.Name(step.Path), parent).ConfigureAwait(false);
+                    ctx.FolderIds[step.Key] = folder.Id;
+                    RecordFolder(step.Path, folder, ctx);
+                    ctx.RemoteChanged = true;
+                    Log(SyncEventKind.Created, step.Path, "in SeldaRia");
+                    break;
+                case SyncActionKind.LinkFolder:
+                    RecordFolder(step.Path, step.Remote!.Node, ctx);
+                    break;
+                case SyncActionKind.Upload:
+                    await UploadAsync(step.Local!, step.Replacing, ctx).ConfigureAwait(false);
+                    break;
+                case SyncActionKind.Download:
+                    await DownloadAsync(step.Remote!, step.Path, step.Expect, ctx).ConfigureAwait(false);
+                    break;
+                case SyncActionKind.Compare:
+                    await CompareAsync(step.Local!, step.Remote!, ctx).ConfigureAwait(false);
+                    break;
+                case SyncActionKind.Conflict:
+                    await KeepBothAsync(step.Local!, step.Remote!, ctx, null).ConfigureAwait(false);
+                    break;
+                case SyncActionKind.Refresh:
+                    Record(step.Record!, ctx);
+                    break;
+                case SyncActionKind.Forget:
+                    lock (_lock)
+                        if (ctx.Generation == _generation) _state.Records.Remove(step.Key);
+                    ScheduleSave();
+                    break;
+            }
+        }
+        catch (OperationCanceledException) when (ctx.Ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception e) when (IsOffline(e) || e is ApiException { Status: 401 })
+        {
+            lock (ctx.Lock) ctx.Abort ??= e;
+        }
+        catch (Exception e) when (LocalScanner.IsSharingViolation(e))
+        {
+            MarkBusy(step.Path, ctx);
+        }
+        catch (Exception e) when (e is ApiException or IOException or UnauthorizedAccessException)
+        {
+            Interlocked.Increment(ref ctx.Errors);
+            Log(SyncEventKind.Error, step.Path, e.Message);
+        }
+        finally
+        {
+            Finish(step, ctx);
+        }
+    }
+
+    private void RecordFolder(string path, Node remote, PassContext ctx)
+    {
+        var stat = LocalScanner.Stat(ctx.Root, path);
+        Record(new SyncRecord
+        {
+            Path = path,
+            IsFolder = true,
+            RemoteId = remote.Id,
+            MTime = stat?.MTime ?? 0,
+            FileId = stat?.FileId ?? 0,
+            RemoteUpdatedAt = remote.UpdatedAt,
+        }, ctx);
+    }
+
     private void PublishProgress(PassContext ctx)
     {
         SyncProgress progress;

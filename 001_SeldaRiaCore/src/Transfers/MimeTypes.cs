@@ -4,5 +4,5 @@ namespace SeldaRia.Core.Transfers;
 public static class MimeTypes
 {
     /// <summary>Unknown extensions give <c>application/octet-stream</c>.</summary>
-    public static string For(string fileName) => Core.MimeTypes.GetMimeType(fileName);
+    public static string For(string fileName) => HeyRed.Mime.MimeTypesMap.GetMimeType(fileName);
 }
