@@ -146,7 +146,7 @@ public static class Dialogs
         var ok = false;
         // The deferral holds the dialog open until the action finishes, so a failure can cancel
         // closing.
-        dialog.PrimaryButtonClick += async (_, args) =>
+        dialog.PrimaryButtonClick += async (sender, args) =>
         {
             var deferral = args.GetDeferral();
             // Disabling the button during the action blocks a second click from starting the

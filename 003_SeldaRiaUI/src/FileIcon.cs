@@ -29,12 +29,12 @@ public sealed class FileIcon : UIGrid
     /// <summary>The Segoe MDL2 glyph for a category.</summary>
     public static string Glyph(FileCategory category) => category switch
     {
-        FileCategory.Design => "\uE8B7",
-        FileCategory.Code => "\uE714",
-        FileCategory.Documents => "\uE8B9",
-        FileCategory.Media => "\uE8D6",
-        FileCategory.Archives => "\uE8A5",
-        FileCategory.Media3D => "\uF012",
+        FileCategory.Folder => "\uE8B7",
+        FileCategory.Video => "\uE714",
+        FileCategory.Image => "\uE8B9",
+        FileCategory.Audio => "\uE8D6",
+        FileCategory.Document => "\uE8A5",
+        FileCategory.Archive => "\uF012",
         _ => "\uE7C3"
     };
 }

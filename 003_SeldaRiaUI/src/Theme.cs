@@ -85,12 +85,12 @@ public static class Theme
     /// <summary>The gradient stops for a file category.</summary>
     public static (Color From, Color To) Tint(FileCategory category) => category switch
     {
-        FileCategory.Avif => (Hex(0xFF9A3C), Hex(0x7A2400)),
-        FileCategory.Heic => (Hex(0xFF7A18), Hex(0x3A0A00)),
-        FileCategory.Svg => (Hex(0xC084FC), Hex(0x2E1065)),
-        FileCategory.Jxl => (Hex(0x34D399), Hex(0x022C22)),
-        FileCategory.Jp2 => (Hex(0x60A5FA), Hex(0x0C1E47)),
-        FileCategory.ICO => (Hex(0xF472B6), Hex(0x4A0D2B)),
+        FileCategory.Folder => (Hex(0xFF9A3C), Hex(0x7A2400)),
+        FileCategory.Video => (Hex(0xFF7A18), Hex(0x3A0A00)),
+        FileCategory.Image => (Hex(0xC084FC), Hex(0x2E1065)),
+        FileCategory.Audio => (Hex(0x34D399), Hex(0x022C22)),
+        FileCategory.Document => (Hex(0x60A5FA), Hex(0x0C1E47)),
+        FileCategory.Archive => (Hex(0xF472B6), Hex(0x4A0D2B)),
         _ => (Hex(0x9CA3AF), Hex(0x1F2937)),
     };
 
