@@ -11,6 +11,9 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using SeldaRia.Core.Media;
 using SeldaRia.Player.Engine;
 using SeldaRia.Player.Rendering;
@@ -19,6 +22,7 @@ using SeldaRia.UI;
 using SeldaRia.Core.Util;
 using SeldaRia.Core.Api;
 using static System.Math;
+using Log = SeldaRia.Core.Util.Log;
 
 namespace SeldaRia.Player;
 
@@ -566,7 +570,7 @@ public sealed class MediaPlayerView : UserControl
         // shuffle on reads "3 of 12 · Shuffle".
         if (_c.Queue.Count > 1)
             sub = $"{_c.Index + 1} of {_c.Queue.Count}{(_c.Shuffle ? " · Shuffle" : "")}"
-                + $"{(_c.Repeat != PlayerRepeat.Off ? " · " + PlayerText.Title(_c.Repeat) : "")}";
+                + $"{(_c.Repeat != RepeatMode.Off ? " · " + PlayerText.Title(_c.Repeat) : "")}";
         else if (e?.CurrentChapter is { } c && e.Chapters.Count > 1 && c < e.Chapters.Count)
             sub = e.Chapters[c].Name;
         _subline.Text = sub;
@@ -735,9 +739,9 @@ public sealed class MediaPlayerView : UserControl
         Ui.SetVisible(_volumeText, !_compact);
 
         Ui.SetVisible(_recBadge, e?.Recording == true);
-        Ui.SetVisible(_abPill, e?.AbLoop.From != null);
+        Ui.SetVisible(_abPill, e?.AbLoop.A != null);
         // "A–" marks a loop with only its start set; "A–B" marks one with both ends.
-        if (e != null) PW.SetPill(_abPill, e.AbLoop.To == null ? "A–" : "A–B", true);
+        if (e != null) PW.SetPill(_abPill, e.AbLoop.B == null ? "A–" : "A–B", true);
         Ui.SetVisible(_qualityPill, _c.Qualities.Count > 0);
         // The quality pill is highlighted for a selected quality of 720 or more, or while its menu
         // is open.

@@ -295,7 +295,7 @@ public static class PlayerHarness
                     // "auto" clears the quality choice; any other argument is cast to an int, so a
                     // non-number selects 0.
                     case "quality": controller.SelectQuality(arg == "auto" ? null : (int)A()); break;
-                    case "frame": controller.StepFrame(); break;
+                    case "frame": controller.StepFrame(true); break;
                     case "next": controller.Next(); break;
                     case "prev": controller.Previous(); break;
                     case "select": controller.Select((int)A()); break;

@@ -10,20 +10,20 @@ public sealed class PlayerWindow : AppWindowBase
     public MediaPlayerView View { get; }
 
     private PlayerWindow(IReadOnlyList<MediaItem> queue, int startIndex, PlayerOptions options)
+        : base("SeldaRia Player", 1100, 680)
     {
         Title = "SeldaRia Player";
-        SystemBackdrop = new SeldaRia.UI.Effects.MicaBackdrop();
+        SystemBackdrop = new Microsoft.UI.Xaml.Media.MicaBackdrop();
 
-        View = new MediaPlayerView();
-        Content = View;
-        // Closed is hooked before Load, so the view gets its Shutdown call whenever this window
+        View = new MediaPlayerView(queue, startIndex, options) { HostShowsTitle = true };
+        Body = View;
+        // Closed is hooked right away, so the view gets its Shutdown call whenever this window
         // closes.
         Closed += OnClosed;
-        View.Load(queue, startIndex, options);
     }
 
     /// <summary>
-    /// A null options argument becomes a fresh PlayerOptions; startIndex goes to View.Load as
+    /// A null options argument becomes a fresh PlayerOptions; startIndex goes to the view as
     /// given.
     /// </summary>
     public static PlayerWindow Open(IReadOnlyList<MediaItem> queue, int startIndex = 0, PlayerOptions? options = null)

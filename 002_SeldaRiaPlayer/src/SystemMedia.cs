@@ -37,7 +37,7 @@ internal sealed partial class SystemMedia : IDisposable
         _queue = DispatcherQueue.GetForCurrentThread();
         try
         {
-            _smtc = ForWindow(hwnd);
+            _smtc = SystemMediaTransportControlsInterop.GetForWindow(hwnd);
             // With no controls, every later Update and Dispose returns at once.
             if (_smtc == null) return;
             _smtc.IsEnabled = true;

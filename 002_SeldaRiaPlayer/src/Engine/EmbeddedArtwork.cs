@@ -23,6 +23,11 @@ internal static partial class EmbeddedArtwork
     }
     private static nint _callbacks;
 
+    /// <summary><c>libvlc_parser_cbs</c>: version 0, on_parsed, on_attachments_added.</summary>
+    private static unsafe nint Callbacks => _callbacks != 0 ? _callbacks : _callbacks = PlayerCallbacks.Alloc(0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, int, void>)&Parsed,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&Attachments);
+
     /// <summary>解析を始める。完了は UI 側へ戻して知らせる。</summary>
     public static void Fetch(string url, Action<byte[]?> completion)
     {

@@ -467,9 +467,9 @@ internal sealed class PlayerEngine
     /// <summary>Loads another file or URI into this same player as an audio or subtitle track —
     /// how an external subtitle gets added to a video it doesn't accompany, or where a second
     /// audio language comes from.</summary>
-    public bool AddSlave(string uri, bool audio = false) =>
+    public bool AddSlave(string uri, bool audio = false, bool select = true) =>
         _mp != nint.Zero
-        && Vlc.libvlc_media_player_add_slave(_mp, audio ? 1 : 0, uri, true) == 0;
+        && Vlc.libvlc_media_player_add_slave(_mp, audio ? 1 : 0, uri, select) == 0;
 
     public void SetAudioDelay(double seconds)
     {
@@ -670,7 +670,7 @@ internal sealed class PlayerEngine
         // Rate, stereo mode and mix mode are only sent when they differ from the default.
         if (Settings.Rate != 1) Vlc.libvlc_media_player_set_rate(mp, (float)Settings.Rate);
         if (Settings.StereoMode != StereoMode.Auto) Vlc.libvlc_audio_set_stereomode(mp, PlayerText.Vlc(Settings.StereoMode));
-        if (Settings.MixMode != MixMode.Auto) Vlc.libvlc_audio_set_mixmode(mp, PlayerText.Vlc(Settings.MixMode));
+        if (Settings.MixMode != MixMode.Original) Vlc.libvlc_audio_set_mixmode(mp, PlayerText.Vlc(Settings.MixMode));
 
         // Only a positive pending start is applied. A start at 0 needs no seek.
         if (_pendingSeek is { } pending && pending > 0)

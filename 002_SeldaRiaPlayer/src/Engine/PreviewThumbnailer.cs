@@ -21,6 +21,10 @@ internal sealed partial class PreviewThumbnailer
     private int _failures;
     private static nint _thumbnailCallbacks;
 
+    /// <summary><c>libvlc_thumbnailer_cbs</c>: version 0, on_ended.</summary>
+    private static unsafe nint ThumbnailCallbacks => _thumbnailCallbacks != 0 ? _thumbnailCallbacks : _thumbnailCallbacks = PlayerCallbacks.Alloc(0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&ThumbnailEnded);
+
     /// <summary>画像が新しく届いたことを通知する。</summary>
     public event Action? Generated;
 

@@ -26,6 +26,11 @@ internal sealed partial class RendererDiscovery
     DispatcherQueue? _queue;
     GCHandle _handle;
     static nint _callbacks;
+
+    /// <summary><c>libvlc_renderer_discoverer_cbs</c>: version 0, on_item_added, on_item_removed.</summary>
+    static unsafe nint Callbacks => _callbacks != 0 ? _callbacks : _callbacks = PlayerCallbacks.Alloc(0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&ItemAdded,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&ItemRemoved);
     public IReadOnlyList<string> Services { get; private set; } = [];
     public IReadOnlyList<RendererItem> Items => _items;
     public bool Running { get; private set; }

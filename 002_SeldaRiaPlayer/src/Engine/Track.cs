@@ -36,7 +36,7 @@ internal sealed record MediaTrack
     {
         var tr = *(VlcMediaTrack*)p;
         var kind = tr.Type == VlcTrackType.Audio ? TrackKind.Audio
-                 : tr.Type == VlcTrackType.Video ? TrackKind.Video : TrackKind.Subtitles;
+                 : tr.Type == VlcTrackType.Video ? TrackKind.Video : TrackKind.Text;
         var codec = Str(libvlc_media_get_codec_description(tr.Type, tr.Codec)) ?? Fourcc(tr.Codec);
         string? lang = Str(tr.Language);
         // Empty and "und" languages are treated as unknown so callers see null.

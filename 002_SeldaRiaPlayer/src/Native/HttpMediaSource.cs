@@ -34,6 +34,13 @@ internal sealed partial class HttpMediaSource : IDisposable
     /// <summary>Callback table passed to libVLC, shared by all instances.</summary>
     private static nint _table;
 
+    /// <summary><c>libvlc_media_open_cbs</c>: version 0, open, read, seek, close.</summary>
+    private static unsafe nint Table => _table != 0 ? _table : _table = PlayerCallbacks.Alloc(0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint*, ulong*, int>)&Open,
+        (nint)(delegate* unmanaged[Cdecl]<nint, byte*, nuint, nint>)&Read,
+        (nint)(delegate* unmanaged[Cdecl]<nint, ulong, int>)&Seek,
+        (nint)(delegate* unmanaged[Cdecl]<nint, void>)&Close);
+
     private readonly string _url;
     private readonly IReadOnlyDictionary<string, string> _headers;
     private GCHandle _handle;

@@ -16,6 +16,56 @@ internal static unsafe class PlayerCallbacks
 
     private static nint _table;
 
+    /// <summary>
+    /// The <c>libvlc_media_player_cbs</c> every player is created with: version 0, then the
+    /// callbacks in the header's order (media changed, stopping, state, buffering, rate,
+    /// capabilities, position, length, track list, track selection, program list, program
+    /// selection, titles, title selection, chapter selection, recording, screenshot, parsed, meta,
+    /// subitems, attachments, next frame, previous frame, vout, cork, volume, mute, device), 0 where
+    /// nothing listens. Built once and never freed.
+    /// </summary>
+    internal static nint Table => _table != 0 ? _table : _table = Alloc(0,
+        0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, int, void>)&MediaStopping,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, void>)&StateChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, float, void>)&BufferingChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, float, void>)&RateChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, uint, uint, void>)&CapabilitiesChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, long, double, void>)&PositionChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, long, void>)&LengthChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, int, nint, void>)&TrackListChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, nint, nint, void>)&TrackSelectionChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, int, void>)&ProgramListChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, int, void>)&ProgramSelectionChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, void>)&TitlesChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, uint, void>)&TitleSelectionChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, uint, nint, uint, void>)&ChapterSelectionChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, byte, nint, void>)&RecordingChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&ScreenshotTaken,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&MediaParsed,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&MediaMetaChanged,
+        0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&AttachmentsAdded,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, void>)&NextFrameStatus,
+        (nint)(delegate* unmanaged[Cdecl]<nint, int, void>)&PrevFrameStatus,
+        (nint)(delegate* unmanaged[Cdecl]<nint, uint, void>)&VoutChanged,
+        0,
+        (nint)(delegate* unmanaged[Cdecl]<nint, float, void>)&VolumeChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, byte, void>)&MuteChanged,
+        (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&DeviceChanged);
+
+    /// <summary>
+    /// A libVLC callback struct in native memory that lives as long as the process: a uint32
+    /// version padded to pointer size, then the function pointers.
+    /// </summary>
+    internal static nint Alloc(uint version, params nint[] callbacks)
+    {
+        var table = (nint*)NativeMemory.AllocZeroed((nuint)((callbacks.Length + 1) * sizeof(nint)));
+        *(uint*)table = version;
+        for (var i = 0; i < callbacks.Length; i++) table[i + 1] = callbacks[i];
+        return (nint)table;
+    }
+
     private static IVlcPlayerEvents? Sink(nint opaque)
     {
         // A zero opaque pointer means no player is attached, so the event is dropped.
@@ -152,7 +202,7 @@ internal static unsafe class PlayerCallbacks
             var type = Vlc.libvlc_picture_type(picture);
             // Only encoded image formats are kept, so the bytes can be decoded as an image file
             // rather than raw pixels.
-            if (type is not (VlcPictureType.Png or VlcPictureType.Jpeg or VlcPictureType.Other)) continue;
+            if (type is not (VlcPictureType.Png or VlcPictureType.Jpg or VlcPictureType.WebP)) continue;
             var buffer = Vlc.libvlc_picture_get_buffer(picture, out var size);
             if (buffer == 0 || size == 0 || size > 32 * 1024 * 1024) continue;
             // checked turns a size too big for int into an exception instead of a wrapped length;

@@ -34,6 +34,24 @@ internal sealed class VideoBinding
         Opaque = GCHandle.ToIntPtr(_handle);
     }
 
+    /// <summary>Keeps libVLC's report_size_change callback and its opaque, from SetWindow.</summary>
+    public void SetReport(nint resize, nint reportOpaque)
+    {
+        lock (_lock)
+        {
+            _report = resize;
+            _reportOpaque = reportOpaque;
+        }
+    }
+
+    /// <summary>Tells libVLC the panel's new size in pixels, once it has asked to hear of it.</summary>
+    public unsafe void ReportSize(uint width, uint height)
+    {
+        lock (_lock)
+            if (_report != IntPtr.Zero)
+                ((delegate* unmanaged[Cdecl]<nint, uint, uint, void>)_report)(_reportOpaque, width, height);
+    }
+
     /// <summary>
     /// The session is gone. Disarm the report callbacks, release any context
     /// references still held, and free the handle.

@@ -109,7 +109,7 @@ internal sealed class AudioOnlyView : Grid
         else if (_artworkShown != null || _coverUrl != null || _art.Children.Count == 0)
         {
             _artworkShown = null; _coverUrl = null;
-            SetArt(() => new CoverImage(FileCategory.Audio, (string?)null, 20, Stretch.UniformToFill, 64), () => new Microsoft.UI.Xaml.Controls.Grid { Background = Theme.Gradient(Theme.Tint(FileCategory.Audio).c1, Theme.Tint(FileCategory.Audio).c2, false, true) });
+            SetArt(() => new CoverImage(FileCategory.Audio, (string?)null, 20, Stretch.UniformToFill, 64), () => new Microsoft.UI.Xaml.Controls.Grid { Background = Theme.Gradient(Theme.Tint(FileCategory.Audio).From, Theme.Tint(FileCategory.Audio).To, false, true) });
         }
         SetPlaying(e.IsPlaying);
     }

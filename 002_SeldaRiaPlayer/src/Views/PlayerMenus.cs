@@ -87,7 +87,7 @@ internal sealed class PlayerMenus
             PW.Section("Fine",
                 null,
                 PW.LabeledSlider("Speed", rate, 0.25, 4, 0.05, 1, PlayerController.RateText, v => c.SetSpeed(v)),
-                With(Text("[ slower   ] faster   = normal", 10.5, Regular, Theme.Muted), t => t.FontFamily = Theme.MonoFont))
+                Ui.With(Text("[ slower   ] faster   = normal", 10.5, Regular, Theme.Muted), t => t.FontFamily = Theme.MonoFont))
         );
     }
 
@@ -128,7 +128,7 @@ internal sealed class PlayerMenus
 
         root.Children.Add(VStack(2,
             PW.Row("Add Subtitle File…", async () => { open(null); if (await pickSubtitle() is { } f) c.AddSubtitleFile(f); }, glyph: "\uE710"),
-            With(Text("Tip: drop a subtitle file onto the video.", 10.5, Regular, Theme.Muted), t => t.Margin = new Thickness(8, 0, 0, 0))));
+            Ui.With(Text("Tip: drop a subtitle file onto the video.", 10.5, Regular, Theme.Muted), t => t.Margin = new Thickness(8, 0, 0, 0))));
 
         root.Children.Add(Divider());
         root.Children.Add(PW.Section("Timing & size", null,
@@ -162,8 +162,8 @@ internal sealed class PlayerMenus
             PW.Stepper("Delay", PlayerController.Ms(p.AudioDelay), "J / K", () => { c.SetAudioDelay(p.AudioDelay - 0.05); refresh(); }, () => { c.SetAudioDelay(p.AudioDelay + 0.05); refresh(); }, p.AudioDelay != 0 ? () => { c.SetAudioDelay(0); refresh(); } : null)));
 
         root.Children.Add(PW.Section("Channels", null,
-            Picker("Stereo mode", ((StereoMode[])Enum.GetValues(typeof(StereoMode))).Select(m => (Title(m), m)).ToList(), s.StereoMode, m => { c.Update(x => x with { StereoMode = m }); c.Flash("Stereo: " + Title(m), "\uE7F5"); }),
-            Picker("Mix", ((MixMode[])Enum.GetValues(typeof(MixMode))).Select(m => (Title(m), m)).ToList(), s.MixMode, m => { c.Update(x => x with { MixMode = m }); c.Flash("Audio mix: " + Title(m), "\uE7F5"); })));
+            Picker("Stereo mode", ((StereoMode[])Enum.GetValues(typeof(StereoMode))).Select(m => (PlayerText.Title(m), m)).ToList(), s.StereoMode, m => { c.Update(x => x with { StereoMode = m }); c.Flash("Stereo: " + PlayerText.Title(m), "\uE7F5"); }),
+            Picker("Mix", ((MixMode[])Enum.GetValues(typeof(MixMode))).Select(m => (PlayerText.Title(m), m)).ToList(), s.MixMode, m => { c.Update(x => x with { MixMode = m }); c.Flash("Audio mix: " + PlayerText.Title(m), "\uE7F5"); })));
 
         root.Children.Add(Equalizer(s));
 
@@ -197,7 +197,7 @@ internal sealed class PlayerMenus
         box.SelectedIndex = Math.Max(0, options.ToList().FindIndex(o => EqualityComparer<T>.Default.Equals(o.v, selected)));
         // Ignores the -1 index that SelectionChanged reports while the selection is being cleared.
         box.SelectionChanged += (_, _) => { if (box.SelectedIndex >= 0 && box.SelectedIndex < options.Count) pick(options[box.SelectedIndex].v); };
-        return Row(Array.Empty<UIElement>(), With(Text(title, 12.5, Regular, Theme.Text), t => t.VerticalAlignment = VerticalAlignment.Center), new UIElement[] { box }, 8);
+        return Row(Array.Empty<UIElement>(), Ui.With(Text(title, 12.5, Regular, Theme.Text), t => t.VerticalAlignment = VerticalAlignment.Center), new UIElement[] { box }, 8);
     }
 
     private UIElement Equalizer(PlayerSettings settings)
@@ -251,10 +251,10 @@ internal sealed class PlayerMenus
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // The format "+0;-0;0" gives a signed whole number with no sign on zero: 3.4 shows
             // "+3", -2.6 shows "-3", and 0 shows "0".
-            TextBlock valueText = With(Text(value.ToString("+0;-0;0"), 9, SemiBold, Theme.Muted), t => t.HorizontalAlignment = HorizontalAlignment.Center);
+            TextBlock valueText = Ui.With(Text(value.ToString("+0;-0;0"), 9, SemiBold, Theme.Muted), t => t.HorizontalAlignment = HorizontalAlignment.Center);
             VerticalSlider slider = new(-20, 20, value) { HorizontalAlignment = HorizontalAlignment.Center };
             slider.ValueChanged += v => { valueText.Text = v.ToString("+0;-0;0"); set(v); };
-            StackPanel column = VStack(4, valueText, slider, With(Text(label, 9, Medium, Theme.Muted), t => t.HorizontalAlignment = HorizontalAlignment.Center));
+            StackPanel column = VStack(4, valueText, slider, Ui.With(Text(label, 9, Medium, Theme.Muted), t => t.HorizontalAlignment = HorizontalAlignment.Center));
             Grid.SetColumn(column, row.ColumnDefinitions.Count - 1);
             row.Children.Add(column);
         }
@@ -320,7 +320,7 @@ internal sealed class PlayerMenus
         root.Children.Add(PW.Section("Crop", null,
             PW.Chips(Crops, s.Crop ?? "", 5, v => { c.Update(x => x with { Crop = v.Length == 0 ? null : v }); c.Flash("Crop: " + (v.Length == 0 ? "None" : v), "\uE7A8"); refresh(); })));
         root.Children.Add(PW.Section("Zoom", null,
-            PW.Chips(((VideoZoom[])Enum.GetValues(typeof(VideoZoom))).Select(z => (Short(z), z)).ToList(), s.Zoom, 4, z => { c.Update(x => x with { Zoom = z }); c.Flash("Zoom: " + Title(z), "\uE8A3"); refresh(); })));
+            PW.Chips(((VideoZoom[])Enum.GetValues(typeof(VideoZoom))).Select(z => (PlayerText.Short(z), z)).ToList(), s.Zoom, 4, z => { c.Update(x => x with { Zoom = z }); c.Flash("Zoom: " + PlayerText.Title(z), "\uE8A3"); refresh(); })));
 
         // The Mirror flash reads Settings after Update, so it reports the new state.
         StackPanel quarter = HStack(6, PW.Chip("Left", () => Rotate(-90), "\uE7AD"), PW.Chip("Right", () => Rotate(90), "\uE7AD"), PW.Chip("Mirror", () => { c.Update(x => x with { Flip = !x.Flip }); c.Flash(c.Settings.Flip ? "Mirrored" : "Mirror off", "\uE7AD"); refresh(); }, "\uE8AB"));
@@ -329,7 +329,7 @@ internal sealed class PlayerMenus
         root.Children.Add(PW.Section("Rotate & flip", null, quarter));
 
         root.Children.Add(PW.Section("Deinterlace", null,
-            Picker("Mode", ((Deinterlace[])Enum.GetValues(typeof(Deinterlace))).Select(d => (Title(d), d)).ToList(), s.Deinterlace, d => { c.Update(x => x with { Deinterlace = d }); c.Flash("Deinterlace: " + Title(d), "\uE714"); })));
+            Picker("Mode", ((Deinterlace[])Enum.GetValues(typeof(Deinterlace))).Select(d => (PlayerText.Title(d), d)).ToList(), s.Deinterlace, d => { c.Update(x => x with { Deinterlace = d }); c.Flash("Deinterlace: " + PlayerText.Title(d), "\uE714"); })));
 
         VideoAdjust adjust = s.Adjust;
         root.Children.Add(PW.Section("Picture", adjust.IsDefault ? null : ResetLink(() => { c.Update(x => x with { Adjust = new VideoAdjust() }); c.Flash("Picture reset", "\uE714"); refresh(); }),
@@ -378,7 +378,7 @@ internal sealed class PlayerMenus
         }
         // Shows a searching indicator while nothing has been found yet.
         if (d.Items.Count == 0)
-            section.Children.Add(With(HStack(8, Spinner(16), With(Text("Looking for Chromecasts on your network…", 12, Regular, Theme.Muted, wrap: true), t => t.MaxWidth = 230)), (StackPanel h) => h.Margin = new Thickness(8)));
+            section.Children.Add(Ui.With(HStack(8, Spinner(16), Ui.With(Text("Looking for Chromecasts on your network…", 12, Regular, Theme.Muted, wrap: true), t => t.MaxWidth = 230)), (StackPanel h) => h.Margin = new Thickness(8)));
         return Stack(section);
     }
 
@@ -387,7 +387,7 @@ internal sealed class PlayerMenus
     {
         StackPanel section = PW.Section($"Up next · {c.Queue.Count}", null,
             HStack(6, Pill("Shuffle", "\uE8B1", c.Shuffle, () => { c.SetShuffle(!c.Shuffle); refresh(); }),
-            Pill(Title(c.Repeat), c.Repeat == RepeatMode.One ? "\uE8ED" : "\uE8EE", c.Repeat != RepeatMode.Off, () => { c.CycleRepeat(); refresh(); })));
+            Pill(PlayerText.Title(c.Repeat), c.Repeat == RepeatMode.One ? "\uE8ED" : "\uE8EE", c.Repeat != RepeatMode.Off, () => { c.CycleRepeat(); refresh(); })));
         for (int i = 0; i < c.Queue.Count; i++)
         {
             int index = i;
@@ -432,8 +432,8 @@ internal sealed class PlayerMenus
         // Three-step label: with no start it offers "Set Loop Start", with only a start it offers
         // "Set Loop End", and with both it offers "Clear A-B Loop"; only a complete loop is shown
         // as selected.
-        playback.Children.Add(PW.Row(p.AbLoop.start is { } abStart && p.AbLoop.end != null ? "Clear A-B Loop" : (p.AbLoop.start != null ? "Set Loop End" : "Set Loop Start"), () => { c.ToggleAbLoop(); refresh(); }, glyph: "\uE8EE", selected: p.AbLoop.end != null, shortcut: "B"));
-        playback.Children.Add(PW.Row(Title(c.Repeat), () => { c.CycleRepeat(); refresh(); }, glyph: c.Repeat == RepeatMode.One ? "\uE8ED" : "\uE8EE", selected: c.Repeat != RepeatMode.Off, shortcut: "L"));
+        playback.Children.Add(PW.Row(p.AbLoop.A is { } abStart && p.AbLoop.B != null ? "Clear A-B Loop" : (p.AbLoop.A != null ? "Set Loop End" : "Set Loop Start"), () => { c.ToggleAbLoop(); refresh(); }, glyph: "\uE8EE", selected: p.AbLoop.B != null, shortcut: "B"));
+        playback.Children.Add(PW.Row(PlayerText.Title(c.Repeat), () => { c.CycleRepeat(); refresh(); }, glyph: c.Repeat == RepeatMode.One ? "\uE8ED" : "\uE8EE", selected: c.Repeat != RepeatMode.Off, shortcut: "L"));
         StackPanel frames = HStack(6, PW.Chip("Prev frame", () => c.StepFrame(false), "\uE892"), PW.Chip("Next frame", () => c.StepFrame(true), "\uE893"));
         frames.Margin = new Thickness(8, 4, 0, 0);
         // Frame stepping needs video, so both chips are disabled for audio-only media.
@@ -559,9 +559,9 @@ internal sealed class PlayerMenus
                     CornerRadius = new CornerRadius(4),
                     Padding = new Thickness(5, 1, 5, 2),
                     VerticalAlignment = VerticalAlignment.Top,
-                    Child = With(Text(keys, 10.5, SemiBold, Theme.Text), t => t.FontFamily = Theme.MonoFont),
+                    Child = Ui.With(Text(keys, 10.5, SemiBold, Theme.Text), t => t.FontFamily = Theme.MonoFont),
                 };
-                section.Children.Add(HStack(8, key, With(Text(action, 11.5, Regular, Theme.Brush(Theme.TextColor, 0.9), wrap: true), t => t.MaxWidth = 130)));
+                section.Children.Add(HStack(8, key, Ui.With(Text(action, 11.5, Regular, Theme.Brush(Theme.TextColor, 0.9), wrap: true), t => t.MaxWidth = 130)));
             }
             // Groups fill a two-column grid row by row: group 3 goes to column 1 of row 1. The two
             // fixed rows fit four groups.

@@ -19,7 +19,7 @@ namespace SeldaRia.Player.Views;
 internal static class PW
 {
     public static SolidColorBrush White(double opacity) => Theme.Brush(0xFFFFFFu, opacity);
-    public static SolidColorBrush Black(double opacity) => Theme.Brush(0u, opacity);
+    public static SolidColorBrush Black(double opacity = 1) => Theme.Brush(0u, opacity);
 
     // MARK: Buttons ---------------------------------------------------------
 
@@ -130,21 +130,21 @@ internal static class PW
     /// Menu row: optional checkmark/glyph track, two-line label, trailing shortcut.
     public static Button Row(
         string title, Action onClick, string? detail = null, string? glyph = null,
-        bool check = false, string? shortcut = null, bool enabled = true, Brush? glyphColor = null)
+        bool selected = false, string? shortcut = null, bool enabled = true, Brush? iconColor = null)
     {
         // Without a custom glyph the row falls back to a check-mark glyph at 11, which the opacity
-        // line then shows only when check is true.
+        // line then shows only when selected is true.
         string symbol = glyph ?? "\uE73E";
         double size = glyph is null ? 11 : 13;
         // A caller-supplied color always wins. Otherwise only a custom glyph on an unchecked row
         // is drawn in muted text color; a check mark or a checked row uses the accent.
-        Brush color = glyphColor ?? (!check && glyph is not null ? Theme.Brush(Theme.TextColor, 0.85) : Theme.Accent);
+        Brush color = iconColor ?? (!selected && glyph is not null ? Theme.Brush(Theme.TextColor, 0.85) : Theme.Accent);
         var left = Ui.Icon(symbol, size, color);
         left.Width = 18;
         // The icon stays in place even when hidden, keeping its 18-wide track so titles line up
         // whether rows are checked or not.
-        left.Opacity = glyph is null && !check ? 0 : 1;
-        var titleText = Ui.Text(title, 13, check ? Ui.SemiBold : Ui.Regular, Theme.Text);
+        left.Opacity = glyph is null && !selected ? 0 : 1;
+        var titleText = Ui.Text(title, 13, selected ? Ui.SemiBold : Ui.Regular, Theme.Text);
         var texts = Ui.VStack(1, titleText);
         if (detail is not null) texts.Children.Add(Ui.Text(detail, 11, Ui.Regular, Theme.Muted));
         texts.VerticalAlignment = VerticalAlignment.Center;
