@@ -324,7 +324,7 @@ public sealed class ArchivePane : PaneBase
         {
             var button = new Button
             {
-                Content = Ui.Text(label, 12.5, last ? Ui.SemiBold : Ui.Regular, last ? Theme.Text : Theme.Muted, noWrap: false),
+                Content = Ui.Text(label, 12.5, last ? Ui.SemiBold : Ui.Regular, last ? Theme.Text : Theme.Muted, wrap: true),
                 Background = Theme.Transparent,
                 BorderThickness = new Thickness(0),
                 Padding = new Thickness(6, 4, 6, 5),
@@ -613,7 +613,7 @@ public sealed class ArchivePane : PaneBase
             case ViewerCommand.Copy:
                 // Copies the full entry path rather than the displayed name, so search rows and
                 // folder rows behave the same.
-                if (_grid.Selected is { row: var r } && r < _rows.Count) { Shell.CopyText(_rows[r].Path); return true; }
+                if (_grid.Selected is { Row: var r } && r < _rows.Count) { Shell.CopyText(_rows[r].Path); return true; }
                 return false;
         }
         return false;

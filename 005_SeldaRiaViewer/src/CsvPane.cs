@@ -63,14 +63,14 @@ public sealed class CsvPane : PaneBase
             var show = _statsPanel.Visibility != Visibility.Visible;
             _statsPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             VUi.SetActive(statsButton!, show);
-        }, toggle: true);
+        }, active: true);
 
         var bar = new ViewerToolbar()
             .Add(_filter, VUi.ToolbarDivider(), VUi.Caption("Header row"), _headerToggle, _delimiterButton)
             .AddRight(statsButton);
 
         _statsPanel = VUi.SidePanel(_statsHost, 270);
-        _statsHost.Content = VUi.Scroll(Ui.Caption("Click a cell to see statistics for its column.").With(t => t.Margin = new(14)), frame: false);
+        _statsHost.Content = VUi.Scroll(Ui.Caption("Click a cell to see statistics for its column.").With(t => t.Margin = new(14)));
 
         _body.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         _body.ColumnDefinitions.Add(new() { Width = GridLength.Auto });

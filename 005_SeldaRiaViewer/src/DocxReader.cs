@@ -132,11 +132,11 @@ public static class DocxReader {
                     case "w:br" or "w:cr" when !inPPr: runText.Append("<br>"); break;
                     // The current run is flushed first so the anchor opens after text already
                     // read; links with disallowed schemes keep their text but get no anchor.
-                    case "w:hyperlink": { FlushRun(); string? rid = OfficeXml.Attr(p, "r:id"); link = rid != null && rels.TryGetValue(rid, out var rel) ? LinkTarget(rel.target) : null; if (link != null) para.Append("<a href=\"").Append(OfficeXml.Esc(link)).Append("\">"); break; }
+                    case "w:hyperlink": { FlushRun(); string? rid = OfficeXml.Attr(p, "r:id"); link = rid != null && rels.TryGetValue(rid, out var rel) ? LinkTarget(rel.Target) : null; if (link != null) para.Append("<a href=\"").Append(OfficeXml.Esc(link)).Append("\">"); break; }
                     // External images are skipped; internal targets are served from the package
                     // under a leading "/".
-                    case "a:blip": { string? rid = OfficeXml.Attr(p, "r:embed"); if (rid != null && rels.TryGetValue(rid, out var i) && !i.external) { FlushRun(); para.Append("<img src=\"/").Append(OfficeXml.Esc(i.target)).Append("\">"); } break; } // legacy v:imagedata
-                    case "v:imagedata": { string? rid = OfficeXml.Attr(p, "r:id"); if (rid != null && rels.TryGetValue(rid, out var i) && !i.external) { FlushRun(); para.Append("<img src=\"/").Append(OfficeXml.Esc(i.target)).Append("\">"); } break; }
+                    case "a:blip": { string? rid = OfficeXml.Attr(p, "r:embed"); if (rid != null && rels.TryGetValue(rid, out var i) && !i.External) { FlushRun(); para.Append("<img src=\"/").Append(OfficeXml.Esc(i.Target)).Append("\">"); } break; } // legacy v:imagedata
+                    case "v:imagedata": { string? rid = OfficeXml.Attr(p, "r:id"); if (rid != null && rels.TryGetValue(rid, out var i) && !i.External) { FlushRun(); para.Append("<img src=\"/").Append(OfficeXml.Esc(i.Target)).Append("\">"); } break; }
                     case "w:tbl": CloseListsTo(); output.Append("<table>"); break;
                     case "w:tr": output.Append("<tr>"); break;
                     case "w:tc": cellSpan = 1; output.Append("<td>"); break;

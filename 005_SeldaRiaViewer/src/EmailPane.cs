@@ -225,7 +225,7 @@ public sealed class EmailPane : FilePane
     static FileCategory Category(string name) => ViewerKinds.For(name) switch
     {
         ViewerKind.Image => FileCategory.Image, ViewerKind.Video => FileCategory.Video, ViewerKind.Audio => FileCategory.Audio,
-        ViewerKind.Archive => FileCategory.Archive, ViewerKind.Hex => FileCategory.Executable,
+        ViewerKind.Archive => FileCategory.Archive, ViewerKind.Hex => FileCategory.Other,
         _ => FileCategory.Document,
     };
 

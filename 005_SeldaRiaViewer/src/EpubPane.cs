@@ -55,7 +55,7 @@ public sealed class EpubPane : FilePane
         {
             // Only unzip, parse and XML failures become this message, which offers to open the
             // file as an archive instead. Any other exception propagates.
-            return VUi.Message("\uE82D", "Couldn't open this book", e.Message, VUi.Act("View as Archive", () => Ctx.OpenAs(ViewerKind.Archive)));
+            return VUi.Message("\uE82D", "Couldn't open this book", e.Message, ("View as Archive", () => Ctx.OpenAs(ViewerKind.Archive)));
         }
 
         // This copy lets the Navigated lambda use a non-null book without going back to the field.
@@ -110,7 +110,7 @@ public sealed class EpubPane : FilePane
             var show = _tocPanel.Visibility != Visibility.Visible;
             _tocPanel.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             VUi.SetActive(tocButton!, show);
-        }, toggle: true);
+        }, active: true);
         var bar = new ViewerToolbar()
             .Add(tocButton, VUi.ToolbarDivider(),
                 VUi.Tool("\uE76B", "Previous chapter", () => Show(_chapter - 1)), _position,

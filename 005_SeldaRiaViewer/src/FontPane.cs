@@ -70,7 +70,7 @@ public sealed class FontPane : FilePane
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(_web);
         // Opens closed.
-        Border side = VUi.SidePanel(VUi.Scroll(Inspector(faces), scroll: false), 300, open: false);
+        Border side = VUi.SidePanel(VUi.Scroll(Inspector(faces)), 300, open: false);
         Grid.SetColumn(side, 1);
         grid.Children.Add(side);
         return grid;

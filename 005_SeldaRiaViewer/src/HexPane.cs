@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
 using Windows.System;
-using SeldaRia.Core.Storage;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
 using Colors = Microsoft.UI.Colors;
@@ -47,23 +46,28 @@ public sealed class HexPane : PaneBase
 
     private readonly Grid _main;
 
-    public HexPane(ViewerContext ctx) : base(ctx, ViewerKind.Hex)
+    public HexPane(ViewerContext ctx) : base(ctx)
     {
         // _rows is read only when the callback runs, so it can be assigned in the next statement.
-        _model = new HexModel(Doc.Source, a => ctx.Ui(a), () =>
+        _model = new HexModel(Doc.Source) { Dispatch = a => ctx.Ui(a) };
+        _model.Changed += () =>
         {
             _rows.Refresh();
             UpdateInspector();
-        });
-        _rows = new VirtualRows(RowHeight, () => new TextBlock
+        };
+        _rows = new VirtualRows(RowHeight)
         {
-            FontFamily = VUi.Mono,
-            FontSize = 12,
-            Foreground = Theme.Text,
-            Padding = new Thickness(Pad, 1, 0, 0),
-            IsTextSelectionEnabled = false,
-        }, BindRow);
-        _rows.Pressed += (row, x, _) =>
+            CreateRow = () => new TextBlock
+            {
+                FontFamily = VUi.Mono,
+                FontSize = 12,
+                Foreground = Theme.Text,
+                Padding = new Thickness(Pad, 1, 0, 0),
+                IsTextSelectionEnabled = false,
+            },
+            BindRow = BindRow,
+        };
+        _rows.RowPressed += (row, x, _) =>
         {
             if (OffsetAt(row, x) is not { } offset) { return; }
             // A plain click anchors at the clicked byte so a following drag extends from there.
@@ -75,7 +79,7 @@ public sealed class HexPane : PaneBase
             _match = null;
             Changed();
         };
-        _rows.Dragged += (row, x, _) =>
+        _rows.RowDragged += (row, x, _) =>
         {
             if (OffsetAt(row, x) is not { } offset) { return; }
             _anchor ??= _cursor;
@@ -109,11 +113,11 @@ public sealed class HexPane : PaneBase
         _rows.PreviewKeyDown += OnKey;
 
         // Switching between text and hex clears a status that belonged to the other mode.
-        _findMode.Cycled += _ => _find.SetStatus(null);
+        _findMode.SelectionChanged += _ => _find.SetStatus(null);
         _find.Next += () => RunFind(backward: false);
         _find.Previous += () => RunFind(backward: true);
 
-        _findToggle = Ui.IconButton(VUi.Gradient("Go to offset.png"), "Go to (Ctrl+G)", () => ShowFind(true));
+        _findToggle = VUi.Tool("\uE721", "Go to (Ctrl+G)", () => ShowFind(true));
         _findGroup = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -122,7 +126,7 @@ public sealed class HexPane : PaneBase
         };
         _findGroup.Children.Add(_find);
         _findGroup.Children.Add(_findMode);
-        _findGroup.Children.Add(Ui.IconButton(SeldaRia.UI.Assets.Gradient("Close.png"), "Close (Esc)", () => { _searchCts?.Cancel(); ShowFind(false); }));
+        _findGroup.Children.Add(VUi.Tool("\uE711", "Close (Esc)", () => { _searchCts?.Cancel(); ShowFind(false); }));
         _findGroup.Visibility = Visibility.Collapsed;
 
         var goTo = new TextBox { PlaceholderText = "Go to offset", Width = 140, FontFamily = VUi.Mono };
@@ -135,20 +139,21 @@ public sealed class HexPane : PaneBase
             else { Ctx.Toast("Use an offset like 0x1F00, 4096, 50% or -16", error: true); }
         };
 
-        int perRow = ctx.Settings.HexBytesPerRow;
+        int perRow = (int)Settings.Shared.GetLong(BytesPerRowKey, 16);
         // Only 8 and 32 are taken from settings. Any other value falls back to 16.
         _bpr = perRow == 8 || perRow == 32 ? perRow : 16;
         var labels = new[] { "8", "16", "32" };
-        var bpr = new Segmented(labels) { SelectedIndex = _bpr == 8 ? 0 : _bpr == 16 ? 1 : 2 };
-        bpr.Cycled += i =>
+        var bpr = new Segmented(labels) { Selected = _bpr == 8 ? 0 : _bpr == 16 ? 1 : 2 };
+        bpr.SelectionChanged += i =>
         {
             _bpr = i == 0 ? 8 : i == 2 ? 32 : 16;
+            Settings.Shared.Set(BytesPerRowKey, _bpr);
             Relayout();
         };
         // The variable is declared first so the click handler can refer to the button it belongs
         // to.
         Button? inspectorButton = null;
-        inspectorButton = Ui.IconButton(VUi.Gradient("Magnifier.png"), "Inspector", () =>
+        inspectorButton = VUi.Tool("\uE946", "Inspector", () =>
         {
             bool next = _inspectorPanel.Visibility != Visibility.Visible;
             _inspectorPanel.Visibility = next ? Visibility.Visible : Visibility.Collapsed;
@@ -156,18 +161,18 @@ public sealed class HexPane : PaneBase
             UpdateInspector();
         });
 
-        var copy = Ui.IconButton(VUi.Gradient("Copy.png"), "Copy the selection (Ctrl+C)", () => _ = CopyAsync(hex: true));
-        var copyText = Ui.IconButton(VUi.Gradient("Copy.png"), "Copy the selection as text", () => _ = CopyAsync(hex: false));
-        var copyOffset = Ui.IconButton(VUi.Gradient("Copy.png"), "Copy the offset", () =>
+        var copy = VUi.Tool("\uE8C8", "Copy the selection (Ctrl+C)", () => _ = CopyAsync(hex: true));
+        var copyText = VUi.Tool("\uE8C1", "Copy the selection as text", () => _ = CopyAsync(hex: false));
+        var copyOffset = VUi.Tool("\uE8EC", "Copy the offset", () =>
         {
             SeldaRia.UI.Shell.CopyText("0x" + _cursor.ToString("X"));
             Ctx.Toast("Copied the offset");
         });
 
-        var ribbon = Ribbon.Of(
-            new Ribbon.Group(_findToggle, _findGroup, goTo),
-            new Ribbon.Group(inspectorButton, bpr),
-            new Ribbon.Group(copy, copyText, copyOffset));
+        var ribbon = new ViewerToolbar().Add(
+            _findToggle, _findGroup, goTo, VUi.ToolbarDivider(),
+            inspectorButton, bpr, VUi.ToolbarDivider(),
+            copy, copyText, copyOffset);
 
         var root = new Grid
         {
@@ -186,7 +191,7 @@ public sealed class HexPane : PaneBase
         Grid.SetRow(_status, 3);
         root.Children.Add(_status);
 
-        var progress = VUi.Progress("Reading…", () => { });
+        var progress = new ProgressPanel("Reading…");
         Grid.SetRow(progress, 2);
         root.Children.Add(progress);
 
@@ -255,6 +260,8 @@ public sealed class HexPane : PaneBase
     private CancellationTokenSource? _searchCts;
     private double _charWidth;
     private const double Pad = 14;
+    private const double RowHeight = 20;
+    private const string BytesPerRowKey = "hexBytesPerRow";
     private static readonly string[] HexPairs = Enumerable.Range(0, 256).Select(i => i.ToString("X2")).ToArray();
 
     private void MeasureChar()
@@ -269,7 +276,7 @@ public sealed class HexPane : PaneBase
     {
         // The banner appears only when this pane is the hex fallback and the signature points to a
         // different viewer.
-        if (Doc.Kind != ViewerKind.Hex || Doc.Signature is not { } sig || sig.Kind == ViewerKind.Hex)
+        if (Doc.Kind != ViewerKind.Hex || Doc.Signature is not { Kind: { } kind } sig || kind == ViewerKind.Hex)
         {
             _bannerHost.Content = null;
             return;
@@ -285,7 +292,7 @@ public sealed class HexPane : PaneBase
         text.Inlines.Add(new Run { Text = Article(sig.Name), FontWeight = FontWeights.SemiBold });
         text.Inlines.Add(new Run { Text = "." });
         _bannerHost.Content = VUi.Banner("\uE721", text,
-            Ui.AccentButton("Open as " + ViewerKinds.Title(sig.Kind), null, true, (_, _) => Ctx.OpenAs(sig.Kind)));
+            Ui.AccentButton("Open as " + ViewerKinds.Title(kind), null, true, (_, _) => Ctx.OpenAs(kind)));
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public sealed class MarkdownPane : FilePane
     // Table of contents; top level is relative so a document that starts at H2 isn't pre-indented.
     var minLevel = headings.Count > 0 ? headings.Min(h => h.Level) : 1;
     var toc = new SimpleList<MarkdownRenderer.Heading>(headings,
-      h => SideRow.Build(h.Text, depth: (h.Level - minLevel) * 12),
+      h => SideRow.Build(h.Text, indent: (h.Level - minLevel) * 12),
       keepSelection: true);
     // The id is JSON-serialized so quotes or backslashes in it cannot break out of the script
     // string; a missing element is ignored.

@@ -1,17 +1,7 @@
 using System.Globalization;
 using System.Text;
-using SeldaRia.Core.Views;
 
 namespace SeldaRia.Viewer;
-
-/// <summary>Strongly typed inline run (text + character formatting).</summary>
-public sealed record SlideRun(
-    string Text,
-    float? SizePt = null,
-    string? Color = null,
-    bool Bold = false,
-    bool Italic = false,
-    bool Underline = false);
 
 /// <summary>A text paragraph: collection of runs, indent depth, and an optional bullet marker.</summary>
 public sealed record SlidePara(List<SlideRun> Runs, int Level, string? Bullet, string Align);

@@ -10,14 +10,3 @@ namespace SeldaRia.Viewer;
 /// is listed.
 /// </summary>
 public sealed record SqlTable(string Name, string Type, string Sql) { public long? Rows { get; set; } }
-
-public sealed class SqlResult
-{
-  public string[] Columns = [];
-  public List<string[]> Rows = [];
-  /// <summary>
-  /// Set when Rows holds fewer rows than the query returned.
-  /// </summary>
-  public bool Truncated;
-  public double Elapsed;
-}

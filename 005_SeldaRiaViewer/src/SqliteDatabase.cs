@@ -11,8 +11,6 @@ public sealed class SqlResult
     public double Elapsed { get; set; }
 }
 
-public sealed record SqlTable(string Name, string Type, string Sql);
-
 /// <summary>Browse <c>.db</c> / <c>.sqlite</c>: open with SQLite's <c>immutable=1</c>
 /// read-only mode — the file is used exactly as it is, never written — then read the
 /// schema and run arbitrary read queries. Table names travel inside double quotes with

@@ -10,8 +10,6 @@ public enum TokenKind : byte
     Inserted, Deleted, Key, Punctuation, Regex, Error, Warning, Info,
 }
 
-public readonly record struct SyntaxToken(int Start, int Length, TokenKind Kind);
-
 /// Span classifier.
 public sealed class SyntaxHighlighter
 {

@@ -86,7 +86,7 @@ public sealed class TextLines
         foreach (var line in lines)
         {
             // Very long lines are not tokenized; the state carries through them unchanged.
-            state = line.Length > 100000 ? state : highlighter.Tokenize(line, state).Next;
+            state = line.Length > 100000 ? state : highlighter.Tokenize(line, state).End;
             states.Add(state);
         }
         return states;

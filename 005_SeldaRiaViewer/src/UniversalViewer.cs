@@ -1,7 +1,6 @@
 using SeldaRia.Core.Media;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
-using SeldaRia.Viewer.Panes;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -670,7 +669,7 @@ public sealed class UniversalViewer : UserControl
             // Bare arrows page only for paged kinds in Normal mode and not while typing. Other
             // panes keep the arrow keys for their own scrolling and caret movement.
             case VirtualKey.Left or VirtualKey.Right when !typing
-                && _doc?.Kind is ViewerKind.Image or ViewerKind.Pdf or ViewerKind.Document or ViewerKind.Cad
+                && _doc?.Kind is ViewerKind.Image or ViewerKind.Pdf or ViewerKind.Office or ViewerKind.Model
                 && _mode == ViewerMode.Normal:
                 Navigate(e.Key == VirtualKey.Left ? -1 : 1); e.Handled = true; break;
         }

@@ -17,9 +17,10 @@ public static class VUi
 
     // ---- toolbar ----
 
-    public static Button Tool(string glyph, string tooltip, Action onClick, bool active = false)
+    public static Button Tool(string glyph, string tooltip, Action onClick, bool active = false, bool enabled = true)
     {
         Button b = IconButton(glyph, tooltip, (_, _) => onClick(), 15, null);
+        b.IsEnabled = enabled;
         b.Padding = new Thickness(7);
         b.MinWidth = 32; b.MinHeight = 30;
         SetActive(b, active);
@@ -57,7 +58,7 @@ public static class VUi
         }
 
         content.Children.Add(Text(label, 12, Medium, Theme.Text));
-        content.Children.Add(With(Icon("\uE70D", 9, Theme.Muted), i => i.VerticalAlignment = VerticalAlignment.Center));
+        content.Children.Add(Ui.With(Icon("\uE70D", 9, Theme.Muted), i => i.VerticalAlignment = VerticalAlignment.Center));
 
         var b = new Button { Content = content };
         b.Background = Theme.Transparent;
@@ -139,7 +140,7 @@ public static class VUi
         };
 
     public static TextBlock Caption(string text)
-        => With(Text(text, 11.5, Medium, Theme.Muted), t => t.VerticalAlignment = VerticalAlignment.Center);
+        => Ui.With(Text(text, 11.5, Medium, Theme.Muted), t => t.VerticalAlignment = VerticalAlignment.Center);
 
     public static TextBlock MonoText(string text, double size = 12.5, Brush? color = null)
         => new()
@@ -172,16 +173,17 @@ public static class VUi
     }
 
     /// <summary>
-    /// The border sits on the side facing the content: a leading panel draws it on the right, a
+    /// The border sits on the side facing the content: a start panel draws it on the right, a
     /// trailing one on the left.
     /// </summary>
-    public static Border SidePanel(UIElement content, double width = 280, bool leading = false)
+    public static Border SidePanel(UIElement content, double width = 280, bool start = false, bool open = true)
         => new()
         {
             Width = width,
+            Visibility = open ? Visibility.Visible : Visibility.Collapsed,
             Background = Theme.Surface,
             BorderBrush = Theme.Border,
-            BorderThickness = leading
+            BorderThickness = start
                 ? new Thickness(0, 0, 1, 0)
                 : new Thickness(1, 0, 0, 0),
             Child = content
@@ -192,10 +194,10 @@ public static class VUi
         var header = HStack(6);
         if (glyph is not null)
         {
-            header.Children.Add(With(Icon(glyph, 10, Theme.Accent), i => i.VerticalAlignment = VerticalAlignment.Center));
+            header.Children.Add(Ui.With(Icon(glyph, 10, Theme.Accent), i => i.VerticalAlignment = VerticalAlignment.Center));
         }
 
-        header.Children.Add(With(Text(title.ToUpperInvariant(), 10, Bold, Theme.Muted), t => t.CharacterSpacing = 60));
+        header.Children.Add(Ui.With(Text(title.ToUpperInvariant(), 10, Bold, Theme.Muted), t => t.CharacterSpacing = 60));
         return new Border
         {
             Background = Theme.Surface2,
@@ -273,13 +275,13 @@ public static class VUi
             CornerRadius = new CornerRadius(32),
             Background = Theme.Brush(Theme.AccentSoftColor, 0.8),
             HorizontalAlignment = HorizontalAlignment.Center,
-            Child = With(Icon(glyph, 26, Theme.Accent), i =>
+            Child = Ui.With(Icon(glyph, 26, Theme.Accent), i =>
             {
                 i.HorizontalAlignment = HorizontalAlignment.Center;
                 i.VerticalAlignment = VerticalAlignment.Center;
             })
         };
-        var col = VStack(10, circle, With(Text(title, 15, SemiBold, Theme.Text, true), t =>
+        var col = VStack(10, circle, Ui.With(Text(title, 15, SemiBold, Theme.Text, true), t =>
         {
             t.HorizontalAlignment = HorizontalAlignment.Center;
             t.TextAlignment = TextAlignment.Center;
@@ -330,7 +332,7 @@ public static class VUi
     public static Border Banner(string glyph, UIElement text, params Button[] buttons)
     {
         // Icon goes first, the text takes the middle, and the buttons follow, spaced 10 apart.
-        var row = Row(new UIElement[] { With(Icon(glyph, 14, Theme.Accent), i => i.VerticalAlignment = VerticalAlignment.Center) }, text, buttons, 10);
+        var row = Row(new UIElement[] { Ui.With(Icon(glyph, 14, Theme.Accent), i => i.VerticalAlignment = VerticalAlignment.Center) }, text, buttons, 10);
         return new Border
         {
             Background = Theme.Brush(Theme.AccentSoftColor, 0.7),

@@ -126,7 +126,7 @@ public static class ViewerKinds
     public static bool IsRawPhoto(string ext) => RawExts.Contains(ext);
 
     /// <summary>The kind the name or the MIME type names; Hex when neither does, so the bytes are never hidden from the person.</summary>
-    public static ViewerKind For(string name, string? mime)
+    public static ViewerKind For(string name, string? mime = null)
     {
         var lower = name.ToLowerInvariant();
         var dot = lower.LastIndexOf('.');

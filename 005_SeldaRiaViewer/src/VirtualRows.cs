@@ -76,10 +76,12 @@ public sealed class VirtualRows : UserControl
     /// row must still come back right.
     private double RowWidth => Math.Max(_viewport.ActualWidth, _contentWidth);
 
-    public VirtualRows()
+    public VirtualRows(double rowHeight = 24, double pad = 0)
     {
+        RowHeight = rowHeight;
+        TopPadding = pad;
         var lookup = Application.Current?.Resources;
-        Brush Theme(string key, string fallback) => lookup?.TryGetValue(key, out var v) == true && v is Brush b ? b : ThemeBrushes.Hex(fallback);
+        Brush Theme(string key, string fallback) => lookup?.TryGetValue(key, out var v) == true && v is Brush b ? b : SeldaRia.UI.Theme.Brush(Convert.ToUInt32(fallback.TrimStart('#'), 16));
 
         _grid = new Grid { Background = Theme("TreeBackground", "#202428"), RowSpacing = 0 };
         _grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
