@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
-using SeldaRia.App.Messages;
-using SeldaRia.App.Transfers;
 using SeldaRia.Core.Api;
-using SeldaRia.Core.Crypto;
-using SeldaRia.Core.Transfer;
+using SeldaRia.Core.Transfers;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
-using SeldaRia.UI.Theme;
-using SeldaRia.UI.Util;
-using SeldaRia.UI.Dialogs;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using SeldaRia.Core.Api;
-using SeldaRia.Core.Files;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
 using System.Collections.ObjectModel;

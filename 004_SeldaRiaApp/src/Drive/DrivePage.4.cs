@@ -1,7 +1,4 @@
-using SeldaRia.App.Viewer;
-using SeldaRia.App.Transfers;
 using SeldaRia.Core.Api;
-using SeldaRia.Core.Graph;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
 using Microsoft.UI;

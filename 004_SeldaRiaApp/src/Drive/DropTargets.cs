@@ -1,6 +1,5 @@
 using SeldaRia.Core.Api;
 using SeldaRia.Core.Util;
-using SeldaRia.UI.Context;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.ApplicationModel.DataTransfer;

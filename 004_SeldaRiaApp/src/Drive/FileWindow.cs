@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using SeldaRia.Core.Api;
 using SeldaRia.Core.Media;
-using SeldaRia.Core.Premium;
 using SeldaRia.Core.Transfers;
 using SeldaRia.Core.Util;
 using SeldaRia.App.Premium;

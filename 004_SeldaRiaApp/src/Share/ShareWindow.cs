@@ -18,7 +18,6 @@ using SeldaRia.Core.Util;
 using SeldaRia.UI;
 using SeldaRia.Player;
 using SeldaRia.Viewer;
-using SeldaRia.Viewer.Panels;
 using Windows.System;
 
 namespace SeldaRia.App.Share;

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using SeldaRia.App.Core.Api;
 using SeldaRia.Core.Util;
 
 namespace SeldaRia.App.Update;
