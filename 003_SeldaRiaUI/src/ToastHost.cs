@@ -21,8 +21,8 @@ public sealed class ToastHost : UIGrid
         Children.Add(_stack);
     }
 
-    public void Show(string message, bool error = false, string? actionLabel = null,
-        Action? action = null, double seconds = 4)
+    public void Show(string message, bool error = false, string? action = null,
+        Action? onAction = null, double timeout = 4)
     {
         var row = Ui.HStack(12);
         row.Children.Add(Ui.With(Ui.Icon(error ? "\uE783" : "\uE73E", 14, error ? Theme.Danger : Theme.Good),
@@ -35,13 +35,13 @@ public sealed class ToastHost : UIGrid
 
         // Declared before the link so its handler can remove this toast once it is assigned.
         Microsoft.UI.Xaml.Controls.Border? toast = null;
-        if (actionLabel != null && action != null)
+        if (action != null && onAction != null)
         {
-            var link = Ui.Link(actionLabel, (_, _) =>
+            var link = Ui.Link(action, (_, _) =>
             {
                 // The toast is removed after the action runs, so an exception in the action leaves
                 // it on screen.
-                action();
+                onAction();
                 if (toast != null) _stack.Children.Remove(toast);
             });
             link.VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center;
@@ -62,7 +62,7 @@ public sealed class ToastHost : UIGrid
         while (_stack.Children.Count > 3) _stack.Children.RemoveAt(0);
 
         var timer = DispatcherQueue.CreateTimer();
-        timer.Interval = TimeSpan.FromSeconds(seconds);
+        timer.Interval = TimeSpan.FromSeconds(timeout);
         timer.IsRepeating = false;
         // Removing a toast already taken away by the action link or the three-toast limit does
         // nothing.

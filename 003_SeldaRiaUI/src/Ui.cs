@@ -83,6 +83,13 @@ public static class Ui
     }
 
     /// <summary>Row with explicit leading, fill and trailing sections.</summary>
+    /// <summary>A row with at most one element on either side of the fill; null leaves that side empty.</summary>
+    public static Grid Row(UIElement? leading, UIElement fill, UIElement? trailing, double spacing = 8) =>
+        Row(leading is null ? [] : [leading], fill, trailing is null ? [] : [trailing], spacing);
+
+    /// <summary>The fill, then one element after it.</summary>
+    public static Grid Row(UIElement fill, UIElement trailing, double gap = 8) => Row([], fill, [trailing], gap);
+
     public static Grid Row(UIElement[] leading, UIElement fill, UIElement[] trailing, double spacing = 8)
     {
         var grid = new Grid { ColumnSpacing = spacing };

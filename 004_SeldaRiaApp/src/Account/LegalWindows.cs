@@ -297,7 +297,7 @@ public static class LegalWindows
             Ui.Caption("Knowingly false notices can have legal consequences, and the uploader may receive a copy of your notice and can send a counter-notice.", null, true)), 18, null));
         form.Children.Add(error);
         form.Children.Add(Ui.Row(new UIElement[] { Ui.With(policy, p => p.VerticalAlignment = VerticalAlignment.Center) },
-            Ui.Spacer(), send));
+            Ui.Spacer(), [send]));
 
         return Ui.With(Ui.Page(Ui.VStack(18, Cards.PageHeader("Copyright (DMCA) notice", "Ask us to remove material that infringes your copyright. Every notice gets a ticket number and an answer."),
             form, donePanel), maxWidth: 720), p => p.Background = Theme.Bg);
@@ -340,7 +340,7 @@ public static class LegalWindows
         var done = Ui.VStack(8);
         var form = Ui.VStack(12,
             link, Ui.Field("Reason", reason), copyrightNote, childNote, details, email, error,
-            Ui.Row(Array.Empty<UIElement>(), Ui.Spacer(), send));
+            Ui.Row(Array.Empty<UIElement>(), Ui.Spacer(), [send]));
 
         void RefreshNotes()
         {

@@ -65,17 +65,17 @@ public static class ServerSettings
 			input, error, hosted);
 
 		var dialog = Dialogs.Create(root, "Server", content, "Save");
-		input.TextChanged += (_, _) => ShowError(error, null);
+		input.TextChanged += (_, _) => Ui.ShowError(error, null);
 
 		bool changed = false;
 		dialog.PrimaryButtonClick += (_, e) =>
 		{
 			string? problem = Validate(input.Text);
-			if (problem is not null) { ShowError(error, problem); e.Cancel = true; return; }
+			if (problem is not null) { Ui.ShowError(error, problem); e.Cancel = true; return; }
 			// The change is measured by comparing Current before and after Apply. A no-op Apply
 			// therefore reports false.
 			try { string before = Current; Apply(input.Text); changed = before != Current; }
-			catch (Exception ex) { ShowError(error, ex.Message); e.Cancel = true; }
+			catch (Exception ex) { Ui.ShowError(error, ex.Message); e.Cancel = true; }
 		};
 		await Dialogs.ShowAsync(dialog);
 		return changed;
@@ -122,7 +122,7 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		// a half-typed address would end the session as soon as it's swapped.
 		_server.TextChanged += (_, _) =>
 		{
-			ShowError(_serverError, null);
+			Ui.ShowError(_serverError, null);
 			// Apply stays enabled only while the trimmed text differs from the saved address. This
 			// uses the same normalization as Apply.
 			_serverApply.IsEnabled = _server.Text.Trim().TrimEnd('/') != ServerSettings.Current;
@@ -177,10 +177,10 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		_loading = true;
 		_server.Text = ServerSettings.Current;
 		_serverApply.IsEnabled = false;
-		SetVisible(_serverReset, !ServerSettings.IsDefault);
+		Ui.SetVisible(_serverReset, !ServerSettings.IsDefault);
 		_startup.IsOn = StartupLaunch.IsEnabled;
 		_folder.Text = Prefs.DownloadFolder;
-		SetVisible(_folderReset, Prefs.HasCustomDownloadFolder);
+		Ui.SetVisible(_folderReset, Prefs.HasCustomDownloadFolder);
 		_autoplayNext.IsOn = Prefs.AutoplayNext;
 		_rememberPosition.IsOn = Prefs.RememberPosition;
 		_loading = false;
@@ -235,7 +235,7 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		// confirmation and does no sign-out.
 		if (target == ServerSettings.Current) { LoadValues(); return; }
 		string? error = ServerSettings.Validate(target);
-		if (error is not null) { ShowError(_serverError, error); return; }
+		if (error is not null) { Ui.ShowError(_serverError, error); return; }
 
 		// The prompt only appears for a signed-in user, because only they lose anything. A
 		// signed-out user applies at once.
@@ -246,7 +246,7 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		// LoadValues runs after Apply so the field, the Apply button and the reset link match the
 		// new Current.
 		try { ServerSettings.Apply(target); LoadValues(); }
-		catch (Exception ex) { ShowError(_serverError, ex.Message); }
+		catch (Exception ex) { Ui.ShowError(_serverError, ex.Message); }
 	}
 
 	private async System.Threading.Tasks.Task ChangeFolderAsync()
@@ -306,7 +306,7 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		if (_updater.Checking)
 			_updates.Children.Add(HStack(8, Spinner(14), Caption("Checking for updates…", wrap: false)));
 		else if (_updater.CheckError is { } checkError)
-			_updates.Children.Add(Caption(checkError, Danger));
+			_updates.Children.Add(Caption(checkError, Theme.Danger));
 
 		if (_updater.Available is { } update)
 		{
@@ -323,14 +323,14 @@ public sealed class SettingsPage : UserControl, IRefreshable
 			};
 			if (action is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Center;
 
-			_updates.Children.Add(Divider(inset: false));
+			_updates.Children.Add(Divider());
 			_updates.Children.Add(Row(
 				Icon("\uE896", 18, Theme.Accent).With(i => i.VerticalAlignment = VerticalAlignment.Top),
-				details, action, columnSpacing: 12));
+				details, action, spacing: 12));
 
 			if (_updater.Phase == SeldaRia.App.Update.Updater.UpdatePhase.Failed && _updater.Error is { } failure)
 			{
-				_updates.Children.Add(Row(null, Caption(failure, Danger),
+				_updates.Children.Add(Row(null, Caption(failure, Theme.Danger),
 					Link("Download from the website", (_, _) => SeldaRia.App.Update.Updater.OpenDownloadPage()), 8));
 			}
 		}
@@ -343,5 +343,5 @@ public sealed class SettingsPage : UserControl, IRefreshable
 		Cards.LinkRow(LegalDocs.Glyph(LegalDoc.Terms), LegalDocs.Title(LegalDoc.Terms), () => LegalWindows.ShowDoc(LegalDoc.Terms)),
 		Cards.LinkRow(LegalDocs.Glyph(LegalDoc.Privacy), LegalDocs.Title(LegalDoc.Privacy), () => LegalWindows.ShowDoc(LegalDoc.Privacy)),
 		Cards.LinkRow("\uE774", "seldaria.in", () => Shell.OpenUrl(_model.Api.WebOrigin.ToString()), trailingGlyph: "\uE8A7"),
-		Cards.LinkRow("\uE8A5", "Open the log folder", () => Shell.OpenFile(AppPaths.Logs), subtitle: "Useful when you contact support."));
+		Cards.LinkRow("\uE8A5", "Open the log folder", () => Shell.OpenFile(AppPaths.Logs), detail: "Useful when you contact support."));
 }

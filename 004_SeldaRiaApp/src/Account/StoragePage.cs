@@ -104,7 +104,7 @@ public sealed class StoragePage : UserControl, IRefreshable
 
         var readout = Ui.HStack(8,
             Ui.Text(Format.Size(data.UsedBytes, 1), size: 30, weight: Ui.Bold),
-            Ui.With(Ui.With(Ui.Text($"of {Format.Size(data.QuotaBytes, 0)}", size: 15, foreground: Theme.Muted,
+            Ui.With(Ui.With(Ui.Text($"of {Format.Size(data.QuotaBytes, 0)}", size: 15, color: Theme.Muted,
                 weight: Ui.Regular), t => t.VerticalAlignment = VerticalAlignment.Bottom),
                 t => t.Margin = new Thickness(0, 0, 0, 5)));
 

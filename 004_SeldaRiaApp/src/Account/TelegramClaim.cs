@@ -26,7 +26,7 @@ public static class TelegramClaim
         body.Width = 420;
         body.Children.Add(Ui.With(Ui.Loading(), g => g.MinHeight = 120));
 
-        var dialog = Dialogs.Create(root, "Connect Telegram", body, "Connect Telegram", "Cancel", null, noteGlyph: false);
+        var dialog = Dialogs.Create(root, "Connect Telegram", body, "Connect Telegram", "Cancel", null, destructive: false);
         // Stays disabled until the preview has loaded and been shown, so consent can only follow
         // seeing what moves.
         dialog.IsPrimaryButtonEnabled = false;

@@ -124,10 +124,8 @@ internal sealed class PayoutsTab : AdminTab
             XamlRoot,
             pay ? "Mark as paid" : "Reject withdrawal",
             pay ? "Payment reference (UTR / transaction id)" : "Reason (shown to the user)",
-            placeholder: "",
             primary: pay ? "Mark as paid" : "Reject",
-            email: false,
-            detail: pay
+            message: pay
                 ? $"Send {Format.Money(w.Amount, AdminPage.Currency)} to {w.UserName} first, then record the reference here."
                 : "The amount goes back to the user's available balance.");
         // A null note means the dialog was cancelled; nothing is sent and the list is not

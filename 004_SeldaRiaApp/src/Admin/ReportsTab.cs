@@ -66,25 +66,25 @@ internal sealed class ReportsTab : AdminTab
     private UIElement Card(AdminReport r)
     {
         var head = HStack(8,
-            With(Text("#" + r.Ticket, 12, weight: SemiBold),
+            Ui.With(Text("#" + r.Ticket, 12, weight: SemiBold),
                 t => { t.FontFamily = Theme.MonoFont; t.IsTextSelectionEnabled = true; t.VerticalAlignment = VerticalAlignment.Center; }),
             Badge(ReasonLabel(r.Reason), background: Theme.Brush(Theme.DangerColor, .15), foreground: Theme.Danger),
-            With(Text(r.NodeName ?? "Deleted file", 13, weight: Medium),
+            Ui.With(Text(r.NodeName ?? "Deleted file", 13, weight: Medium),
                 t => { t.VerticalAlignment = VerticalAlignment.Center; t.MaxWidth = 360; }));
 
-        if (r.ShareToken is { } token) head.Children.Add(With(
+        if (r.ShareToken is { } token) head.Children.Add(Ui.With(
             Link("Open link", (_, _) => Shell.OpenUrl(Api.ShareUrl(token))),
             l => l.VerticalAlignment = VerticalAlignment.Center));
 
         var body = VStack(8, Row([], head,
-            [With(Caption(Format.Date(r.CreatedAt)), t => t.VerticalAlignment = VerticalAlignment.Center)], 8));
+            [Ui.With(Caption(Format.Date(r.CreatedAt)), t => t.VerticalAlignment = VerticalAlignment.Center)], 8));
         if (!string.IsNullOrEmpty(r.Claimant)) body.Children.Add(Selectable($"Rights holder: {r.Claimant}"));
         if (!string.IsNullOrEmpty(r.OriginalUrl)) body.Children.Add(Selectable($"Original work: {r.OriginalUrl}"));
-        if (!string.IsNullOrEmpty(r.Details)) body.Children.Add(With(Selectable(r.Details),
+        if (!string.IsNullOrEmpty(r.Details)) body.Children.Add(Ui.With(Selectable(r.Details),
             t => t.Foreground = Theme.Brush(Theme.TextColor, .9)));
         // Any source other than "telegram" or "app" is labelled as the website.
         var via = r.Source == "telegram" ? "Via takedown bot" : r.Source == "app" ? "Via app" : "Via website";
-        body.Children.Add(With(Caption($"{via} · Uploader: {r.OwnerEmail ?? "unknown"}" +
+        body.Children.Add(Ui.With(Caption($"{via} · Uploader: {r.OwnerEmail ?? "unknown"}" +
             (r.ReporterEmail is { Length: > 0 } rep ? $" · Reporter: {rep}" : ""), null, true),
             t => t.IsTextSelectionEnabled = true));
 
@@ -102,7 +102,7 @@ internal sealed class ReportsTab : AdminTab
     }
 
     private static TextBlock Selectable(string text) =>
-        With(Text(text, 13, Regular, Theme.Text, true), t => t.IsTextSelectionEnabled = true);
+        Ui.With(Text(text, 13, Regular, Theme.Text, true), t => t.IsTextSelectionEnabled = true);
 
     private async Task ResolveAsync(AdminReport r, string action)
     {

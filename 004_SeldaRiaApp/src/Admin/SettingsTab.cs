@@ -37,7 +37,7 @@ internal sealed class SettingsTab : AdminTab
             Ui.Row(Ui.Spacer(), _save));
         _host.Content = AdminPage.Spinner();
 
-        var card = Ui.Panel(_host, padding: 20, spacing: 14);
+        var card = Ui.Panel(_host, padding: 20);
         card.MaxWidth = 640;
         card.HorizontalAlignment = HorizontalAlignment.Left;
         Content = new ScrollViewer { Content = card, Padding = new Thickness(28),

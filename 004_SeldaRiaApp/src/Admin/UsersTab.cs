@@ -113,9 +113,9 @@ internal sealed class UsersTab : AdminTab
         body.Width = 400;
         var dlg = Dialogs.Create(XamlRoot, $"Premium for {u.Name}", body, "Grant", "Cancel",
             u.PremiumSource == "admin" ? "Clear grant" : null, false);
-        // Both a missing result and None (Cancel, or closing the dialog) leave the account
-        // untouched.
-        if (await Dialogs.ShowAsync(dlg) is not { } result || result == ContentDialogResult.None) return;
+        // None (Cancel, or closing the dialog) leaves the account untouched.
+        var result = await Dialogs.ShowAsync(dlg);
+        if (result == ContentDialogResult.None) return;
         DateTimeOffset? until = null;                                                                 // Secondary = clear the grant
         if (result == ContentDialogResult.Primary)
         {

@@ -261,7 +261,7 @@ public sealed partial class DrivePage : UserControl
         string? createdId = null;
         bool created = await DriveDialogs.NameAsync(Root,
             parent == null && _route is not Route.Folder ? "New folder in My Drive" : "New folder",
-            "Create", "Untitled folder", folded: false,
+            "Create", "Untitled folder", selectStem: false,
             async name => createdId = (await Api.CreateFolderAsync(name, parent)).Id);
         if (!created || createdId == null) return;
         // The new folder is queued for selection before the reload, so the load that follows can
@@ -286,7 +286,7 @@ public sealed partial class DrivePage : UserControl
 
     internal async Task RenameAsync(Node node)
     {
-        if (await DriveDialogs.NameAsync(Root, "Rename", "Rename", node.Name, folded: !node.IsFolder,
+        if (await DriveDialogs.NameAsync(Root, "Rename", "Rename", node.Name, selectStem: !node.IsFolder,
             async name =>
             {
                 // An unchanged name skips the request, yet the dialog still reports success, so

@@ -102,7 +102,7 @@ sealed class LinkSettingsView : UserControl
         stack.Children.Add(_error = UiText.ErrorText());
         // Spelled out next to the button that does it, because the three toggles above make it
         // sound more permanent than it is.
-        _save = UiText.AccentButton("Save link settings", onPress: (_, _) => _ = SaveAsync());
+        _save = UiText.AccentButton("Save link settings", onClick: (_, _) => _ = SaveAsync());
         stack.Children.Add(UiText.Row(
             Array.Empty<UIElement>(),
             UiText.Caption("Applies to everyone who opens the link, you included. Viewing and playing still work after the download limit is reached.", null, true),

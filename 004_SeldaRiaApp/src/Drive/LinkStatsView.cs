@@ -44,7 +44,7 @@ internal sealed class LinkStatsView : UserControl
 
     private StackPanel Locked() => Ui.EmptyState("\uE9D2", "Link stats are part of Premium",
         "See how many people open, play and download this link, day by day for 30 days.",
-        Ui.AccentButton("Get Premium", "\uECA5", onTap: (_, _) => _upgrade()));
+        Ui.AccentButton("Get Premium", "\uECA5", onClick: (_, _) => _upgrade()));
 
     private async Task LoadAsync()
     {
@@ -70,7 +70,7 @@ internal sealed class LinkStatsView : UserControl
             var (label, color, glyph) = Metrics[i];
             Border card = Ui.Panel(Ui.VStack(4,
                 Ui.HStack(6,
-                    Ui.With(Ui.Icon(glyph, iconSize: 12, foreground: Theme.Brush(color)),
+                    Ui.With(Ui.Icon(glyph, size: 12, color: Theme.Brush(color)),
                         x => x.VerticalAlignment = VerticalAlignment.Center),
                     Ui.Caption(label)),
                 Ui.Text(Format.CountShort(counts[i]), 22, Ui.Bold)),

@@ -60,16 +60,15 @@ internal sealed class ShareView : UserControl
             if (_node.Blocked)
             {
                 _stack.Children.Add(Ui.Body(
-                    "This item was removed for breaking the content rules, so it can't be shared.",
-                    muted: true));
+                    "This item was removed for breaking the content rules, so it can't be shared."));
                 return;
             }
             _stack.Children.Add(Ui.Footnote(
                 "This item is private. Create a link to share it with anyone. They open it in the SeldaRia apps; no account needed to look.",
-                muted: true));
+                wrap: true));
             var create = Ui.AccentButton("Create link", "\uE71B",
                 compact: false,
-                click: (_, _) => _ = SetSharedAsync(true));
+                onClick: (_, _) => _ = SetSharedAsync(true));
             create.HorizontalAlignment = HorizontalAlignment.Left;
             _stack.Children.Add(create);
             _stack.Children.Add(_error);
@@ -79,7 +78,7 @@ internal sealed class ShareView : UserControl
         var url = _api.ShareUrl(token);
         _stack.Children.Add(Ui.Footnote(
             $"Anyone with this link can open this {(_node.IsFolder ? "folder and everything in it" : "file")} in the SeldaRia apps.",
-            muted: true));
+            wrap: true));
         var urlBox = new TextBox
         {
             Text = url,
@@ -91,7 +90,7 @@ internal sealed class ShareView : UserControl
             Padding = new Thickness(10, 8, 10, 8),
         };
         AutomationProperties.SetName(urlBox, "Share link");
-        var copy = Ui.AccentButton("Copy", "\uE8C8", compact: true, click: null);
+        var copy = Ui.AccentButton("Copy", "\uE8C8", compact: true);
         copy.Click += (_, _) =>
         {
             Shell.CopyText(url);
@@ -100,7 +99,7 @@ internal sealed class ShareView : UserControl
         };
         var browser = Ui.IconButton("\uE8A7", "Open in browser",
             (_, _) => Shell.OpenUrl(url));
-        _stack.Children.Add(Ui.Row(urlBox, copy, browser));
+        _stack.Children.Add(Ui.Row([], urlBox, [copy, browser]));
 
         var chips = DriveFormat.ShareChips(_node.Share).ToList();
         if (chips.Count > 0)
@@ -159,8 +158,8 @@ internal sealed class ShareView : UserControl
         _stack.Children.Add(_error);
         var turnOff = Ui.GhostButton("Turn off link", "\uF140",
             true,
-            click: (_, _) => _ = SetSharedAsync(false),
-            fg: Theme.Danger);
+            onClick: (_, _) => _ = SetSharedAsync(false),
+            color: Theme.Danger);
         ToolTipService.SetToolTip(turnOff,
             "The link stops working for everyone. A new link gets a new address.");
         turnOff.HorizontalAlignment = HorizontalAlignment.Left;

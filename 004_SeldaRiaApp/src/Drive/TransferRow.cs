@@ -157,12 +157,12 @@ internal sealed class TransferRow : Grid
         _status.Foreground = t.State == TransferState.Failed ? Theme.Danger : Theme.Muted;
         _status.Text = t.State switch
         {
-            TransferState.Queued => "Waiting…",
+            TransferState.Waiting => "Waiting…",
             TransferState.Running => t.TotalBytes > 0
                 ? $"{Format.Size(t.DoneBytes)} of {Format.Size(t.TotalBytes)}"
                     + (t.Speed > 0 ? $" · {Format.Size((long)t.Speed)}/s" + Eta(t) : "")
                 : up ? "Uploading…" : (t.DoneBytes > 0 ? Format.Size(t.DoneBytes) : "Preparing…"),
-            TransferState.Completed => up
+            TransferState.Done => up
                 ? $"Uploaded · {Format.Size(t.TotalBytes)}"
                 : t.IsPrivate ? "In Downloads in SeldaRia" : $"Saved · {Format.Size(t.TotalBytes)}",
             TransferState.Failed => t.Error ?? "Failed",
@@ -174,7 +174,7 @@ internal sealed class TransferRow : Grid
 
         // Rebuild actions only when the state that drives them changes — except a completed
         // transfer whose actions are still empty.
-        if (_shownState == t.State && !(t.State == TransferState.Completed && _actions.Children.Count == 0))
+        if (_shownState == t.State && !(t.State == TransferState.Done && _actions.Children.Count == 0))
         {
             return;
         }
@@ -193,7 +193,7 @@ internal sealed class TransferRow : Grid
             Action("\uE72C", "Retry", t.Retry);
         }
 
-        if (t is { State: TransferState.Completed, Direction: TransferDirection.Download })
+        if (t is { State: TransferState.Done, Direction: TransferDirection.Download })
         {
             if (t.IsPrivate)
             {

@@ -290,10 +290,10 @@ public sealed class TransfersButton : UserControl
         // "All done" appears only when the list has items and none are active or failed; an empty
         // list leaves the summary blank and hidden.
         _summary.Text = parts.Count > 0 ? string.Join(" · ", parts) : (all.Count > 0 ? "All done" : "");
-        SetVisible(_summary, _summary.Text.Length > 0);
+        Ui.SetVisible(_summary, _summary.Text.Length > 0);
         // Offered only when at least one transfer has stopped, since only those are cleared.
-        SetVisible(_clear, all.Any(t => !t.IsActive));
-        SetVisible(_empty, all.Count == 0); SetVisible(_list, all.Count > 0);
+        Ui.SetVisible(_clear, all.Any(t => !t.IsActive));
+        Ui.SetVisible(_empty, all.Count == 0); Ui.SetVisible(_list, all.Count > 0);
 
         // The tooltip and the accessible name share one string so screen readers hear the same
         // progress text sighted users see.

@@ -102,7 +102,7 @@ public static class PremiumDialog
             // pointer to the apps instead.
             if (isPremium && user is not null) _body.Children.Add(StatusCard(user));
 
-            _body.Children.Add(Panel(_perks, pad: 18));
+            _body.Children.Add(Panel(_perks, padding: 18));
             if (!isPremium)
             {
                 _body.Children.Add(_prices);
@@ -230,7 +230,7 @@ public static class PremiumDialog
                 Text("Premium is available in the SeldaRia app for iPhone, iPad, Mac and Android. Once you subscribe there, it works here too when you sign in with the same account.",
                     14, Regular, Theme.Text, wrap: true),
                 HStack(10, AccentButton("Get the apps", "\uE8A7", true, (_, _) => Shell.OpenUrl(PremiumInfo.AppsUrl)), refresh),
-                _refreshNote), pad: 18);
+                _refreshNote), padding: 18);
         }
 
         private static UIElement Footer()

@@ -45,7 +45,7 @@ public static class OpenLinkDialog
         input.TextChanged += (_, _) =>
         {
             dialog.IsPrimaryButtonEnabled = input.Text.Trim().Length > 0;
-            Ui.ShowError(error);
+            Ui.ShowError(error, null);
         };
         input.Loaded += (_, _) => { input.Focus(FocusState.Programmatic); input.SelectAll(); };
 

@@ -814,7 +814,7 @@ public sealed class ShareWindow : AppWindowBase {
             Toasts.Show(quality == null
                     ? "Downloading to Downloads in SeldaRia"
                     : $"Downloading in {quality} to Downloads in SeldaRia. SeldaRia Premium downloads the original.",
-                action: "Show Downloads", onAction: ShareParts.ShowDownloads, duration: 6);
+                action: "Show Downloads", onAction: ShareParts.ShowDownloads, timeout: 6);
             RenderDetails();
         } catch (ApiException e) when (e.Code == "download_limit") {
             if (await RootAsync() is { } root) {
@@ -901,10 +901,10 @@ public sealed class ShareWindow : AppWindowBase {
             var what = result.Files == 1 && !result.Node.IsFolder ? "Saved" : $"Saved {Format.Plural(result.Files, "file")}";
             // A folder saves inside the folder picked, so the toast reveals what the server actually created.
             var reveal = result.Node.IsFolder ? result.Node.Id : pick.Id;
-            Toasts.Show($"{what} to {pick.Name}", action: "Show", onAction: () => ShareParts.ShowInMainWindow(new Route.Folder(reveal)), duration: 8);
+            Toasts.Show($"{what} to {pick.Name}", action: "Show", onAction: () => ShareParts.ShowInMainWindow(new Route.Folder(reveal)), timeout: 8);
         } catch (ApiException e) when (e.Status == 413 || e.Code == "quota_exceeded") {
             Toasts.Show("Not enough storage left to save this. SeldaRia Premium gives you more space.",
-                isWarning: true, action: "Premium", onAction: () => _ = ShowPremiumAsync(), duration: 8);
+                error: true, action: "Premium", onAction: () => _ = ShowPremiumAsync(), timeout: 8);
         } catch (ApiException e) when (e.Code == "download_limit") {
             await Dialogs.AlertAsync(root, "Download limit reached",
                 "This link has reached its download limit, so it can't be saved to your drive. You can still view and play it here.");
@@ -966,7 +966,7 @@ public sealed class ShareWindow : AppWindowBase {
         if (await RootAsync() is not { } root) {
             return;
         }
-        await ShareReportDialog.ShowAsync(root, ReportLink(node), inApp: false);
+        await ShareReportDialog.ShowAsync(root, ReportLink(node));
     }
 
     private async Task ConfirmBlockAsync() {
@@ -989,7 +989,7 @@ public sealed class ShareWindow : AppWindowBase {
         // Secondary is "Block and report"; the block applies even if the report dialog is
         // dismissed.
         if (result == ContentDialogResult.Secondary) {
-            await ShareReportDialog.ShowAsync(root, link, inApp: false);
+            await ShareReportDialog.ShowAsync(root, link);
         }
     }
 
@@ -1087,7 +1087,7 @@ public sealed class ShareWindow : AppWindowBase {
         }], titles, [], 10));
         // The header button saves the folder being shown, which is the root or a subfolder.
         var save = Ui.AccentButton(listing.Folder.Id == listing.Root.Id ? "Save folder to My Drive" : "Save this folder",
-            "\uE74E", block: true, onClick: (_, _) => RequestSave(listing.Folder));
+            "\uE74E", onClick: (_, _) => RequestSave(listing.Folder));
         save.HorizontalAlignment = HorizontalAlignment.Stretch;
         save.IsEnabled = !_saveBusy;
         _sidebarHeader.Children.Add(save);
@@ -1231,8 +1231,8 @@ public sealed class ShareWindow : AppWindowBase {
             leading.Add(Ui.IconButton("\uE72B", "Back to the folder (Alt+Left)",
                 (_, _) => Deselect()).With(b => b.VerticalAlignment = VerticalAlignment.Center));
         }
-        leading.Add(new CoverImage(node.Category, node.CoverUrl, radius: 8, stretch: Stretch.UniformToFill,
-                fallbackGlyphSize: 18)
+        leading.Add(new CoverImage(node.Category, node.CoverUrl, cornerRadius: 8, stretch: Stretch.UniformToFill,
+                iconSize: 18)
             { Width = 56, Height = 40, VerticalAlignment = VerticalAlignment.Center });
 
         var titles = Ui.VStack(3,
@@ -1282,7 +1282,7 @@ public sealed class ShareWindow : AppWindowBase {
         var menu = new MenuFlyout();
         menu.Items.Add(Item("Copy link", "\uE8C8", () => {
             Shell.CopyText(Api.ShareUrl(Token));
-            Toasts.Show("Link copied", duration: 4);
+            Toasts.Show("Link copied", timeout: 4);
         }));
         menu.Items.Add(Item("Open in browser", "\uE774", () => Shell.OpenUrl(Api.ShareUrl(Token))));
         if (file != null && !ShareParts.IsMedia(file)) {
@@ -1370,16 +1370,16 @@ public sealed class ShareWindow : AppWindowBase {
             var t = _transfer;
             var active = t.State == TransferState.Running;
             // Progress is indeterminate while preparing, or while running with an unknown total.
-            _bar.IsIndeterminate = t.State == TransferState.Preparing || (active && t.TotalBytes <= 0);
+            _bar.IsIndeterminate = t.State == TransferState.Waiting || (active && t.TotalBytes <= 0);
             _bar.Value = t.Fraction * 100;
             Ui.SetVisible(_bar, t.IsActive);
             _status.Text = t.State switch {
-                TransferState.Preparing => "Starting…",
+                TransferState.Waiting => "Starting…",
                 TransferState.Running => (t.TotalBytes > 0
                     ? $"{Format.Size(t.DoneBytes)} of {Format.Size(t.TotalBytes)}"
                     : Format.Size(t.DoneBytes))
                     + (t.Speed > 0 ? $" · {Format.Size((long)t.Speed)}/s" : ""),
-                TransferState.Completed => "In Downloads in SeldaRia",
+                TransferState.Done => "In Downloads in SeldaRia",
                 TransferState.Failed => t.Error ?? "Download failed",
                 _ => "Cancelled"
             };
@@ -1393,10 +1393,10 @@ public sealed class ShareWindow : AppWindowBase {
             _actions.Children.Clear();
             var dismiss = Ui.IconButton("\uE711", "Dismiss", (_, _) => _dismiss(this), 11, Theme.Muted);
             switch (t.State) {
-                case TransferState.Preparing or TransferState.Running:
+                case TransferState.Waiting or TransferState.Running:
                     _actions.Children.Add(Ui.IconButton("\uE711", "Cancel download", (_, _) => t.Cancel(), 11, Theme.Muted));
                     break;
-                case TransferState.Completed:
+                case TransferState.Done:
                     _actions.Children.Add(Ui.GhostButton("Open", "\uE768", true, (_, _) => {
                         if (t.OfflineEntry is { } entry) {
                             OfflineOpener.Open(entry, AppModel.Shared.Offline.Entries.ToList());

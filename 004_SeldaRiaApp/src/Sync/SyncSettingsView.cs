@@ -93,7 +93,7 @@ public sealed class SyncSettingsView : UserControl
         _localPath = Ui.Caption("");
         _remoteName = Ui.Text("Not chosen", 14, Ui.Medium);
         _remoteHint = Ui.Caption("");
-        _useDefault = Ui.GhostButton("Use “PC Sync”", null, sizeToContent: true);
+        _useDefault = Ui.GhostButton("Use “PC Sync”", null);
         _useDefault.Click += (_, _) => _ = UseDefaultRemoteAsync();
         _preview = Ui.Caption("", wrap: true);
         _meter = new StorageMeter(0, 0, 6);
@@ -109,7 +109,7 @@ public sealed class SyncSettingsView : UserControl
             Ui.Row(Array.Empty<UIElement>(), Ui.Spacer(),
                    new UIElement[]
                    {
-                       Ui.GhostButton("Not now", null, sizeToContent: true, click: (_, _) => SyncService.Engine?.CancelPlan()),
+                       Ui.GhostButton("Not now", null, onClick: (_, _) => SyncService.Engine?.CancelPlan()),
                        _confirmGo
                    }, spacing: 8)), 14, 12);
         _confirm.BorderBrush = Theme.Accent;
@@ -119,9 +119,9 @@ public sealed class SyncSettingsView : UserControl
         _statusLabel = Ui.Text("", 14, Ui.SemiBold);
         _statusDetail = Ui.Caption("", wrap: true);
         _progress = new ProgressBar { Minimum = 0, Maximum = 1, Height = 4, Visibility = Visibility.Collapsed };
-        _syncNow = Ui.GhostButton("Sync now", "\uE72C", sizeToContent: true);
+        _syncNow = Ui.GhostButton("Sync now", "\uE72C");
         _syncNow.Click += (_, _) => SyncService.SyncNow();
-        _pause = Ui.GhostButton("Pause", "\uE769", sizeToContent: true);
+        _pause = Ui.GhostButton("Pause", "\uE769");
         _pause.Click += (_, _) => SyncService.TogglePause();
         _problems = Ui.VStack(6);
 
@@ -145,12 +145,12 @@ public sealed class SyncSettingsView : UserControl
         _ignore.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) ApplyIgnore(); };
 
         _activity = Ui.VStack(6);
-        _conflicts = Ui.GhostButton("Show conflicts", "\uE7BA", sizeToContent: true);
+        _conflicts = Ui.GhostButton("Show conflicts", "\uE7BA");
         _conflicts.Click += (_, _) => _ = ShowConflictsAsync();
-        _openFolder = Ui.GhostButton("Open folder", "\uE838", sizeToContent: true);
+        _openFolder = Ui.GhostButton("Open folder", "\uE838");
         _openFolder.Click += (_, _) => SyncService.OpenLocalFolder();
         _unlink = Ui.GhostButton("Stop syncing and unlink", "\uE711",
-            foreground: Theme.Danger, sizeToContent: true);
+            color: Theme.Danger);
         _unlink.Click += (_, _) => _ = UnlinkAsync();
 
         Content = Ui.VStack(16,
@@ -168,13 +168,13 @@ public sealed class SyncSettingsView : UserControl
             Ui.VStack(12,
                 Ui.Row(new UIElement[] { new FileIcon(FileCategory.Folder, 30) },
                     Ui.VStack(1, Ui.Caption("On this PC"), _localName, _localPath),
-                    new UIElement[] { Ui.GhostButton("Choose…", null, sizeToContent: true, click: (_, _) => _ = ChooseLocalAsync()) }, spacing: 12),
+                    new UIElement[] { Ui.GhostButton("Choose…", null, onClick: (_, _) => _ = ChooseLocalAsync()) }, spacing: 12),
                 Ui.Row(new UIElement[] { CloudBadge() },
                     Ui.VStack(1, Ui.Caption("In SeldaRia"), _remoteName, _remoteHint),
                     new UIElement[]
                     {
                         _useDefault,
-                        Ui.GhostButton("Choose…", null, sizeToContent: true, click: (_, _) => _ = ChooseRemoteAsync())
+                        Ui.GhostButton("Choose…", null, onClick: (_, _) => _ = ChooseRemoteAsync())
                     }, spacing: 12),
                 _preview, _meter, _folderError)), 16, 14));
 
@@ -477,7 +477,7 @@ public sealed class SyncSettingsView : UserControl
         else { Ui.SetVisible(_preview, false); Ui.SetVisible(_meter, false); }
 
         // Confirmation.
-        if (engine.Status is { Kind: SyncStatusKind.Confirm } status && status.Summary is { } plan)
+        if (engine.Status is { Kind: SyncStatusKind.NeedsConfirmation } status && status.Summary is { } plan)
         {
             Ui.SetVisible(_confirm, true);
             _confirmTitle.Text = plan.FirstSync ? "Ready for the first sync" : "Sync wants to delete a lot of files";
@@ -498,7 +498,7 @@ public sealed class SyncSettingsView : UserControl
             if (plan.FirstSync && model.User is { } u)
                 _confirmRows.Add("Free in SeldaRia", Format.Size(Math.Max(0, u.QuotaBytes - u.UsedBytes)) +
                     " (uploads need " + Format.Size(plan.UploadBytes) + ")");
-            _confirmGo.Content = Ui.Label(plan.FirstSync ? "Start syncing" : "Delete and sync",
+            _confirmGo.Content = Ui.Label(plan.FirstSync ? "Start syncing" : "Delete and sync", null,
                 color: Theme.White, size: 12, weight: Ui.SemiBold);
         }
         else Ui.SetVisible(_confirm, false);
@@ -507,12 +507,12 @@ public sealed class SyncSettingsView : UserControl
         var (icon, color) = config.Enabled && pair is { IsConfigured: true }
             ? engine.Status.Kind switch
             {
-                SyncStatusKind.InSync => engine.Blocked.Count > 0 ? ("\uE7BA", Theme.Star) : ("\uE73E", Theme.Good),
-                SyncStatusKind.Syncing or SyncStatusKind.Preparing => ("\uE895", Theme.Accent),
+                SyncStatusKind.Idle => engine.Blocked.Count > 0 ? ("\uE7BA", Theme.Star) : ("\uE73E", Theme.Good),
+                SyncStatusKind.Syncing or SyncStatusKind.Scanning => ("\uE895", Theme.Accent),
                 SyncStatusKind.Paused => ("\uE769", Theme.Muted),
-                SyncStatusKind.Confirm => ("\uE946", Theme.Accent),
+                SyncStatusKind.NeedsConfirmation => ("\uE946", Theme.Accent),
                 SyncStatusKind.Offline => ("\uF384", Theme.Muted),
-                SyncStatusKind.NeedsSetup => ("\uE783", Theme.Danger),
+                SyncStatusKind.Error => ("\uE783", Theme.Danger),
                 _ => ("\uE895", Theme.Muted)
             }
             : ("\uE895", Theme.Muted);
@@ -552,10 +552,10 @@ public sealed class SyncSettingsView : UserControl
         UpdateProblems(engine);
 
         // How it works.
-        var mode = pair?.Mode ?? SyncMode.Bidirectional;
+        var mode = pair?.Mode ?? SyncMode.TwoWay;
         _mode.Selected = Array.IndexOf(SyncModes.All, mode);
         _modeHelp.Text = SyncModes.Explanation(mode);
-        Ui.SetVisible(_mirror, mode == SyncMode.DownloadMirror);
+        Ui.SetVisible(_mirror, mode == SyncMode.UploadOnly);
         _mirror.IsChecked = pair?.MirrorDeletions == true;
         // The text is rewritten only when the box is unfocused, so a refresh during typing does
         // not overwrite what the user is editing.
@@ -572,7 +572,7 @@ public sealed class SyncSettingsView : UserControl
         var skipped = engine.Skipped;
         // Only failures from up to 5 minutes before the last sync are shown, so old errors drop
         // out. With no LastSync the list is empty.
-        var recent = engine.Activity.Where(a => a.Kind == SyncEventKind.Failed &&
+        var recent = engine.Activity.Where(a => a.Kind == SyncEventKind.Error &&
                                             engine.LastSync is { } last && a.Date >= last.AddMinutes(-5))
                                     .Take(5).ToList();
         foreach (var item in blocked.Take(5)) _problems.Children.Add(ProblemRow("\uE7BA", Theme.Star, item.Path, item.Message));
@@ -616,18 +616,18 @@ public sealed class SyncSettingsView : UserControl
             {
                 SyncEventKind.Uploaded => ("\uE898", Theme.Muted),
                 SyncEventKind.Downloaded => ("\uE896", Theme.Muted),
-                SyncEventKind.RemoteDeleted or SyncEventKind.RemoteMoved => ("\uE74D", Theme.Muted),
-                SyncEventKind.LocalDeleted or SyncEventKind.LocalMoved => ("\uE8DE", Theme.Muted),
+                SyncEventKind.DeletedRemote or SyncEventKind.Moved => ("\uE74D", Theme.Muted),
+                SyncEventKind.DeletedLocal or SyncEventKind.Renamed => ("\uE8DE", Theme.Muted),
                 SyncEventKind.Conflict => ("\uE7BA", Theme.Star),
-                SyncEventKind.Skipped => ("\uE8F4", Theme.Muted),
-                SyncEventKind.Failed => ("\uE783", Theme.Danger),
+                SyncEventKind.Created => ("\uE8F4", Theme.Muted),
+                SyncEventKind.Error => ("\uE783", Theme.Danger),
                 _ => ("\uE946", Theme.Muted)
             };
             // Message events carry their own text in Detail, prefixed by the path when there is
             // one. Other kinds read as verb plus path.
-            var verb = e.Kind == SyncEventKind.Message ? (e.Path.Length > 0 ? e.Path + ": " + e.Detail : e.Detail)
+            var verb = e.Kind == SyncEventKind.Info ? (e.Path.Length > 0 ? e.Path + ": " + e.Detail : e.Detail)
                        : e.Verb + " " + e.Path;
-            var detail = (e.Kind == SyncEventKind.Message ? "" : (e.Detail.Length > 0 ? e.Detail + " · " : "")) +
+            var detail = (e.Kind == SyncEventKind.Info ? "" : (e.Detail.Length > 0 ? e.Detail + " · " : "")) +
                          Format.Date(e.Date);
             _activity.Children.Add(Ui.Row(new UIElement[] { Ui.With(Ui.Icon(icon, 13, color), i => i.Margin = new Thickness(0, 3, 0, 0)) },
                 Ui.VStack(0, Ui.Text(verb), Ui.Caption(detail)), Array.Empty<UIElement>(), spacing: 8));
