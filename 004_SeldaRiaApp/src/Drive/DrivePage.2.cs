@@ -25,9 +25,9 @@ public sealed partial class DrivePage : UserControl
         if (IsTrash)
         {
             var one = nodes.Count == 1;
-            Item(one ? "Restore" : $"Restore {Format.Plural(nodes.Count, "item")}", "\uE777", () => _ = RestoreAsync());
-            Item("Delete forever…", "\uE74D", () => _ = DeleteForeverAsync(), accel: "Delete", danger: true);
-            if (one) Item("Details", "\uE946", () => DetailsFor(nodes[0]), accel: "Alt+Enter");
+            Item(one ? "Restore" : $"Restore {Format.Plural(nodes.Count, "item")}", "\uE777", () => _ = RestoreAsync(nodes));
+            Item("Delete forever…", "\uE74D", () => _ = DeleteForeverAsync(nodes), accel: "Delete", danger: true);
+            if (one) Item("Details", "\uE946", () => ShowDetailsFor(nodes[0]), accel: "Alt+Enter");
             menu.Items.Add(new MenuFlyoutSeparator());
             Item("Empty trash…", "\uE74D", () => _ = EmptyTrashAsync(), danger: true);
             return menu;
@@ -37,49 +37,49 @@ public sealed partial class DrivePage : UserControl
         // single-item actions like rename and share are left out.
         if (nodes.Count > 1)
         {
-            Item($"Download {Format.Plural(nodes.Count, "item")} (ZIP)", "\uE896", () => DownloadSelected(zip: true), accel: "Ctrl+D");
-            Item("Save ZIP as…", "\uE74E", () => _ = DownloadToExportAsync(Selected, zip: true));
+            Item($"Download {Format.Plural(nodes.Count, "item")} (ZIP)", "\uE896", () => Download(nodes), accel: "Ctrl+D");
+            Item("Save ZIP as…", "\uE74E", () => _ = SaveAsAsync(nodes));
             menu.Items.Add(new MenuFlyoutSeparator());
-            Item("Move to…", "\uE8DE", () => _ = MoveToAsync());
+            Item("Move to…", "\uE8DE", () => _ = MoveWithPickerAsync(nodes));
             Item("Cut", "\uE8C6", Cut, accel: "Ctrl+X");
             var all = nodes.All(n => n.Starred);
-            Item(all ? "Remove from Starred" : "Add to Starred", all ? "\uE735" : "\uE734", () => _ = StarAsync(!all));
+            Item(all ? "Remove from Starred" : "Add to Starred", all ? "\uE735" : "\uE734", () => _ = SetStarredAsync(nodes, !all));
             menu.Items.Add(new MenuFlyoutSeparator());
-            Item("Move to the trash", "\uE74D", () => _ = TrashSelectedAsync(askAnyway: false), accel: "Delete", danger: true);
+            Item("Move to the trash", "\uE74D", () => _ = TrashAsync(nodes), accel: "Delete", danger: true);
             return menu;
         }
 
         var node = nodes[0];
-        Item("Open", node.IsFolder ? "\uE838" : "\uE8A7", () => _ = OpenSelectedAsync(), accel: "Enter");
+        Item("Open", node.IsFolder ? "\uE838" : "\uE8A7", () => Open(node), accel: "Enter");
         // Outside a folder route (search-style views) the item's parent isn't on screen, so a way
         // to jump there is offered.
-        if (_route is not Route.Folder) Item("Show in folder", "\uE8B7", () => _ = ShowInFolderAsync());
+        if (_route is not Route.Folder) Item("Show in folder", "\uE8B7", () => ShowInFolder(node));
         menu.Items.Add(new MenuFlyoutSeparator());
-        Item(node.IsFolder ? "Download (ZIP)" : "Download", "\uE896", () => DownloadSelected(zip: node.IsFolder), accel: "Ctrl+D");
-        Item(node.IsFolder ? "Save ZIP as…" : "Save as…", "\uE74E", () => _ = DownloadToExportAsync(nodes, zip: node.IsFolder));
+        Item(node.IsFolder ? "Download (ZIP)" : "Download", "\uE896", () => Download(nodes), accel: "Ctrl+D");
+        Item(node.IsFolder ? "Save ZIP as…" : "Save as…", "\uE74E", () => _ = SaveAsAsync(nodes));
         menu.Items.Add(new MenuFlyoutSeparator());
         // Sharing and links are hidden for a blocked node.
         if (!node.Blocked)
         {
-            Item("Share…", "\uE72D", () => _ = ShareAsync());
-            Item(node.IsShared ? "Copy link" : "Get link", "\uE71B", () => _ = ShowLinkAsync());
+            Item("Share…", "\uE72D", () => _ = ShareAsync(node));
+            Item(node.IsShared ? "Copy link" : "Get link", "\uE71B", () => _ = CopyLinkAsync(node));
         }
         menu.Items.Add(new MenuFlyoutSeparator());
-        Item("Rename…", "\uE8AC", () => _ = RenameAsync(), accel: "F2");
-        Item("Move to…", "\uE8DE", () => _ = MoveToAsync());
+        Item("Rename…", "\uE8AC", () => _ = RenameAsync(node), accel: "F2");
+        Item("Move to…", "\uE8DE", () => _ = MoveWithPickerAsync(nodes));
         Item("Cut", "\uE8C6", Cut, accel: "Ctrl+X");
-        Item(node.Starred ? "Remove from Starred" : "Add to Starred", node.Starred ? "\uE735" : "\uE734", () => _ = StarAsync(!node.Starred));
+        Item(node.Starred ? "Remove from Starred" : "Add to Starred", node.Starred ? "\uE735" : "\uE734", () => _ = SetStarredAsync(nodes, !node.Starred));
         if (!node.IsFolder)
         {
             // "Change" rather than "Set" once a cover exists, either as a URL or with a ready
             // status.
-            Item(node.CoverUrl is not null || node.CoverStatus == "ready" ? "Change cover…" : "Set cover…", "\uE8B9", () => _ = SetCoverAsync());
+            Item(node.CoverUrl is not null || node.CoverStatus == "ready" ? "Change cover…" : "Set cover…", "\uE8B9", () => _ = ChooseCoverAsync(node));
             // Only a custom cover can be reset.
-            if (node.CoverSource == "custom") Item("Reset cover", "\uE72C", () => _ = ResetCoverAsync());
+            if (node.CoverSource == "custom") Item("Reset cover", "\uE72C", () => _ = ResetCoverAsync(node));
         }
-        Item("Details", "\uE946", () => DetailsFor(node), accel: "Alt+Enter");
+        Item("Details", "\uE946", () => ShowDetailsFor(node), accel: "Alt+Enter");
         menu.Items.Add(new MenuFlyoutSeparator());
-        Item("Move to the trash", "\uE74D", () => _ = TrashSelectedAsync(askAnyway: false), accel: "Delete", danger: true);
+        Item("Move to the trash", "\uE74D", () => _ = TrashAsync(nodes), accel: "Delete", danger: true);
         return menu;
 
         void Item(string text, string glyph, Action action, string? accel = null, bool danger = false) =>
@@ -92,7 +92,7 @@ public sealed partial class DrivePage : UserControl
         if (IsTrash)
         {
             if (_items.Count > 0) menu.Items.Add(MenuItem("Empty trash…", "\uE74D", () => _ = EmptyTrashAsync(), danger: true));
-            menu.Items.Add(MenuItem("Refresh", "\uE72C", () => _ = LoadAsync(refresh: false), accel: "F5"));
+            menu.Items.Add(MenuItem("Refresh", "\uE72C", () => _ = LoadAsync(silent: false), accel: "F5"));
             return menu;
         }
 
@@ -105,7 +105,7 @@ public sealed partial class DrivePage : UserControl
             menu.Items.Add(MenuItem($"Move {Describe(_cut)} here", "\uE77F", () => _ = PasteAsync(), accel: "Ctrl+V"));
         menu.Items.Add(new MenuFlyoutSeparator());
         if (_items.Count > 0) menu.Items.Add(MenuItem("Select all", "\uE8B3", SelectAll, accel: "Ctrl+A"));
-        menu.Items.Add(MenuItem("Refresh", "\uE72C", () => _ = LoadAsync(refresh: false), accel: "F5"));
+        menu.Items.Add(MenuItem("Refresh", "\uE72C", () => _ = LoadAsync(silent: false), accel: "F5"));
         return menu;
     }
 
@@ -142,6 +142,7 @@ public sealed partial class DrivePage : UserControl
         // Marks the ids before the background work starts, so a call arriving meanwhile already
         // sees them as in flight.
         foreach (var id in missing) _resolving.Add(id);
+        var queue = DispatcherQueue;
         _ = Task.Run(async () =>
         {
             foreach (var id in missing)
@@ -155,9 +156,9 @@ public sealed partial class DrivePage : UserControl
                     // resolved folders are simply fetched again later.
                     if (_paths.Count > 200) _paths.Clear();
                     _paths[id] = path;
-                    // Only the first visible row with this parent gets the path here, and the
-                    // update is queued onto the UI thread because this runs on a worker.
-                    Root.DispatcherQueue?.TryEnqueue(() => _items.FirstOrDefault(i => i.Node.ParentId == id)?.SetLocation(path));
+                    // The rows are redrawn with the new path on the UI thread, because this runs on
+                    // a worker.
+                    queue.TryEnqueue(() => { _locationTimer.Stop(); _locationTimer.Start(); });
                 }
                 catch { } // A folder the user may not traverse; the name we have is what the column shows.
             }

@@ -175,7 +175,7 @@ public sealed partial class DrivePage : UserControl
         else if (empty && _error is not null)
         {
             state = Ui.EmptyState("\uF384", "Couldn't load", _error,
-                Ui.AccentButton("Try again", "\uE72C", false, (_, _) => LoadAsync()));
+                Ui.AccentButton("Try again", "\uE72C", false, (_, _) => LoadAsync(silent: false)));
         }
         else if (empty && (_loading || _loadedKey != Key(_route)))
         {
@@ -257,7 +257,7 @@ public sealed partial class DrivePage : UserControl
         {
             if (_route is Route.Folder)
             {
-                Cmd("New folder", "\uE8F4", () => PromptNewFolderAsync(), "New folder (Ctrl+Shift+N)");
+                Cmd("New folder", "\uE8F4", () => NewFolderAsync(), "New folder (Ctrl+Shift+N)");
                 var upload = new DropDownButton
                 {
                     Content = Ui.Label("Upload", "\uE898", Theme.Text, 12, Ui.Medium),
@@ -269,7 +269,7 @@ public sealed partial class DrivePage : UserControl
                         Items =
                         {
                             MenuItem("Files…", "\uE7C3", () => PickAndUploadAsync(), "Ctrl+U"),
-                            MenuItem("Folder…", "\uE838", () => PickFolderAndUploadAsync()),
+                            MenuItem("Folder…", "\uE838", () => PickAndUploadAsync(folder: true)),
                         },
                     },
                 };
@@ -293,8 +293,8 @@ public sealed partial class DrivePage : UserControl
         // commands from appearing for trashed items.
         if (IsTrash)
         {
-            Cmd("Restore", "\uE777", () => RestoreAsync());
-            Cmd("Delete forever", "\uE74D", () => DeleteForeverAsync(), "Delete forever (Delete)", Theme.Danger);
+            Cmd("Restore", "\uE777", () => RestoreAsync(selected));
+            Cmd("Delete forever", "\uE74D", () => DeleteForeverAsync(selected), "Delete forever (Delete)", Theme.Danger);
             return;
         }
 
@@ -304,16 +304,16 @@ public sealed partial class DrivePage : UserControl
         // A single file downloads directly. Any folder or any multi-item selection downloads as a
         // ZIP.
         Cmd(single is { IsFolder: false }
-            ? "Download" : "Download ZIP", "\uE896", () => DownloadAsync(), "Download (Ctrl+D)");
+            ? "Download" : "Download ZIP", "\uE896", () => Download(selected), "Download (Ctrl+D)");
         // Share is offered only for a single selected item that isn't Blocked.
-        if (single is { Blocked: false }) Cmd("Share", "\uE72D", () => ShareAsync());
-        Cmd("Move", "\uE8DE", () => MoveAsync(), "Move to… (or drag onto a folder)");
+        if (single is { Blocked: false }) Cmd("Share", "\uE72D", () => ShareAsync(single));
+        Cmd("Move", "\uE8DE", () => MoveWithPickerAsync(selected), "Move to… (or drag onto a folder)");
         // Star turns into Unstar only when every selected item is already starred. A mixed
         // selection offers Star.
         var allStarred = selected.All(n => n.Starred);
-        Cmd(allStarred ? "Unstar" : "Star", allStarred ? "\uE735" : "\uE734", () => ToggleStarAsync());
-        if (single is not null) Cmd("Rename", "\uE8AC", () => RenameAsync(), "Rename (F2)");
-        Cmd("Trash", "\uE74D", () => TrashAsync(), "Move to the trash (Delete)", Theme.Danger);
+        Cmd(allStarred ? "Unstar" : "Star", allStarred ? "\uE735" : "\uE734", () => SetStarredAsync(selected, !allStarred));
+        if (single is not null) Cmd("Rename", "\uE8AC", () => RenameAsync(single), "Rename (F2)");
+        Cmd("Trash", "\uE74D", () => TrashAsync(selected), "Move to the trash (Delete)", Theme.Danger);
     }
 
     private void FillSortMenu(MenuFlyout menu)

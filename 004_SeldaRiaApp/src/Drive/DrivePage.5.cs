@@ -50,5 +50,5 @@ public sealed partial class DrivePage : UserControl
     private sealed record Snapshot(List<Node> Nodes, List<Crumb> Crumbs, Node Folder);
 
     /// <summary>Selection + scroll position of one location.</summary>
-    private sealed record ViewState(HashSet<string> Selected, double Offset);
+    private sealed record ViewState(HashSet<string> Selected, double Offset = -1);
 }

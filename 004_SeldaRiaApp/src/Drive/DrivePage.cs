@@ -173,8 +173,7 @@ public sealed partial class DrivePage : UserControl
         if (nodes is [{ IsFolder: false } file])
         {
             _model.Transfers.Download(file.Name, file.Size,
-                ct => api.DownloadAsync(file, progress: _ => { }, token: ct)
-                    .ContinueWith(t => t.Result.Path, ct),
+                async ct => (await api.FileUrlAsync(file.Id, true, ct)) is { } link ? api.Resolve(link.Url) ?? link.Url : throw new ApiException(0, "No download link"),
                 destination,
                 _ => { });
             Toasts.Show($"Downloading “{file.Name}”…", timeout: 4);
@@ -187,8 +186,7 @@ public sealed partial class DrivePage : UserControl
         // for the progress display and can be low.
         var size = nodes.Sum(n => n.IsFolder ? n.TotalSize ?? 0 : n.Size);
         _model.Transfers.Download(name, size,
-            ct => BatchDownloads.RunAsync(api, ids, _model.Dirs.Downloads, _ => { },
-                null, ct),
+            async ct => (await api.ArchiveAsync(ids)) is { } zip ? api.Resolve(zip.Url) ?? zip.Url : throw new ApiException(0, "No download link"),
             destination,
             _ => { });
         Toasts.Show(nodes.Count == 1 ? $"Downloading “{nodes[0].Name}” as a ZIP…"

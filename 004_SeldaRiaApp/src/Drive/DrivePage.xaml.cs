@@ -321,7 +321,7 @@ public sealed partial class DrivePage : UserControl
         UpdateState();
     }
 
-    private void Render(List<Node> nodes, bool reset)
+    private void Render(List<Node> nodes, bool reset = false)
     {
         _nodes = nodes;
         var sorted = Sort(nodes);
