@@ -65,6 +65,9 @@ public sealed class App : Application, IXamlMetadataProvider
         MainWindow.Activate();
         SyncService.Start();
         Activation.Handle(AppInstance.GetCurrent().GetActivatedEventArgs(), _args);
+        // The player harness answers to the -debug flags its own comment names, and reads them itself.
+        if (_args.Any(a => a.Equals("-debugMediaURL", StringComparison.OrdinalIgnoreCase) || a.Equals("-debugShareToken", StringComparison.OrdinalIgnoreCase)))
+            Harness.Open("player");
     }
 
     /// 重复启动转来的激活：把主窗口提到前台再处理。

@@ -10,7 +10,7 @@ namespace SeldaRia.Core.Api;
 
 public sealed class ApiClient : IDisposable
 {
-    public const string DefaultBase = "https://drive.example/api";
+    public const string DefaultBase = "https://seldaria.in/api";
     public const string Platform = "windows";
     private const string BaseKey = "apiBase";
     private const string TokenKey = "session-token";
@@ -92,7 +92,7 @@ public sealed class ApiClient : IDisposable
     public void SetBase(string text)
     {
         // An invalid URL leaves BaseUrl and the saved setting unchanged.
-        BaseUrl = ParseBase(text) ?? throw new ApiException(0, "Enter a full URL, like https://drive.example/api");
+        BaseUrl = ParseBase(text) ?? throw new ApiException(0, "Enter a full URL, like " + DefaultBase);
         var trimmed = text.Trim().TrimEnd('/');
         // The default base is stored as null so a later change to DefaultBase takes effect for
         // users who never customized it.

@@ -21,7 +21,7 @@ public static class ServerSettings
 	/// The comparison is exact against the trimmed Current, so any other spelling of the hosted
 	/// address counts as custom.
 	/// </summary>
-	public static bool IsDefault => Current == "https://seldaria.in/api";
+	public static bool IsDefault => Current == ApiClient.DefaultBase;
 
 	// Null when the text is something we can use.
 	public static string? Validate(string text)

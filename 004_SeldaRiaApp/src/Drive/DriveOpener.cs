@@ -40,7 +40,7 @@ public static class DriveOpener
             // FindIndex gives -1 only when the node is missing, which the fallback above rules
             // out; Max keeps the start index valid anyway.
             var start = Math.Max(0, media.FindIndex(n => n.Id == node.Id));
-            PlayerWindow.Open(items, start, new PlayerOptions());
+            PlayerWindow.Open(items, start, new PlayerOptions { AutoplayNext = Account.Prefs.AutoplayNext, RememberPosition = Account.Prefs.RememberPosition });
             return;
         }
 

@@ -52,7 +52,7 @@ public static class LocalFileWindow
         // FindIndex cannot miss after the fallback above, but Max keeps the start index
         // non-negative anyway.
         var index = Math.Max(0, playlist.FindIndex(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase)));
-        Player.PlayerWindow.Open(items, index, new PlayerOptions());
+        Player.PlayerWindow.Open(items, index, new PlayerOptions { AutoplayNext = Account.Prefs.AutoplayNext, RememberPosition = Account.Prefs.RememberPosition });
     }
 
     /// <summary>The absolute file URI is already playable — nothing to fetch.</summary>

@@ -229,7 +229,7 @@ internal static class OfflineOpener
                 if (index < 0) { media = [entry]; index = 0; }
                 Player.PlayerWindow.Open(
                     media.Select(e => MediaItemFor(library, e)).ToList(), index,
-                    new Core.Media.PlayerOptions { AllowsRecording = false });
+                    new Core.Media.PlayerOptions { AllowsRecording = false, AutoplayNext = Account.Prefs.AutoplayNext, RememberPosition = Account.Prefs.RememberPosition });
             }
             else
             {

@@ -538,6 +538,7 @@ public sealed class ShareWindow : AppWindowBase {
                 var start = Math.Max(0, nodes.FindIndex(n => n.Id == file.Id));
                 var player = new MediaPlayerView(items, start, new PlayerOptions {
                     AllowsRecording = false, ShowsTitle = false,
+                    AutoplayNext = Account.Prefs.AutoplayNext, RememberPosition = Account.Prefs.RememberPosition,
                     OnCurrentChanged = index => {
                         // The player reporting the item already selected, or an index outside the
                         // queue, changes nothing, so the sidebar isn't rebuilt for no reason.
