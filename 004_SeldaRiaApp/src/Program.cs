@@ -1,6 +1,7 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
+using Microsoft.Windows.ApplicationModel.DynamicDependency;
 
 namespace SeldaRia.App;
 
@@ -13,6 +14,8 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // Binds the Windows App SDK 1.8 runtime this build is made against.
+        if (!Bootstrap.TryInitialize(0x00010008, out var hr)) return hr;
         WinRT.ComWrappersSupport.InitializeComWrappers();
         var instance = AppInstance.FindOrRegisterForKey("SeldaRia.Main");
         if (!instance.IsCurrent)
