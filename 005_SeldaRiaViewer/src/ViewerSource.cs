@@ -120,6 +120,9 @@ public sealed class ViewerSource
         // unclamped.
         long to = size > 0 ? Math.Min(offset + count, size) : offset + count;   // exclusive
         if (to <= from) return Array.Empty<byte>();
+        // The size may have come with the item, so the link is resolved here before asking
+        // whether the file is local.
+        await UrlAsync(ct: ct).ConfigureAwait(false);
         var local = LocalPath;
         if (local != null)
         {
