@@ -28,18 +28,27 @@ public static class ViewerFactory
     public static UIElement Create(ViewerContext ctx, ViewerKind kind, ViewerMode mode)
     {
         if (mode == ViewerMode.Hex) return new HexPane(ctx);
+        if (mode == ViewerMode.Source) return new TextPane(ctx);
         return kind switch
         {
-            ViewerKind.Svg when mode == ViewerMode.Primary => new SvgPane(ctx),
+            ViewerKind.Image => new ImagePane(ctx),
+            ViewerKind.Svg => new SvgPane(ctx),
             ViewerKind.Pdf => new PdfPane(ctx),
-            ViewerKind.Markdown when mode == ViewerMode.Primary => new MarkdownPane(ctx),
-            ViewerKind.Csv when mode == ViewerMode.Primary => new CsvPane(ctx),
+            ViewerKind.Text => new TextPane(ctx),
+            ViewerKind.Markdown => new MarkdownPane(ctx),
+            ViewerKind.Json or ViewerKind.Xml or ViewerKind.Yaml or ViewerKind.Plist => new TreePane(ctx),
+            ViewerKind.Csv => new CsvPane(ctx),
+            ViewerKind.Office => new OfficePane(ctx),
+            ViewerKind.Rtf => new RtfPane(ctx),
             ViewerKind.Archive => new ArchivePane(ctx),
             ViewerKind.Epub => new EpubPane(ctx),
             ViewerKind.Font => new FontPane(ctx),
-            ViewerKind.Html when mode == ViewerMode.Primary => new HtmlPane(ctx),
-            ViewerKind.Email when mode == ViewerMode.Primary => new EmailPane(ctx),
-            ViewerKind.Certificate when mode == ViewerMode.Primary => new CertificatePane(ctx),
+            ViewerKind.Model => new ModelPane(ctx),
+            ViewerKind.Sqlite => new SqlitePane(ctx),
+            ViewerKind.Html => new HtmlPane(ctx),
+            ViewerKind.Email => new EmailPane(ctx),
+            ViewerKind.Subtitle => new SubtitlePane(ctx),
+            ViewerKind.Certificate => new CertificatePane(ctx),
             _ => new HexPane(ctx),
         };
     }
