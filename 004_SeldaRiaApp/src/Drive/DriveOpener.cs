@@ -81,7 +81,17 @@ public static class DriveOpener
                 async ct => (await api.FileUrlAsync(s.Id, ct: ct)).Url))
             .ToList();
         return new MediaItem(node.Id, node.Name, node.Mime, api.Resolve(node.CoverUrl),
-            async ct => new PlaybackStart((await api.FileUrlAsync(node.Id, ct: ct)).Url))
+            async ct =>
+            {
+                var url = (await api.FileUrlAsync(node.Id, ct: ct)).Url;
+                // A link on the API host is fetched with the session, as Transfers fetches it.
+                return new PlaybackStart(url)
+                {
+                    Headers = api.IsApiHost(url) && api.Token is { } token
+                        ? new Dictionary<string, string> { ["Authorization"] = "Bearer " + token }
+                        : new Dictionary<string, string>(),
+                };
+            })
         {
             Subtitles = tracks,
             Duration = node.Media?.DurationS
