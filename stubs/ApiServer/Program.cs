@@ -130,12 +130,12 @@ void Count(string token, string what)
     return (u, n, null);
 }
 
-(UserRec? User, IResult? Error) Signed_in(HttpContext c) =>
+(UserRec? User, IResult? Error) SignedIn(HttpContext c) =>
     Caller(c) is not { } u ? (null, Err(401, "unauthorized", "Sign in again"))
     : u.Banned ? (u, Err(403, "banned", "This account is banned")) : (u, null);
 
 (UserRec? User, IResult? Error) Admin(HttpContext c) =>
-    Signed_in(c) is { User: { Role: "admin" } u } ? (u, null) : (null, Err(403, "forbidden", "Admins only"));
+    SignedIn(c) is { User: { Role: "admin" } u } ? (u, null) : (null, Err(403, "forbidden", "Admins only"));
 
 IResult? Move(NodeRec n, string? parent, string owner)
 {
@@ -208,7 +208,7 @@ api.MapPost("/auth/delete-account", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         if (!Verify(Str(b, "password") ?? "", u.Password)) return Err(403, "wrong_password", "The password is wrong");
         if (Str(b, "confirm") != "DELETE") return Err(400, "confirm", "Type DELETE to confirm");
@@ -222,7 +222,7 @@ api.MapPost("/auth/delete-account", async (HttpContext c) =>
 
 api.MapGet("/auth/me", (HttpContext c) =>
 {
-    lock (gate) return Signed_in(c) is { Error: { } e } ? e : Ok(UserOut(Caller(c)!));
+    lock (gate) return SignedIn(c) is { Error: { } e } ? e : Ok(UserOut(Caller(c)!));
 });
 
 api.MapGet("/config", () => Results.Json(new JsonObject
@@ -239,7 +239,7 @@ api.MapGet("/files", (HttpContext c, string? parent) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         NodeRec? folder = null;
         if (parent is not null)
@@ -261,7 +261,7 @@ IResult List(HttpContext c, Func<NodeRec, bool> filter, Func<IEnumerable<NodeRec
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var found = db.Nodes.Values.Where(n => n.Owner == u.Id && filter(n));
         return Ok((order?.Invoke(found) ?? found.OrderBy(n => n.Name, StringComparer.OrdinalIgnoreCase)).Select(n => NodeOut(c, n)).ToList());
@@ -285,7 +285,7 @@ api.MapPost("/folders", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var name = Str(b, "name")?.Trim() ?? "";
         if (name.Length == 0 || name.Contains('/')) return Err(400, "invalid_name", "Enter a folder name");
@@ -351,7 +351,7 @@ api.MapPost("/files/bulk", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var action = Str(b, "action");
         var ids = (b["ids"] as JsonArray ?? []).Select(x => x?.GetValue<string>() ?? "").ToList();
@@ -383,7 +383,7 @@ api.MapDelete("/trash", (HttpContext c) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         foreach (var n in db.Nodes.Values.Where(n => n.Owner == u.Id && n.TrashedAt is not null).ToList())
             if (db.Nodes.ContainsKey(n.Id)) DeleteForever(n);
@@ -426,7 +426,7 @@ api.MapPost("/archives", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var roots = (b["ids"] as JsonArray ?? []).Select(x => db.Nodes.GetValueOrDefault(x?.GetValue<string>() ?? ""))
             .Where(n => n is not null && n.Owner == u.Id).Select(n => n!).ToList();
@@ -504,7 +504,7 @@ api.MapPost("/uploads", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var size = b["size"]?.GetValue<long>() ?? -1;
         var name = Str(b, "name")?.Trim() ?? "";
@@ -716,7 +716,7 @@ api.MapPost("/s/{token}/save", async (HttpContext c, string token) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } se }) return se;
+        if (SignedIn(c) is { Error: { } se }) return se;
         var u = Caller(c)!;
         if (Share(c, token) is { Error: { } e }) return e;
         var root = Share(c, token).Root!;
@@ -770,7 +770,7 @@ api.MapPost("/telegram/link", (HttpContext c) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
         db.TelegramCodes[code] = new LinkCodeRec { UserId = Caller(c)!.Id, Expires = DateTimeOffset.UtcNow.AddMinutes(15) };
         Save();
@@ -782,7 +782,7 @@ api.MapDelete("/telegram/link", (HttpContext c) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         Caller(c)!.TelegramUsername = null;
         Save();
         return Ok(new { ok = true });
@@ -793,7 +793,7 @@ api.MapGet("/telegram/claim/{code}", (HttpContext c, string code) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         if (!db.TelegramCodes.TryGetValue(code, out var link) || link.Username is null) return Err(404, "not_found", "This link has expired");
         return Ok(new
         {
@@ -808,7 +808,7 @@ api.MapPost("/telegram/claim", async (HttpContext c) =>
     var b = await Body(c.Request);
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         if (!db.TelegramCodes.TryGetValue(Str(b, "code") ?? "", out var link) || link.Username is null) return Err(404, "not_found", "This link has expired");
         var u = Caller(c)!;
         u.TelegramUsername = link.Username;
@@ -842,7 +842,7 @@ api.MapGet("/storage/breakdown", (HttpContext c) =>
 {
     lock (gate)
     {
-        if (Signed_in(c) is { Error: { } e }) return e;
+        if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var files = db.Nodes.Values.Where(n => n.Owner == u.Id && n.Kind == "file").ToList();
         string Category(NodeRec n) => (n.Mime ?? "") switch
