@@ -15,13 +15,13 @@ namespace SeldaRia.App.Drive;
 public static class DriveFormat
 {
     /// <summary>Spoken/file kind ("Folder", "Video", "PDF document" …).</summary>
-    public static string TypeName(Node node)
+    public static string TypeName(IFileItem node)
     {
         if (node.IsFolder) return "Folder";
         // Only extensions of 1 to 6 characters prefix the kind, so "clip.mp4" reads "MP4 video"; a
         // name with no extension, or a longer one, falls back to the category word alone.
         var ext = Format.Extension(node.Name).ToUpperInvariant();
-        var kind = node.Category switch
+        var kind = FileCategories.Of(node) switch
         {
             FileCategory.Video => "Video",
             FileCategory.Image => "Image",

@@ -17,22 +17,8 @@ public static class ShareParts
     /// <summary>A shared file's name as the viewer shows it: masked like everywhere else, the extension kept.</summary>
     public static string ViewerName(string name) => Format.Masked(name);
 
-    /// <summary>"MP4 video", "PDF document", "Folder".</summary>
-    public static string TypeLabel(PublicNode node)
-    {
-        if (node.IsFolder) return "Folder";
-        var ext = Format.Extension(node.Name).ToUpperInvariant();
-        var kind = node.Category switch
-        {
-            FileCategory.Video => "video",
-            FileCategory.Image => "image",
-            FileCategory.Audio => "audio",
-            FileCategory.Document => "document",
-            FileCategory.Archive => "archive",
-            _ => "file",
-        };
-        return ext.Length > 0 ? $"{ext} {kind}" : char.ToUpperInvariant(kind[0]) + kind[1..];
-    }
+    /// <summary>"MP4 video", "PDF document", "Folder", as the drive names them.</summary>
+    public static string TypeLabel(PublicNode node) => Drive.DriveFormat.TypeName(node);
 
     /// <summary>The size, and the views once there are any.</summary>
     public static string Subtitle(PublicNode node) =>
