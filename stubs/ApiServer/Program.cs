@@ -80,6 +80,10 @@ IEnumerable<NodeRec> Children(string? parent, string owner) => db.Nodes.Values.W
 IEnumerable<NodeRec> Subtree(NodeRec n) => n.Kind == "folder"
     ? new[] { n }.Concat(db.Nodes.Values.Where(c => c.ParentId == n.Id).SelectMany(Subtree).ToList()) : [n];
 bool InTrash(NodeRec n) => n.TrashedAt is not null || (n.ParentId is { } p && db.Nodes.TryGetValue(p, out var parent) && InTrash(parent));
+// Trashed, or removed by a report resolution, itself or through a folder above it.
+bool Withheld(NodeRec n) => n.TrashedAt is not null || n.Blocked || (n.ParentId is { } p && db.Nodes.TryGetValue(p, out var parent) && Withheld(parent));
+long Setting(string key) => long.TryParse(db.Settings[key]?.ToJsonString(), out var v) ? v : 0;
+long Earnings(long views, long downloads) => (views * Setting("rate_per_1000_views") + downloads * Setting("rate_per_1000_downloads")) / 1000;
 long Used(string owner) => db.Nodes.Values.Where(n => n.Owner == owner && n.Kind == "file").Sum(n => n.Size);
 string BlobPath(string id) => Path.Combine(dataDir, "blobs", id);
 
@@ -94,7 +98,7 @@ object NodeOut(HttpContext c, NodeRec n)
     var sub = n.Kind == "folder" ? Subtree(n).Where(x => x.Kind == "file" && !InTrash(x)).ToList() : null;
     return new
     {
-        n.Id, n.ParentId, n.Name, n.Kind, n.Size, n.Mime, n.Starred, n.TrashedAt, n.ShareToken, n.Views, n.Downloads, earnings = 0,
+        n.Id, n.ParentId, n.Name, n.Kind, n.Size, n.Mime, n.Starred, n.TrashedAt, n.ShareToken, n.Views, n.Downloads, earnings = Earnings(n.Views, n.Downloads),
         n.Blocked, cover_status = n.HasCover ? "ready" : "", cover_source = n.HasCover ? "custom" : null,
         cover_url = n.HasCover ? Signed(c, "/storage/covers/" + n.Id) : null, n.CreatedAt, n.UpdatedAt,
         item_count = n.Kind == "folder" ? Children(n.Id, n.Owner).Count(x => x.TrashedAt is null) : (int?)null,
@@ -118,7 +122,7 @@ void Count(string token, string what)
     var day = DateTime.UtcNow.ToString("yyyy-MM-dd");
     var stat = db.Stats.Find(s => s.Token == token && s.Day == day);
     if (stat is null) db.Stats.Add(stat = new StatRec { Token = token, Day = day });
-    if (what == "opens") stat.Opens++; else if (what == "plays") stat.Plays++; else stat.Downloads++;
+    if (what == "opens") stat.Opens++; else if (what == "plays") stat.Plays++; else if (what == "views") stat.Views++; else stat.Downloads++;
 }
 
 // The caller and the node they own, or the error to answer with.
@@ -134,8 +138,12 @@ void Count(string token, string what)
     Caller(c) is not { } u ? (null, Err(401, "unauthorized", "Sign in again"))
     : u.Banned ? (u, Err(403, "banned", "This account is banned")) : (u, null);
 
-(UserRec? User, IResult? Error) Admin(HttpContext c) =>
-    SignedIn(c) is { User: { Role: "admin" } u } ? (u, null) : (null, Err(403, "forbidden", "Admins only"));
+(UserRec? User, IResult? Error) Admin(HttpContext c) => SignedIn(c) switch
+{
+    { Error: { } e } => (null, e),
+    { User: { Role: "admin" } u } => (u, null),
+    _ => (null, Err(403, "forbidden", "Admins only")),
+};
 
 IResult? Move(NodeRec n, string? parent, string owner)
 {
@@ -509,7 +517,7 @@ api.MapPost("/uploads", async (HttpContext c) =>
         var size = b["size"]?.GetValue<long>() ?? -1;
         var name = Str(b, "name")?.Trim() ?? "";
         if (size < 0 || name.Length == 0) return Err(400, "invalid", "A name and a size are needed");
-        if (Used(u.Id) + size > u.Quota) return Err(413, "quota_exceeded", "Not enough storage");
+        if (Used(u.Id) + size > u.Quota) return Err(413, "quota_exceeded", "Not enough storage: this would go over your quota");
         var parent = Str(b, "parent_id");
         if (parent is not null && Owned(c, parent) is { Error: { } err }) return err;
         var up = new UploadRec { Id = NewId(), Owner = u.Id, Name = name, Size = size, ParentId = parent, Mime = Str(b, "mime"),
@@ -592,7 +600,7 @@ api.MapDelete("/uploads/{id}", (HttpContext c, string id) =>
 }
 
 // The node with this id inside the share, or the share's root for null.
-NodeRec? Within(NodeRec root, string? id) => id is null ? root : Subtree(root).FirstOrDefault(n => n.Id == id && !InTrash(n));
+NodeRec? Within(NodeRec root, string? id) => id is null ? root : Subtree(root).FirstOrDefault(n => n.Id == id && !Withheld(n));
 
 object View(HttpContext c, NodeRec root, NodeRec folder, List<NodeRec> items)
 {
@@ -617,7 +625,7 @@ api.MapGet("/s/{token}", (HttpContext c, string token) =>
         var root = Share(c, token).Root!;
         Count(token, "opens");
         Save();
-        var items = root.Kind == "folder" ? Children(root.Id, root.Owner).Where(n => n.TrashedAt is null).OrderBy(n => n.Name).ToList() : [root];
+        var items = root.Kind == "folder" ? Children(root.Id, root.Owner).Where(n => !Withheld(n)).OrderBy(n => n.Name).ToList() : [root];
         return Ok(View(c, root, root, items));
     }
 });
@@ -629,7 +637,7 @@ api.MapGet("/s/{token}/folders/{folderId}", (HttpContext c, string token, string
         if (Share(c, token) is { Error: { } e }) return e;
         var root = Share(c, token).Root!;
         if (Within(root, folderId) is not { Kind: "folder" } folder) return Err(404, "not_found", "This folder doesn't exist");
-        return Ok(View(c, root, folder, Children(folder.Id, root.Owner).Where(n => n.TrashedAt is null).OrderBy(n => n.Name).ToList()));
+        return Ok(View(c, root, folder, Children(folder.Id, root.Owner).Where(n => !Withheld(n)).OrderBy(n => n.Name).ToList()));
     }
 });
 
@@ -669,13 +677,13 @@ api.MapPost("/s/{token}/play", async (HttpContext c, string token) =>
         if (Share(c, token) is { Error: { } e }) return e;
         if (Within(Share(c, token).Root!, Str(b, "file_id")) is not { Kind: "file" } file) return Err(404, "not_found", "This file doesn't exist");
         var session = NewId();
-        db.Sessions[session] = new SessionRec { Token = token, NodeId = file.Id };
+        db.Sessions[session] = new SessionRec { Token = token, NodeId = file.Id, StartedAt = DateTimeOffset.UtcNow };
         Count(token, "plays");
         Save();
         var viewer = Caller(c);
         return Ok(new
         {
-            url = Signed(c, "/storage/files/" + file.Id), expires_in = 3600, session_id = session, qualify_after = 5,
+            url = Signed(c, "/storage/files/" + file.Id), expires_in = 3600, session_id = session, qualify_after = Setting("min_watch_seconds"),
             quality = new { max_free = 480, viewer_premium = viewer is not null && IsPremium(viewer) },
         });
     }
@@ -687,8 +695,10 @@ api.MapPost("/s/{token}/sessions/{sessionId}/qualify", (HttpContext c, string to
     {
         if (!db.Sessions.TryGetValue(sessionId, out var s) || s.Token != token) return Err(404, "not_found", "No such session");
         if (s.Counted) return Ok(new { outcome = "cached" });
+        if (DateTimeOffset.UtcNow - s.StartedAt < TimeSpan.FromSeconds(Setting("min_watch_seconds"))) return Ok(new { outcome = "too_early" });
         s.Counted = true;
         if (db.Nodes.TryGetValue(s.NodeId, out var n)) n.Views++;
+        Count(token, "views");
         Save();
         return Ok(new { outcome = "enqueued" });
     }
@@ -723,15 +733,15 @@ api.MapPost("/s/{token}/save", async (HttpContext c, string token) =>
         if (Within(root, Str(b, "file_id")) is not { } source) return Err(404, "not_found", "This file doesn't exist");
         var parent = Str(b, "parent_id");
         if (parent is not null && Owned(c, parent) is { Error: { } err }) return err;
-        var files = Subtree(source).Where(n => n.Kind == "file" && !InTrash(n)).ToList();
-        if (Used(u.Id) + files.Sum(f => f.Size) > u.Quota) return Err(413, "quota_exceeded", "Not enough storage");
+        var files = Subtree(source).Where(n => n.Kind == "file" && !Withheld(n)).ToList();
+        if (Used(u.Id) + files.Sum(f => f.Size) > u.Quota) return Err(413, "quota_exceeded", "Not enough storage: this would go over your quota");
         NodeRec Copy(NodeRec n, string? to)
         {
             var now = DateTimeOffset.UtcNow;
             var copy = new NodeRec { Id = NewId(), Owner = u.Id, ParentId = to, Name = n.Name, Kind = n.Kind, Size = n.Size, Mime = n.Mime, CreatedAt = now, UpdatedAt = now };
             db.Nodes[copy.Id] = copy;
             if (n.Kind == "file") File.Copy(BlobPath(n.Id), BlobPath(copy.Id));
-            else foreach (var child in Children(n.Id, n.Owner).Where(x => x.TrashedAt is null).ToList()) Copy(child, copy.Id);
+            else foreach (var child in Children(n.Id, n.Owner).Where(x => !Withheld(x)).ToList()) Copy(child, copy.Id);
             return copy;
         }
         var saved = Copy(source, parent);
@@ -766,6 +776,13 @@ api.MapPost("/s/{token}/report", async (HttpContext c, string token) =>
 
 // ---- Telegram (the bot is replaced by POST /_bot/telegram/{code}) ----
 
+// A Telegram name belongs to one account: linking it takes it from the account that held it.
+void LinkTelegram(UserRec u, string name)
+{
+    foreach (var other in db.Users.Values.Where(x => x.TelegramUsername == name)) other.TelegramUsername = null;
+    u.TelegramUsername = name;
+}
+
 api.MapPost("/telegram/link", (HttpContext c) =>
 {
     lock (gate)
@@ -794,7 +811,8 @@ api.MapGet("/telegram/claim/{code}", (HttpContext c, string code) =>
     lock (gate)
     {
         if (SignedIn(c) is { Error: { } e }) return e;
-        if (!db.TelegramCodes.TryGetValue(code, out var link) || link.Username is null) return Err(404, "not_found", "This link has expired");
+        if (!db.TelegramCodes.TryGetValue(code, out var link) || link.Username is null || link.Expires < DateTimeOffset.UtcNow)
+            return Err(404, "not_found", "This link has expired");
         return Ok(new
         {
             name = link.Username, telegram_username = link.Username, files = 0, total_earned = 0, available = 0, currency = "USD",
@@ -809,9 +827,12 @@ api.MapPost("/telegram/claim", async (HttpContext c) =>
     lock (gate)
     {
         if (SignedIn(c) is { Error: { } e }) return e;
-        if (!db.TelegramCodes.TryGetValue(Str(b, "code") ?? "", out var link) || link.Username is null) return Err(404, "not_found", "This link has expired");
+        var code = Str(b, "code") ?? "";
+        if (!db.TelegramCodes.TryGetValue(code, out var link) || link.Username is null || link.Expires < DateTimeOffset.UtcNow)
+            return Err(404, "not_found", "This link has expired");
+        db.TelegramCodes.Remove(code);
         var u = Caller(c)!;
-        u.TelegramUsername = link.Username;
+        LinkTelegram(u, link.Username);
         Save();
         return Ok(UserOut(u));
     }
@@ -824,7 +845,7 @@ app.MapPost("/_bot/telegram/{code}", async (HttpContext c, string code) =>
     {
         if (!db.TelegramCodes.TryGetValue(code, out var link) || link.Expires < DateTimeOffset.UtcNow) return Err(404, "not_found", "Unknown code");
         link.Username = Str(b, "username") ?? "telegram_user";
-        if (db.Users.GetValueOrDefault(link.UserId) is { } user) user.TelegramUsername = link.Username;
+        if (db.Users.GetValueOrDefault(link.UserId) is { } user) LinkTelegram(user, link.Username);
         Save();
         return Ok(new { ok = true });
     }
@@ -845,6 +866,7 @@ api.MapGet("/storage/breakdown", (HttpContext c) =>
         if (SignedIn(c) is { Error: { } e }) return e;
         var u = Caller(c)!;
         var files = db.Nodes.Values.Where(n => n.Owner == u.Id && n.Kind == "file").ToList();
+        var kept = files.Where(f => !InTrash(f)).ToList();
         string Category(NodeRec n) => (n.Mime ?? "") switch
         {
             var m when m.StartsWith("video/") => "videos",
@@ -857,7 +879,7 @@ api.MapGet("/storage/breakdown", (HttpContext c) =>
         return Ok(new
         {
             used_bytes = files.Sum(f => f.Size), quota_bytes = u.Quota, trash_bytes = files.Where(InTrash).Sum(f => f.Size),
-            categories = files.GroupBy(Category).Select(g => new { category = g.Key, bytes = g.Sum(f => f.Size), files = g.Count() }).ToList(),
+            categories = kept.GroupBy(Category).Select(g => new { category = g.Key, bytes = g.Sum(f => f.Size), files = g.Count() }).ToList(),
         });
     }
 });
@@ -875,7 +897,7 @@ api.MapGet("/admin/overview", (HttpContext c) =>
         {
             users = db.Users.Count, files = db.Nodes.Values.Count(n => n.Kind == "file"), storage_bytes = db.Nodes.Values.Sum(n => n.Size),
             views_today = db.Stats.Where(s => s.Day == today).Sum(s => s.Plays), downloads_today = db.Stats.Where(s => s.Day == today).Sum(s => s.Downloads),
-            earnings_today = 0, pending_withdrawals = pending.Count, pending_withdrawal_amount = pending.Sum(w => w.Amount),
+            earnings_today = Earnings(db.Stats.Where(s => s.Day == today).Sum(s => s.Views), db.Stats.Where(s => s.Day == today).Sum(s => s.Downloads)), pending_withdrawals = pending.Count, pending_withdrawal_amount = pending.Sum(w => w.Amount),
             open_reports = db.Reports.Count(r => r.Status == "open"),
         });
     }
@@ -1122,9 +1144,9 @@ sealed class UploadRec
 }
 
 sealed class GrantRec { public string Token { get; set; } = ""; public DateTimeOffset Expires { get; set; } }
-sealed class SessionRec { public string Token { get; set; } = ""; public string NodeId { get; set; } = ""; public bool Counted { get; set; } }
+sealed class SessionRec { public string Token { get; set; } = ""; public string NodeId { get; set; } = ""; public DateTimeOffset StartedAt { get; set; } public bool Counted { get; set; } }
 sealed class LinkCodeRec { public string UserId { get; set; } = ""; public DateTimeOffset Expires { get; set; } public string? Username { get; set; } }
-sealed class StatRec { public string Token { get; set; } = ""; public string Day { get; set; } = ""; public long Opens { get; set; } public long Plays { get; set; } public long Downloads { get; set; } }
+sealed class StatRec { public string Token { get; set; } = ""; public string Day { get; set; } = ""; public long Opens { get; set; } public long Plays { get; set; } public long Views { get; set; } public long Downloads { get; set; } }
 
 sealed class ReportRec
 {
