@@ -29,14 +29,23 @@ public sealed class ImagePane : FilePane
         var meta = await Task.Run(() => ImageMetadata.Parse(bytes), ct);
         var bitmap = new BitmapImage();
         bitmap.ImageOpened += (_, _) => DispatcherQueue.TryEnqueue(Fit);
-        bitmap.ImageFailed += (_, _) => _body.Content = VUi.Message("\uE91B", "This picture can't be shown here",
+        UIElement Undecodable() => VUi.Message("\uE91B", "This picture can't be shown here",
             "Windows has no decoder for this format. Its metadata is still listed, and the bytes are one click away.",
             ("View as Hex", () => Ctx.SetMode(ViewerMode.Hex)));
-        using (var stream = new MemoryStream(bytes))
-            await bitmap.SetSourceAsync(stream.AsRandomAccessStream());
-        _image.Source = bitmap;
-        _scroll.Content = _image;
-        _body.Content = _scroll;
+        bitmap.ImageFailed += (_, _) => _body.Content = Undecodable();
+        try
+        {
+            using (var stream = new MemoryStream(bytes))
+                await bitmap.SetSourceAsync(stream.AsRandomAccessStream());
+            _image.Source = bitmap;
+            _scroll.Content = _image;
+            _body.Content = _scroll;
+        }
+        catch (Exception)
+        {
+            // No decoder for the format: SetSourceAsync throws rather than raising ImageFailed.
+            _body.Content = Undecodable();
+        }
 
         var bar = new ViewerToolbar()
             .Add(VUi.Caption(bitmap.PixelWidth > 0 ? $"{bitmap.PixelWidth:N0} × {bitmap.PixelHeight:N0}" : ""))

@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml;
+using SeldaRia.Core.Util;
 
 namespace SeldaRia.Viewer;
 
@@ -13,7 +14,7 @@ public sealed class ModelPane : FilePane
 
     public ModelPane(ViewerContext ctx) : base(ctx, "Loading model") { }
 
-    protected override async Task<UIElement> BuildAsync(string path, CancellationToken ct)
+    protected override Task<UIElement> BuildAsync(string path, CancellationToken ct)
     {
         _web = new WebPane(new WebPaneOptions { AllowsExport = Ctx.AllowsExport, Scripts = true, FindBar = false });
         _web.ServeFolder(Path.GetDirectoryName(path)!);
@@ -21,8 +22,15 @@ public sealed class ModelPane : FilePane
         {
             if (message.StartsWith("error:")) Ctx.Ui(() => Ctx.Toast("Couldn't draw this model: " + message[6..], error: true));
         };
-        await _web.ShowHtmlAsync(Page(Path.GetFileName(path), Doc.Item.Ext), "model-viewer.html");
-        return _web;
+        // Not awaited: the page loads once the pane is on screen, which is after this returns.
+        _ = ShowAsync(Page(Path.GetFileName(path), Doc.Item.Ext));
+        return Task.FromResult<UIElement>(_web);
+    }
+
+    private async Task ShowAsync(string html)
+    {
+        try { await _web!.ShowHtmlAsync(html, "model-viewer.html"); }
+        catch (Exception ex) { Log.Warn("viewer", "model page: " + ex.Message); }
     }
 
     /// <summary>Which three.js loader reads each format, and what it is exported as.</summary>

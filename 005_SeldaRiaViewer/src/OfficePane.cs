@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using SeldaRia.Core.Util;
 using SeldaRia.UI;
 
 namespace SeldaRia.Viewer;
@@ -59,7 +60,8 @@ public sealed class OfficePane : FilePane
         {
             _web = new WebPane(new WebPaneOptions { AllowsExport = Ctx.AllowsExport });
             _web.ServeFolder(folder);
-            await _web.ShowHtmlAsync(html, "document.html");
+            // Not awaited: the page loads once the pane is on screen, which is after this returns.
+            _ = ShowAsync(html);
             return _web;
         }
         _preview = PreviewHandlerHost.TryCreate(path, ext);
@@ -76,6 +78,12 @@ public sealed class OfficePane : FilePane
             }
         };
         return _preview;
+    }
+
+    private async Task ShowAsync(string html)
+    {
+        try { await _web!.ShowHtmlAsync(html, "document.html"); }
+        catch (Exception ex) { Log.Warn("viewer", "document page: " + ex.Message); }
     }
 
     private UIElement SheetsView(List<Sheet> sheets)

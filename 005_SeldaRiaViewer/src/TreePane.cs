@@ -41,7 +41,12 @@ public sealed class TreePane : FilePane
         string? note = null;
         _root = await Task.Run(() => Parse(Doc.Kind, bytes, Doc.Item.Ext, out note), ct);
         foreach (var child in _root.Children) _tree.RootNodes.Add(Node(child));
-        if (_tree.RootNodes.Count == 1) _tree.RootNodes[0].IsExpanded = true;
+        if (_tree.RootNodes.Count == 1)
+        {
+            // Expanding isn't raised for a node opened in code, so its children are made first.
+            Fill(_tree.RootNodes[0]);
+            _tree.RootNodes[0].IsExpanded = true;
+        }
         _tree.Expanding += (_, e) => Fill(e.Node);
         _tree.SelectionChanged += (_, _) =>
             _path.Text = _tree.SelectedNode?.Content is Row { Node: var n } ? n.Path(Doc.Kind == ViewerKind.Xml) : "";
