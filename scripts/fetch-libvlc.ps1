@@ -7,7 +7,8 @@
   libVLC 4.0 build. LibVlcRuntime looks for them in the "libvlc" folder next to the program; the
   App project copies 004_SeldaRiaApp/libvlc there on build. No package registry serves libVLC 4,
   so this script takes the newest VideoLAN nightly for the machine's processor (or the archive
-  given with -Url) and unpacks the three parts into -Destination.
+  given with -Url) and unpacks the three parts into -Destination, with the archive's licence file
+  as COPYING.LIB.txt.
 
 .EXAMPLE
   pwsh scripts/fetch-libvlc.ps1
@@ -49,6 +50,11 @@ try {
     New-Item -ItemType Directory -Path $Destination | Out-Null
     Copy-Item (Join-Path $from 'libvlc.dll'), (Join-Path $from 'libvlccore.dll') $Destination
     Copy-Item -Recurse (Join-Path $from 'plugins') (Join-Path $Destination 'plugins')
+    # The archive's own licence text; the build ships it as Licenses/libVLC-COPYING.LIB.txt.
+    $licence = Get-ChildItem -Path $work -Recurse -File | Where-Object { $_.Name -like 'COPYING.LIB*' } | Select-Object -First 1
+    if (-not $licence) { $licence = Get-ChildItem -Path $work -Recurse -File | Where-Object { $_.Name -like 'COPYING*' } | Select-Object -First 1 }
+    if ($licence) { Copy-Item $licence.FullName (Join-Path $Destination 'COPYING.LIB.txt') }
+    else { Write-Warning 'The archive holds no licence file' }
     Write-Host "libVLC ($Arch) is in $Destination"
 }
 finally {

@@ -72,7 +72,8 @@ public static class Activation
                 case ExtendedActivationKind.Launch:
                     if (activation.Data is ILaunchActivatedEventArgs l)
                     {
-                        HandleArguments(SplitArguments(l.Arguments));
+                        // Unpackaged, Arguments is the whole command line, the program's own path first.
+                        HandleArguments(SplitArguments(l.Arguments).Skip(1));
                         return;
                     }
                     break;

@@ -58,7 +58,7 @@ public sealed class App : Application, IXamlMetadataProvider
             [new SeldaRia.Core.Media.MediaItem(item.Id, item.Name, item.Mime, null,
                 async ct => new SeldaRia.Core.Media.PlaybackStart(await item.ResolveUrl(ct)))],
             0,
-            new SeldaRia.Core.Media.PlayerOptions { AllowsRecording = options.AllowsExport });
+            new SeldaRia.Core.Media.PlayerOptions { AllowsRecording = options.AllowsExport, RememberPosition = Prefs.RememberPosition });
         // The window is activated before sync starts and before the launch activation is handled,
         // so opened links and files have a shell behind them.
         MainWindow = new MainWindow();
@@ -68,6 +68,10 @@ public sealed class App : Application, IXamlMetadataProvider
         // The player harness answers to the -debug flags its own comment names, and reads them itself.
         if (_args.Any(a => a.Equals("-debugMediaURL", StringComparison.OrdinalIgnoreCase) || a.Equals("-debugShareToken", StringComparison.OrdinalIgnoreCase)))
             Harness.Open("player");
+        // -debugHarness NAME and -debugSnapshots FOLDER take the argument after them.
+        string? After(string flag) => _args.SkipWhile(a => !a.Equals(flag, StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
+        if (After("-debugHarness") is { } harness) Harness.Open(harness);
+        if (After("-debugSnapshots") is { } folder) Snapshots.Start(MainWindow, folder);
     }
 
     /// 重复启动转来的激活：把主窗口提到前台再处理。

@@ -125,7 +125,8 @@ public static class LocalScanner
         return 0;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    // FILETIME is two DWORDs, so the native struct is 4-byte aligned: no padding before the times.
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct ByHandleFileInformation
     {
         public uint FileAttributes;
