@@ -376,7 +376,7 @@ public sealed class ApiClient : IDisposable
         // For each field, null leaves it out, IsClear sends JSON null, and a value sends that
         // value; expiry is always sent in UTC with a trailing Z.
         if (password is { } pw) obj["password"] = pw.IsClear ? null : pw.Value;
-        if (expiresAt is { } exp) obj["expires_at"] = exp.IsClear ? null : exp.Value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        if (expiresAt is { } exp) obj["expires_at"] = exp.IsClear ? null : exp.Value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         if (maxDownloads is { } max) obj["max_downloads"] = max.IsClear ? null : max.Value;
         return CallAsync<Node>("PATCH", "files/" + id + "/share", obj);
     }
