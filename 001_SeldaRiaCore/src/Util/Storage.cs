@@ -31,7 +31,7 @@ public sealed class FileSecretStore : ISecretStore
     public void Set(string name, string? value)
     {
         var path = Path.Combine(_folder, name);
-        if (value == null) { File.Delete(path); return; }
+        if (value == null) { if (File.Exists(path)) { File.Delete(path); } return; }
         Directory.CreateDirectory(_folder);
         File.WriteAllText(path, value);
     }
