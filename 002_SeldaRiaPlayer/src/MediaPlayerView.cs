@@ -965,9 +965,11 @@ public sealed class MediaPlayerView : UserControl
         // A counter is used rather than a flag because a new flyout can open before the old one
         // reports Closed.
         _openMenus++;
+        if (_openMenu == PlayerMenu.Cast)
+            RendererDiscovery.Shared.Changed -= RefreshMenu;
         _openMenu = kind;
         // The cast menu listens for renderer discovery only while it is open. MenuClosed unhooks
-        // it, as long as _openMenu is still Cast when that runs.
+        // it, or the next menu to open does so if it opens before the cast menu reports Closed.
         if (kind == PlayerMenu.Cast)
             RendererDiscovery.Shared.Changed += RefreshMenu;
         Poke();
