@@ -204,11 +204,11 @@ internal sealed partial class HttpMediaSource : IDisposable
                     // the fallback.
                     if (resp.Content.Headers.ContentRange?.Length is { } total)
                         Length = total;
-                    else if (resp.StatusCode == HttpStatusCode.OK
-                        && resp.Content.Headers.ContentLength is { } len)
+                    else if (resp.StatusCode == HttpStatusCode.OK)
                     {
                         // A server that ignores Range gives the whole file.
-                        Length = len;
+                        if (resp.Content.Headers.ContentLength is { } len)
+                            Length = len;
                         // A whole-file body at a non-zero offset would give the wrong bytes, so
                         // the open fails.
                         if (Position != 0)
