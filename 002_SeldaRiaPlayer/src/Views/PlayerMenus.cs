@@ -227,7 +227,7 @@ internal sealed class PlayerMenus
             // Maps the combo index back to a preset index using the same offset as when the list
             // was filled; picking "Custom" gives -1 and is ignored, as is re-picking the current
             // preset, so programmatic selection does not loop back into Update.
-            int sel = box.SelectedIndex, view = sel - (c.Settings.Equalizer.Preset == null ? 1 : 0);
+            int sel = box.SelectedIndex, view = sel - (eq.Preset == null ? 1 : 0);
             if (view < 0 || view >= names.Count || view == c.Settings.Equalizer.Preset) return;
             c.Update(x => x with { Equalizer = EqualizerSettings.FromPreset(view) });
             c.Flash("Equalizer: " + names[view], "\uE9E9");
