@@ -158,9 +158,11 @@ internal sealed class SeekBar : Grid
         // Stored as height over width. For example, 1080 / 1920 = 0.5625, which matches the
         // default. Zero-sized tracks keep the previous value.
         if (video is not null && video.Width > 0 && video.Height > 0) _thumbAspect = (double)video.Height / video.Width;
-        // Chapters are redrawn only when a different list instance is passed. Mutating the same
-        // list in place is not picked up.
-        if (!ReferenceEquals(_chapters, chapters)) { _chapters = chapters; DrawChapters(); }
+        // Chapters are redrawn when a different list instance is passed, or when ticks are still
+        // missing once the duration is known. Mutating the same list in place is not picked up.
+        if (!ReferenceEquals(_chapters, chapters)
+            || (_duration > 0 && chapters.Count > 1 && _chapterLayer.Children.Count == 0))
+        { _chapters = chapters; DrawChapters(); }
         Layout();
     }
 
