@@ -139,11 +139,13 @@ public static class Dialogs
         return await ShowAsync(d) == ContentDialogResult.Primary ? box.Text.Trim() : null;
     }
 
-    /// <summary>Run <paramref name="action"/> and keep the dialog open if it fails, surfacing the
-    /// error under the controls — the "inline error on blur" pattern, extended to primary action.</summary>
+    /// <summary>Run <paramref name="action"/> and, given an error line, keep the dialog open if it fails, surfacing the
+    /// error under the controls — the "inline error on blur" pattern, extended to primary action.
+    /// Without an error line the dialog closes and the error is shown in an alert afterwards.</summary>
     public static async Task<bool> RunAsync(ContentDialog dialog, Func<Task> action, TextBlock? errorLine = null)
     {
         var ok = false;
+        Exception? failed = null;
         // The deferral holds the dialog open until the action finishes, so a failure can cancel
         // closing.
         dialog.PrimaryButtonClick += async (sender, args) =>
@@ -155,13 +157,13 @@ public static class Dialogs
             try { await action(); ok = true; }
             catch (Exception e)
             {
-                args.Cancel = true;
-                if (errorLine != null) Ui.ShowError(errorLine, e is ApiException ? e.Message : e.Message);
-                else _ = ErrorAsync(dialog.XamlRoot, e);
+                if (errorLine != null) { args.Cancel = true; Ui.ShowError(errorLine, e is ApiException ? e.Message : e.Message); }
+                else failed = e;
             }
             finally { dialog.IsPrimaryButtonEnabled = true; deferral.Complete(); }
         };
         await ShowAsync(dialog);
+        if (failed != null) await ErrorAsync(dialog.XamlRoot, failed);
         // True only when the action completed without throwing; closing via Cancel leaves it
         // false.
         return ok;
