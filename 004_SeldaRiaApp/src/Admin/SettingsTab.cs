@@ -105,12 +105,12 @@ internal sealed class SettingsTab : AdminTab
     /// <summary>
     /// Accepts a comma as the decimal separator by turning it into a dot, so "1,5" and "1.5" both
     /// give 1_500_000. Negative or unparsable input yields null. Digits past the sixth decimal are
-    /// rounded away, and a value too large for long throws instead of returning null.
+    /// rounded away, and a value too large for long also yields null.
     /// </summary>
     private static long? Micros(string text)
         => decimal.TryParse(text.Trim().Replace(',', '.'),
             System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture,
-            out var v) && v >= 0 ? (long)Math.Round(v * 1_000_000m) : null;
+            out var v) && v >= 0 && v <= long.MaxValue / 1_000_000m ? (long)Math.Round(v * 1_000_000m) : null;
 
     /// <summary>
     /// Whole numbers only: "3.5", "-1" and empty input yield null, which SaveAsync reports as
