@@ -52,16 +52,16 @@ public sealed class DetailsPane : UserControl
 
     public void Show(IReadOnlyList<Node> selected, Route route, IReadOnlyList<Crumb> crumbs, string folderId)
     {
-        // Every call bumps the version, even one that returns early. Pending location lookups
-        // compare against it so that a late result never lands in a panel built for another
-        // selection.
+        // Every call that rebuilds the panel bumps the version; a refresh that keeps the panel
+        // leaves it as it was. Pending location lookups compare against it so that a late result
+        // never lands in a panel built for another selection.
         var version = ++_version;
         if (selected.Count == 1)
         {
             var key = $"{ApiJson.Encode(selected[0])}{route is Route.Trash}";
             // The key pairs the item's full encoded state with the trash flag, so the same item
             // moving into or out of the trash still rebuilds the panel.
-            if (_shownId == selected[0].Id && _shownJson == key) return; // a refresh, changing nothing
+            if (_shownId == selected[0].Id && _shownJson == key) { --_version; return; } // a refresh, changing nothing
             _shownId = selected[0].Id;
             _shownJson = key;
             _stack.Children.Clear();
