@@ -149,7 +149,8 @@ sealed class LinkSettingsView : UserControl
         var expires = s?.ExpiresAt ?? DateTimeOffset.Now.AddDays(7);
         // An expiry that has passed or falls within the next hour opens as a week from now
         // instead, and only a stored value is converted to local time for the pickers.
-        var local = expires <= DateTimeOffset.Now.AddHours(1) ? DateTimeOffset.Now.AddDays(7) : expires.ToLocalTime();
+        var replaced = expires <= DateTimeOffset.Now.AddHours(1);
+        var local = replaced ? DateTimeOffset.Now.AddDays(7) : expires.ToLocalTime();
         _date.Date = local.Date;
         // The picker steps by 5 minutes, so the minute is rounded down to match it. For example,
         // 14:37 shows as 14:35.
@@ -160,8 +161,8 @@ sealed class LinkSettingsView : UserControl
 
         // This is taken from the pickers rather than from the stored value, so an unchanged expiry
         // compares equal to itself after the 5-minute rounding. It stays null when no expiry is
-        // stored.
-        _initialExpiry = s?.ExpiresAt is { } at ? ChosenExpiry() : null;
+        // stored, or when the pickers open on a week from now instead of the stored value.
+        _initialExpiry = s?.ExpiresAt != null && !replaced ? ChosenExpiry() : null;
 
         _resetting = false;
         Changed();
