@@ -85,9 +85,11 @@ public static class PremiumDialog
         {
             var user = _model.User;
             bool isPremium = user?.IsPremium == true;
-            // Build runs again whenever AppModel.User changes. _perks and _prices are reused, so
-            // clearing _body first detaches them before they are added back.
+            // Build runs again whenever AppModel.User changes. _perks, _prices and _refreshNote are
+            // reused, so they are taken off their old parents before they are added back.
             _body.Children.Clear();
+            Unparent(_perks);
+            Unparent(_refreshNote);
 
             var crown = Cards.PremiumTile(72).With(b => b.HorizontalAlignment = HorizontalAlignment.Center);
             var header = VStack(10, crown,
@@ -112,6 +114,16 @@ public static class PremiumDialog
                 _body.Children.Add(GetInApps());
             }
             _body.Children.Add(Footer());
+        }
+
+        private static void Unparent(FrameworkElement el)
+        {
+            switch (el.Parent)
+            {
+                case Microsoft.UI.Xaml.Controls.Panel p: p.Children.Remove(el); break;
+                case Border b: b.Child = null; break;
+                case ContentControl c: c.Content = null; break;
+            }
         }
 
         private static UIElement StatusCard(User user)
