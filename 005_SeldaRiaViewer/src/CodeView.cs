@@ -113,7 +113,7 @@ public sealed class CodeView : UserControl
         get => _lineNumbers;
         // The gutter width changes with visibility, so existing rows are resized as well as
         // rebound.
-        set { _lineNumbers = value; UpdateGutter(); _rows.Refresh(); }
+        set { _lineNumbers = value; if (_wrap) Rebuild(); else UpdateGutter(); _rows.Refresh(); }
     }
 
     public double FontSize2
