@@ -460,9 +460,9 @@ public sealed class HexPane : PaneBase
         if (row < 0) { return null; }
         double c = (x - Pad) / _charWidth;
         int? i = null;
-        // The ASCII column starts half a character early, and the position is rounded to the
-        // nearest character index.
-        if (c >= AsciiStart - 0.5) { i = (int)Math.Floor(c - AsciiStart + 0.5); }
+        // The ASCII column starts half a character early, and the position is floored to the
+        // character it falls in.
+        if (c >= AsciiStart - 0.5) { i = (int)Math.Floor(c - AsciiStart); }
         else if (c >= HexStart - 1)
         {
             // A hex click goes to the first byte whose pair plus half the following gap lies to
