@@ -13,6 +13,13 @@ public static class NumberFormat
     {
         // Strip quoted literals, brackets, escapes; lowercase.
         string fmt = Regex.Replace(code, "\"[^\"]*\"|\\[[^\\]]*\\]|\\\\.", "").ToLowerInvariant();
+        // An elapsed-hours marker such as [h] shows the whole duration in hours rather than a time of day.
+        if ((id == 46 || Regex.IsMatch(code, @"\[[hH]+\]")) && v is >= 0 and < 2_958_466)
+        {
+            long secs = (long)Math.Round(v * 86400);
+            string hm = (secs / 3600).ToString(CultureInfo.InvariantCulture) + ":" + (secs / 60 % 60).ToString("00", CultureInfo.InvariantCulture);
+            return id == 46 || fmt.Contains('s') ? hm + ":" + (secs % 60).ToString("00", CultureInfo.InvariantCulture) : hm;
+        }
         // A date is recognised by a built-in id or by d/y, or by m alongside h or s so that a
         // plain m is not taken as minutes alone.
         bool looksDate = DateIds.Contains(id) || ((Regex.IsMatch(fmt, "[dy]") || (fmt.Contains('m') && Regex.IsMatch(fmt, "[hs]"))) && !fmt.Contains("general"));
