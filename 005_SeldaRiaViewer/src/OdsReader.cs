@@ -18,7 +18,7 @@ public static class OdsReader
         var numbers = new List<int>();
         // These are per-cell and per-row state; the repeat counts are reset at each row or cell
         // start.
-        int maxCol = 0, rowNum = 0, rowRepeat = 1, cellRepeat = 1, inP = 0;
+        int maxCol = 0, rowNum = 0, rowRepeat = 1, cellRepeat = 1, inP = 0, annStart = 0;
         var cells = new List<string>();
         string? cellValue = null;
         var text = new StringBuilder();
@@ -62,6 +62,7 @@ public static class OdsReader
                         // Space runs are capped at 100 characters per element.
                         case "text:s" when inP > 0: text.Append(' ', int.TryParse(OfficeXml.Attr(p, "text:c"), out int sp) ? Math.Min(sp, 100) : 1); break;
                         case "text:tab" when inP > 0: text.Append('\t'); break;
+                        case "office:annotation": annStart = text.Length; break;
                     }
                     break;
                 case XmlNodeType.Text:
@@ -71,6 +72,7 @@ public static class OdsReader
                     switch (p.Name)
                     {
                         case "text:p": inP--; break;
+                        case "office:annotation": text.Length = Math.Min(annStart, text.Length); break;
                         case "table:table-cell" or "table:covered-table-cell":
                             {
                                 string s = cellValue ?? text.ToString();
