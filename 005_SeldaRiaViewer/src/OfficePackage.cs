@@ -189,7 +189,7 @@ public static class DocReader
         var plain = new System.Text.StringBuilder();
         bool tbl = false;
 
-        foreach (string raw in text.Split('\n'))
+        foreach (string raw in Lines(text))
         {
             if (raw.Contains('\a'))
             {
@@ -201,7 +201,7 @@ public static class DocReader
 
                 var cells = raw.Split('\a').ToList();
 
-                // Trailing empty cells, such as the one left by the row-end mark, are removed, but
+                // Trailing empty cells, such as the one left by the last cell mark, are removed, but
                 // at least one cell is kept.
                 while (cells.Count > 1 && cells[^1].Length == 0)
                     cells.RemoveAt(cells.Count - 1);
@@ -235,6 +235,43 @@ public static class DocReader
 
         return new(html.ToString(), plain.ToString(),
             "Word 97–2003 document: text and tables only (no formatting or pictures).");
+    }
+
+    /// <summary>
+    /// Splits text into lines; a cell mark right after another ends a table row, and paragraph
+    /// marks inside a row stay in the cell as line breaks.
+    /// </summary>
+    private static List<string> Lines(string text)
+    {
+        var lines = new List<string>();
+        var cur = new System.Text.StringBuilder();
+        bool inRow = false;
+
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+
+            if (c == '\n' && inRow)
+            {
+                cur.Append('\u2028');
+            }
+            else if (c == '\n' || (c == '\a' && inRow && text[i - 1] == '\a'))
+            {
+                lines.Add(cur.ToString());
+                cur.Clear();
+                inRow = false;
+            }
+            else
+            {
+                cur.Append(c);
+
+                if (c == '\a')
+                    inRow = true;
+            }
+        }
+
+        lines.Add(cur.ToString());
+        return lines;
     }
 
     /// <summary>
