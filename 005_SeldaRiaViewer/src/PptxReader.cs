@@ -195,6 +195,8 @@ public static class PptxReader
                         if (inGrpSpPr) { grp[0] = Ui(OfficeXml.Attr(p, "x")); grp[1] = Ui(OfficeXml.Attr(p, "y")); }
                         else if (inSpPr) xfrm = [Ui(OfficeXml.Attr(p, "x")), Ui(OfficeXml.Attr(p, "y")), 0, 0]; break;
                     case "a:ext":
+                        // An extension list's a:ext carries no size and leaves the box as it is.
+                        if (OfficeXml.Attr(p, "cx") == null) break;
                         if (inGrpSpPr) { grp[2] = Ui(OfficeXml.Attr(p, "cx")); grp[3] = Ui(OfficeXml.Attr(p, "cy")); }
                         else if (inSpPr && xfrm != null) { xfrm[2] = Ui(OfficeXml.Attr(p, "cx")); xfrm[3] = Ui(OfficeXml.Attr(p, "cy")); } break;
                     case "a:chOff": if (inGrpSpPr) { grp[4] = Ui(OfficeXml.Attr(p, "x")); grp[5] = Ui(OfficeXml.Attr(p, "y")); } break;
@@ -205,7 +207,7 @@ public static class PptxReader
                         // are ignored.
                         if (inBg) { if (background == null) background = v; }
                         else if (inRPr) rColor = v;
-                        else if (inSpPr && !inLn && inShape) fill = v;
+                        else if (inSpPr && !inLn && inShape && fill == null) fill = v;
                         break;
                     }
                     case "a:blip":
