@@ -165,7 +165,7 @@ public static class SubtitleParser
             }
             var text = Regex.Replace(l, @"\[[^\]]*\]", "").Trim();
             foreach (Match tag in tags)
-                if (Time(tag.Groups[1].Value) is { } at) raw.Add((at, text));
+                if (Time(Regex.Replace(tag.Groups[1].Value, @"^(\d+:\d+):(\d+)$", "$1.$2")) is { } at) raw.Add((at, text));
         }
         // Sorting is needed because repeated-timestamp lines put entries out of order; each end
         // time is taken from the next start.
