@@ -132,13 +132,17 @@ public static class TextEncodingDetector
         {
             // Ignore a cut multibyte sequence at the very end of the sample.
             int len = b.Length;
-            // Dropping two bytes keeps a sequence truncated by the 64 KiB cut from failing the
-            // strict decode; short samples are decoded whole.
-            if (len > 16)
-                len -= 2;
+            // Dropping up to three trailing bytes, only when the whole sample fails, keeps a
+            // sequence truncated by the 64 KiB cut from failing the strict decode; short samples
+            // are decoded whole.
+            int maxDrop = len > 16 ? 3 : 0;
             // String, not byte counting: CJK and Cyrillic must outweigh accented Latin, or it
             // wins simply by having more (wrong) bytes to decode.
-            s = e.GetString(b[..len]);
+            for (int drop = 0; ; drop++)
+            {
+                try { s = e.GetString(b[..(len - drop)]); break; }
+                catch when (drop < maxDrop) { }
+            }
         }
         catch { return double.MinValue; }
         double score = 0; int prevKind = 0;
