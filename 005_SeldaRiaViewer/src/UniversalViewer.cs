@@ -237,6 +237,7 @@ public sealed class UniversalViewer : UserControl
             items.Add(("View as Hex", () => SetMode(ViewerMode.Hex)));
             _content.Content = VUi.Message(kind == ViewerKind.Video ? "\uE714" : "\uE8D6",
                 "Opens in the player", "Video and audio play in the SeldaRia player.", items.ToArray());
+            if (_showInfo) _infoHost.Content = BuildInfo();
             return;
         }
 
@@ -249,6 +250,7 @@ public sealed class UniversalViewer : UserControl
                 $"Showing it as {ViewerKinds.Title(kind)} reads the whole file first, which can take a while and use a lot of memory.",
                 ("Open Anyway", () => { _openAnyway.Add(doc.Item.Id); ShowPane(); }),
                 ("Show as Hex", () => SetMode(ViewerMode.Hex)));
+            if (_showInfo) _infoHost.Content = BuildInfo();
             return;
         }
 
