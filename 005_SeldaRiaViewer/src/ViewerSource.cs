@@ -102,6 +102,9 @@ public sealed class ViewerSource
         {
             // Content-Range carries the total even on an answer to a bytes=0-0 probe.
             using var res = await SendRangeAsync(url, 0, 0, retry: true, ct).ConfigureAwait(false);
+            // An error reply's body says nothing about the file, so the size is reported as
+            // unknown and left uncached for a later probe.
+            if (!res.IsSuccessStatusCode && res.StatusCode != HttpStatusCode.RequestedRangeNotSatisfiable) return 0;
             // If the server ignores the range, ContentLength is the whole body and still gives the
             // size; 0 means the size is unknown.
             size = res.Content.Headers.ContentRange?.Length ?? res.Content.Headers.ContentLength ?? 0;
