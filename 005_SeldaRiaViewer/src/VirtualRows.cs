@@ -209,9 +209,15 @@ public sealed class VirtualRows : UserControl
         _hbar.Visibility = maxH > 1 ? Visibility.Visible : Visibility.Collapsed;
         // A viewport that grew or content that shrank can leave the offset past the new maximum;
         // it is pulled back here.
-        if (_hOffset > maxH) _hOffset = maxH;
+        var pulledBack = _hOffset > maxH;
+        if (pulledBack)
+        {
+            _hOffset = maxH;
+            foreach (var row in _pool) Canvas.SetLeft(row, -_hOffset);
+        }
         _hbar.Value = _hOffset;
         _syncing = false;
+        if (pulledBack) HorizontalScrolled?.Invoke(_hOffset);
     }
 
     // ---- pool / paint ------------------------------------------------------
