@@ -345,6 +345,7 @@ public sealed class WebPane : UserControl
         if (_servedFolder is not null)
         {
             var root = Path.GetFullPath(_servedFolder);
+            if (!root.EndsWith(Path.DirectorySeparatorChar)) root += Path.DirectorySeparatorChar;
             // Combining then normalising collapses ".." segments, so the StartsWith check below
             // sees the real target and refuses paths that climb out of the served folder.
             var file = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
