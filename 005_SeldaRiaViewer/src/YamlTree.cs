@@ -129,9 +129,10 @@ public sealed class YamlTree {
     private static int Balance(string s) {
         int depth = 0;
         char quote = '\0';
-        foreach (char c in s) {
+        for (int i = 0; i < s.Length; i++) {
+            char c = s[i];
             if (quote != '\0') { if (c == quote) quote = '\0'; continue; }
-            if (c is '"' or '\'') quote = c;
+            if ((c is '"' or '\'') && (i == 0 || " :[{,".Contains(s[i - 1]))) quote = c;
             else if (c is '[' or '{') depth++;
             else if (c is ']' or '}') depth--;
         }
@@ -151,6 +152,9 @@ public sealed class YamlTree {
                 _pos++;
                 node.Add(_pos < _lines.Count && _lines[_pos].Indent > indent
                     ? ParseNode(name, _lines[_pos].Indent) : new TreeNode(name, TreeKind.Null, "null"));
+            } else if (rest.StartsWith('|') || rest.StartsWith('>')) {
+                _pos++;
+                node.Add(new TreeNode(name, TreeKind.String, BlockScalar(rest, indent, line.Number)));
             } else {
                 int spaces = line.Text.Length - rest.Length;
                 // The item's text is rewritten in place as if it started at its own column, so "-
@@ -279,6 +283,7 @@ public sealed class YamlTree {
             while (true) {
                 SkipWs(s, ref p);
                 if (p >= s.Length) throw new TreeParseException("Unterminated [");
+                if (s[p] == '}') throw new TreeParseException("Unexpected }");
                 if (s[p] == ']') { p++; return seq; }
                 seq.Add(Flow(seq.Children.Count.ToString(), s, ref p));
                 SkipWs(s, ref p);
@@ -292,6 +297,7 @@ public sealed class YamlTree {
             while (true) {
                 SkipWs(s, ref p);
                 if (p >= s.Length) throw new TreeParseException("Unterminated {");
+                if (s[p] == ']') throw new TreeParseException("Unexpected ]");
                 if (s[p] == '}') { p++; return map; }
                 string name = FlowScalar(s, ref p, isKey: true);
                 SkipWs(s, ref p);
