@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using SeldaRia.Core.Api;
@@ -93,6 +94,12 @@ public class ApiClientTests(StubServer server)
         var node = await server.TransfersFor(owner).UploadAndWaitAsync(UploadSource.FromFile(local), null);
         var token = (await owner.ShareAsync(node.Id))!.ShareToken!;
         await owner.UpdateShareAsync(node.Id, password: new ShareField<string>(false, "open sesame"));
+        // An expiry set under a Buddhist-calendar culture still reaches the server as that date.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        var expires = DateTimeOffset.UtcNow.AddDays(10);
+        try { Assert.Equal(expires.Year, (await owner.UpdateShareAsync(node.Id, expiresAt: new ShareField<DateTimeOffset>(false, expires)))!.Share!.ExpiresAt!.Value.Year); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         var visitor = server.Client();
         var locked = await Assert.ThrowsAsync<ApiException>(() => visitor.SharedAsync(token));

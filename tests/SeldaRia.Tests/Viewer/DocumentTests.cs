@@ -125,7 +125,7 @@ public class DocumentTests
 
         var ods = Files.Zip("book.ods", ("content.xml",
             "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\">" +
-            "<office:body><office:spreadsheet><table:table table:name=\"Sheet A\"><table:table-row><table:table-cell office:value-type=\"string\"><text:p>x</text:p></table:table-cell>" +
+            "<office:body><office:spreadsheet><table:table table:name=\"Sheet A\"><table:table-row><table:table-cell office:value-type=\"string\"><office:annotation><text:p>a comment</text:p></office:annotation><text:p>x</text:p></table:table-cell>" +
             "<table:table-cell office:value-type=\"float\" office:value=\"7\"><text:p>7</text:p></table:table-cell></table:table-row></table:table></office:spreadsheet></office:body></office:document-content>"));
         var odsSheet = Assert.Single(OdsReader.Read(new OfficeZip(ods, null)));
         Assert.Equal("Sheet A", odsSheet.Name);
@@ -140,12 +140,15 @@ public class DocumentTests
         var pptx = Files.Zip("deck.pptx",
             ("ppt/presentation.xml", $"<p:presentation xmlns:p=\"{p}\" xmlns:r=\"{R}\"><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId2\"/></p:sldIdLst><p:sldSz cx=\"9144000\" cy=\"6858000\"/></p:presentation>"),
             ("ppt/_rels/presentation.xml.rels", Rels(("rId2", "slides/slide1.xml"))),
-            ("ppt/slides/slide1.xml", $"<p:sld xmlns:p=\"{p}\" xmlns:a=\"{a}\"><p:cSld><p:spTree><p:sp><p:spPr><a:xfrm><a:off x=\"914400\" y=\"914400\"/><a:ext cx=\"4572000\" cy=\"914400\"/></a:xfrm></p:spPr>" +
+            ("ppt/slides/slide1.xml", $"<p:sld xmlns:p=\"{p}\" xmlns:a=\"{a}\"><p:cSld><p:spTree><p:sp><p:spPr><a:xfrm><a:off x=\"914400\" y=\"914400\"/><a:ext cx=\"4572000\" cy=\"914400\"/></a:xfrm>" +
+                "<a:solidFill><a:srgbClr val=\"FF0000\"/></a:solidFill><a:effectLst><a:outerShdw><a:srgbClr val=\"000000\"/></a:outerShdw></a:effectLst><a:extLst><a:ext uri=\"{1}\"/></a:extLst></p:spPr>" +
                 "<p:txBody><a:p><a:r><a:t>Quarterly plan</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>"));
         var deck = PptxReader.Read(new OfficeZip(pptx, null));
         var slide = Assert.Single(deck.Slides);
         var shape = Assert.Single(slide.Shapes);
         Assert.Equal("Quarterly plan", shape.Paragraphs[0].Runs[0].Text);
+        Assert.Equal(0.5f, shape.W);
+        Assert.Contains("FF0000", shape.Fill, StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Quarterly plan", deck.Html());
     }
 
@@ -153,7 +156,7 @@ public class DocumentTests
     public void LegacyWordDocumentIsReadThroughCfb()
     {
         TextEncodingDetector.Register();
-        var text = "Old memo text\r";
+        var text = "Old memo text\rA\aB\a\aC\aD\a\a";
         var main = new byte[1024];
         BinaryPrimitives.WriteUInt16LittleEndian(main, 0xA5EC);
         BinaryPrimitives.WriteInt32LittleEndian(main.AsSpan(24), 512);
@@ -168,6 +171,7 @@ public class DocumentTests
         Assert.True(Cfb.IsCfb(bytes));
         var page = DocReader.Read(new Cfb(bytes));
         Assert.Contains("Old memo text", page.Text);
+        Assert.Contains("<tr><td>A</td><td>B</td></tr><tr><td>C</td><td>D</td></tr>", page.Html);
     }
 
     [Fact]

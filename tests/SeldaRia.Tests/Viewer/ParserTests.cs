@@ -90,6 +90,9 @@ public class ParserTests
         Assert.Equal("1,234.50", NumberFormat.Format(1234.5, 4, ""));
         Assert.Equal("50%", NumberFormat.Format(0.5, 9, ""));
         Assert.Equal(new DateTime(2024, 3, 5).ToString("d", System.Globalization.CultureInfo.CurrentCulture), NumberFormat.Format(45356, 164, "yyyy-mm-dd"));
+        // Elapsed hours run past a day instead of showing a time of day.
+        Assert.Equal("26:30:00", NumberFormat.Format(26.5 / 24, 46, ""));
+        Assert.Equal("26:30", NumberFormat.Format(26.5 / 24, 164, "[h]:mm"));
     }
 
     [Fact]
@@ -103,6 +106,9 @@ public class ParserTests
         Assert.Single(vtt);
         Assert.Equal("align:start", vtt[0].Settings);
         Assert.Contains("VTT", name, StringComparison.OrdinalIgnoreCase);
+        // LRC's mm:ss:xx form is minutes, seconds and hundredths.
+        var (_, lrc, _) = SubtitleParser.Parse("[01:02:50]First\n[01:05:00]Second\n", "lrc");
+        Assert.Equal((62.5, 65.0), (lrc[0].Start, lrc[0].End));
     }
 
     [Fact]
@@ -119,6 +125,12 @@ public class ParserTests
 
         var yaml = YamlTree.Parse("name: Ann\nlist:\n  - 1\n  - 2\n");
         Assert.Equal(2, yaml.Children.First(c => c.Key == "list").Children.Count);
+        // A block scalar as a sequence item, an apostrophe in a flow item, and a stray closing
+        // brace, which is kept as text.
+        var items = YamlTree.Parse("notes:\n  - |\n    one\n    two\ntags: [don't, x]\nbad: [a, }]\nlast: 1\n");
+        Assert.Equal("one\ntwo\n", items.Children[0].Children[0].Value);
+        Assert.Equal(["notes", "tags", "bad", "last"], items.Children.Select(c => c.Key));
+        Assert.Equal((TreeKind.Array, TreeKind.String), (items.Children[1].Kind, items.Children[2].Kind));
 
         var plist = PlistTree.Parse("<?xml version=\"1.0\"?><plist version=\"1.0\"><dict><key>Name</key><string>App</string><key>Count</key><integer>3</integer></dict></plist>"u8.ToArray(), out var format);
         Assert.Contains("XML", format, StringComparison.OrdinalIgnoreCase);
