@@ -3,9 +3,9 @@
   Downloads a libVLC 4 build for Windows and unpacks it where the player loads it from.
 
 .DESCRIPTION
-  The player (002_SeldaRiaPlayer) needs libvlc.dll, libvlccore.dll and the plugins folder of a
+  The player (SeldaRia.Player) needs libvlc.dll, libvlccore.dll and the plugins folder of a
   libVLC 4.0 build. LibVlcRuntime looks for them in the "libvlc" folder next to the program; the
-  App project copies 004_SeldaRiaApp/libvlc there on build. No package registry serves libVLC 4,
+  App project copies SeldaRia.App/libvlc there on build. No package registry serves libVLC 4,
   so this script takes the newest VideoLAN nightly for the machine's processor (or the archive
   given with -Url) and unpacks the three parts into -Destination, with the archive's licence file
   as COPYING.LIB.txt.
@@ -19,7 +19,7 @@ param(
     [ValidateSet('x64', 'arm64')]
     [string] $Arch = $(if ($env:PROCESSOR_ARCHITECTURE -eq 'ARM64') { 'arm64' } else { 'x64' }),
     [string] $Url,
-    [string] $Destination = (Join-Path $PSScriptRoot '..\004_SeldaRiaApp\libvlc')
+    [string] $Destination = (Join-Path $PSScriptRoot '..\SeldaRia.App\libvlc')
 )
 $ErrorActionPreference = 'Stop'
 
