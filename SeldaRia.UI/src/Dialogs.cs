@@ -157,7 +157,7 @@ public static class Dialogs
             try { await action(); ok = true; }
             catch (Exception e)
             {
-                if (errorLine != null) { args.Cancel = true; Ui.ShowError(errorLine, e is ApiException ? e.Message : e.Message); }
+                if (errorLine != null) { args.Cancel = true; Ui.ShowError(errorLine, e.Message); }
                 else failed = e;
             }
             finally { dialog.IsPrimaryButtonEnabled = true; deferral.Complete(); }

@@ -1,4 +1,3 @@
-using SeldaRia.Core.Api;
 using SeldaRia.Core.Util;
 using SeldaRia.UI;
 using Microsoft.UI;
@@ -113,11 +112,9 @@ public abstract class PaneBase : UserControl, IViewerPane
     /// <summary>The "Couldn't open this file" screen, with the two ways out that always exist: try again, or look at the bytes.</summary>
     protected void ShowError(string title, Exception e, Action retry)
     {
-        // Both branches give e.Message, so every exception's message reaches the screen.
-        var reason = e is ViewerException or ApiException ? e.Message : e.Message;
         // The full exception goes only to the log; the screen shows just the message.
         Log.Warn("viewer", $"{Doc.Item.Name}: {title}: {e}");
-        Content = VUi.Message("\uE7BA", title, reason,
+        Content = VUi.Message("\uE7BA", title, e.Message,
             ("Try Again", retry),
             ("View as Hex", () => Ctx.SetMode(ViewerMode.Hex)));
     }
