@@ -116,7 +116,7 @@ public sealed class CodeView : UserControl
         set { _lineNumbers = value; if (_wrap) Rebuild(); else UpdateGutter(); _rows.Refresh(); }
     }
 
-    public double FontSize2
+    public double CodeFontSize
     {
         get => _fontSize;
         set

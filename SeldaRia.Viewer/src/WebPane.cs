@@ -47,7 +47,7 @@ public sealed class WebPane : UserControl
     private double _zoom = 1;
 
     public event Action<Uri>? Navigated;
-    public event Action? Loaded2;
+    public event Action? PageLoaded;
     public event Action<string>? Message;
     public Func<string, WebResource?>? Resolver { get; set; }
     public Func<string, string, string>? HtmlFilter { get; set; }
@@ -132,7 +132,7 @@ public sealed class WebPane : UserControl
             catch { c.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All); }
             c.WebResourceRequested += OnResourceRequested;
             c.NavigationStarting += OnNavigationStarting;
-            c.NavigationCompleted += (_, _) => { Loaded2?.Invoke(); };
+            c.NavigationCompleted += (_, _) => { PageLoaded?.Invoke(); };
             c.NewWindowRequested += (_, e) =>
             {
                 // Pop-ups never open inside the app; a user-initiated web or mail link goes to the

@@ -57,7 +57,7 @@ public static class SyncHarness
             Btn("Reset everything", () => SyncService.Engine?.ResetAll()),
         }) actions.Children.Add(button);
 
-        var left = Ui.VStack(12,
+        var engineView = Ui.VStack(12,
             Ui.SectionLabel("Engine"),
             Ui.Panel(state),
             Ui.SectionLabel("Actions"),
@@ -104,8 +104,8 @@ public static class SyncHarness
 
         // Sync settings on the left, the engine view on the right.
         var view = new SyncSettingsView();
-        var left2 = new ScrollViewer { Content = view, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 12, 0) };
-        var right = new ScrollViewer { Content = left, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        var left = new ScrollViewer { Content = view, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 12, 0) };
+        var right = new ScrollViewer { Content = engineView, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Grid.SetColumn(right, 1);
         window.Body = new Grid
         {
@@ -116,7 +116,7 @@ public static class SyncHarness
                 new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
                 new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }
             },
-            Children = { left2, right }
+            Children = { left, right }
         };
 
         // Refresh runs on engine changes and once a second, so values the engine doesn't announce,

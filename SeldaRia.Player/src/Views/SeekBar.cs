@@ -153,7 +153,7 @@ internal sealed class SeekBar : Grid
     {
         _position = position;
         _duration = duration ?? 0;
-        _ab2 = ab;
+        _abPoints = ab;
         _canSeek = canSeek; _hasVideo = hasVideo;
         // Stored as height over width. For example, 1080 / 1920 = 0.5625, which matches the
         // default. Zero-sized tracks keep the previous value.
@@ -170,7 +170,7 @@ internal sealed class SeekBar : Grid
     public void ThumbnailsChanged() => UpdateHover();
 
     private double _position, _duration;
-    private (double?, double?) _ab2;
+    private (double?, double?) _abPoints;
     private bool _hasVideo;
     private double? _hoverX;
     private double? _scrub;          // ドラッグ中の位置。null=通常
@@ -208,11 +208,11 @@ internal sealed class SeekBar : Grid
         // Subtracting 7 (half the 14 px knob) centres it on the progress point.
         _knob.RenderTransform = new Microsoft.UI.Xaml.Media.TranslateTransform { X = w * frac - 7 };
 
-        if (_duration > 0 && _ab2.Item1 is { } a)
+        if (_duration > 0 && _abPoints.Item1 is { } a)
         {
             // With only A set, B falls back to A. The range then collapses to the 2 px minimum
             // width and acts as a marker.
-            double b = _ab2.Item2 ?? a;
+            double b = _abPoints.Item2 ?? a;
             _ab.Visibility = Visibility.Visible;
             _ab.Width = Math.Max(2, (b - a) / _duration * w);
             _ab.Height = focused ? 10 : 8;
