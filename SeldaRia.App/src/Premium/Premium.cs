@@ -122,7 +122,6 @@ public static class PremiumDialog
             {
                 case Microsoft.UI.Xaml.Controls.Panel p: p.Children.Remove(el); break;
                 case Border b: b.Child = null; break;
-                case ContentControl c: c.Content = null; break;
             }
         }
 
